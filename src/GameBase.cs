@@ -239,6 +239,8 @@ namespace osu
 
         static internal int WindowSpriteRes = 1024;
 
+        static internal int SpriteTextureSize = 128;
+
         static internal int WindowVOffset = 0;
 
         static internal int WindowWidth = 640;
@@ -247,8 +249,11 @@ namespace osu
 
         private System.Drawing.Rectangle cursorOriginalBounds = Cursor.Clip;
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
-        private static extern IntPtr GetForegroundWindow();
+        private static IntPtr GetForegroundWindow()
+        {
+            Form active = Form.ActiveForm;
+            return active == null ? IntPtr.Zero : active.Handle;
+        }
 
         [System.Runtime.InteropServices.DllImport("user32", EntryPoint = "SetActiveWindow")]
         public static extern int SetActiveWindow(IntPtr hwnd);
@@ -1686,9 +1691,9 @@ namespace osu
             {
                 //move the file
                 if (Path.GetExtension(file) == ".osz")
-                    File.Move(file, Application.StartupPath + "\\Songs\\" + Path.GetFileName(file));
+                    File.Move(file, Path.Combine(Application.StartupPath, "Songs", Path.GetFileName(file)));
                 else
-                    File.Copy(file, Application.StartupPath + "\\Songs\\" + Path.GetFileName(file));
+                    File.Copy(file, Path.Combine(Application.StartupPath, "Songs", Path.GetFileName(file)));
                 return true;
             }
             catch (Exception)

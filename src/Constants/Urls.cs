@@ -12,6 +12,19 @@ namespace osu.Constants
         /// </summary>
         public const string PATH_MAPS = @"http://community-site.example/web/maps/";
         public const string USER_STATS = @"http://community-site.example/web/osu-stat.php?u={0}&p={1}";
+        /// <summary>
+        /// Beatmap checksum and file name.
+        /// </summary>
+        public const string SCORES_GET = @"http://community-site.example/web/osu-getscores.php?c={0}&f={1}";
+        public const string SCORE_SUBMIT = @"http://community-site.example/web/osu-submit.php?u={0}&p={1}";
+        /// <summary>
+        /// Beatmap checksum and player name.
+        /// </summary>
+        public const string REPLAY_GET = @"http://community-site.example/web/osu-getreplay.php?c={0}&u={1}";
+        /// <summary>
+        /// Posts the .osz as the part "osz"; u, p and the set id from SUBMIT_GET_ID.
+        /// </summary>
+        public const string SUBMIT_UPLOAD = @"http://community-site.example/web/osu-bmsubmit-upload.php?u={0}&p={1}&s={2}";
         internal const string CUSTOM_SAMPLES = @"http://community-site.example/forum/viewtopic.php?f=10&t=729";
         public const string CUSTOM_COUNTDOWN = @"http://community-site.example/forum/viewtopic.php?f=15&t=2003";
     }

@@ -1,11 +1,6 @@
 using System;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
-using osu.Graphics;
+using osu.GameplayElements.Events;
+using osu.Graphics.Sprites;
 
 namespace osu.Events
 {

@@ -267,7 +267,7 @@ namespace osu.GameModes
                 // FastZip stores entry names using this code page, so file names in Japanese and
                 // other non-ASCII scripts keep their characters in the archive. This setting is
                 // static and applies to every later zip operation in the process.
-                ICSharpCode.SharpZipLib.Zip.ZipConstants.DefaultCodePage = 932;
+                ICSharpCode.SharpZipLib.Zip.ZipStrings.CodePage = 932;
                 ICSharpCode.SharpZipLib.Zip.FastZip fz = new ICSharpCode.SharpZipLib.Zip.FastZip();
                 // Recursion is off, so only files directly in the map folder are packed. The
                 // filter is a regular expression matched against each name, and here it admits

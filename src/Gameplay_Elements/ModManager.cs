@@ -1,12 +1,9 @@
 using System;
 using Microsoft.Xna.Framework.Graphics;
-using osu_common.Helpers;
 using osu.Audio;
-using osu.Graphics.Drawables;
 using osu.Graphics.Renderers;
 using System.Security.Cryptography;
 using Managers;
-using osu.Game_Modes.Options_Forms;
 
 namespace osu.Gameplay_Elements
 {

@@ -94,7 +94,7 @@ namespace osu.Online
             {
                 if (Sprites != null)
                     Sprites[0].StartColour = Color.Crimson;
-                var url = String.Format("http://game.example/web/osu-statoth.php?u={0}&c={1}", NameActual, MathHelper.GetMd5String(NameActual + "SALT_PLACEHOLDER"));
+                var url = String.Format("http://game.example/web/osu-statoth.php?u={0}&c={1}", NameActual, osu.Helpers.MathHelper.GetMd5String(NameActual + "SALT_PLACEHOLDER"));
 
                 StringNetRequest wc = new StringNetRequest(url);
                 wc.onFinish += wc_StatsReceived;
@@ -112,13 +112,13 @@ namespace osu.Online
                 AvatarLoaded = true;
                 if (AvatarFilename == "")
                     return;
-                if (!File.Exists("Avatars\\" + AvatarFilename))
+                if (!File.Exists(Path.Combine("Avatars", AvatarFilename)))
                     return;
 
                 bool isPng = Path.GetExtension(AvatarFilename) == ".png";
 
                 Texture2D altTex;
-                altTex = Texture2D.FromFile(GameBase.graphics.GraphicsDevice, "Avatars\\" + AvatarFilename);
+                altTex = Texture2D.FromFile(GameBase.graphics.GraphicsDevice, Path.Combine("Avatars", AvatarFilename));
 
                 Color[] colours = new Color[altTex.Width * altTex.Height];
                 altTex.GetData<Color>(colours);
@@ -179,9 +179,9 @@ namespace osu.Online
 
                     spriteInfo.Text = "Rank #" + Rank + "\nScore:" + RankedScore.ToString("0,0", GameBase.nfi);
 
-                    if (!File.Exists("Avatars\\" + AvatarFilename) && AvatarFilename != "")
+                    if (!File.Exists(Path.Combine("Avatars", AvatarFilename)) && AvatarFilename != "")
                     {
-                        FileNetRequest fnr = new FileNetRequest("Avatars\\" + AvatarFilename, "http://game.example/forum/download.php?avatar=" + AvatarFilename);
+                        FileNetRequest fnr = new FileNetRequest(Path.Combine("Avatars", AvatarFilename), "http://game.example/forum/download.php?avatar=" + AvatarFilename);
                         fnr.onFinish += wc_AvatarDownloadComplete;
                         NetManager.AddRequest(fnr);
                     }

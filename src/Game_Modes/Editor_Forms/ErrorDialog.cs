@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Drawing;
-using osu.Chat;
+using osu.Online;
 
 namespace osu.Game_Modes.Editor_Forms
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using osu.Graphics.Renderers;
 using osu.GameplayElements.HitObjects;
 using System.IO;
 using osu.Graphics.Sprites;
@@ -9,7 +8,6 @@ using Microsoft.Xna.Framework;
 using System.Windows.Forms;
 using osu.Forms;
 using Microsoft.Xna.Framework.Input;
-using osu.Network;
 using osu.Helpers;
 using System.Net;
 using System.Web;
@@ -31,18 +29,18 @@ namespace osu.GameplayElements.Beatmaps
 
         internal static double AdjustDifficulty(double difficulty)
         {
-            if (GameBase.GameState == GameStates.Play && osu.GameModes.Player.currentScore != null && ModManager.CheckActive(osu.GameModes.Player.currentScore.enabledMods, osu.Scoring.Mods.EasyMode))
+            if (GameBase.GameState == GameStates.Play && osu.GameModes.Player.currentScore != null && ModManager.CheckActive(osu.GameModes.Player.currentScore.enabledMods, Mods.EasyMode))
                 difficulty = Math.Max(0, difficulty / 2);
-            if (GameBase.GameState == GameStates.Play && osu.GameModes.Player.currentScore != null && ModManager.CheckActive(osu.GameModes.Player.currentScore.enabledMods, osu.Scoring.Mods.HardRock))
+            if (GameBase.GameState == GameStates.Play && osu.GameModes.Player.currentScore != null && ModManager.CheckActive(osu.GameModes.Player.currentScore.enabledMods, Mods.HardRock))
                 difficulty = Math.Min(10, difficulty * 1.3);
             return (difficulty - 5) / 5;
         }
 
         internal static double MapDifficultyRange(double difficulty, double min, double mid, double max)
         {
-            if (GameBase.GameState == GameStates.Play && osu.GameModes.Player.currentScore != null && ModManager.CheckActive(osu.GameModes.Player.currentScore.enabledMods, osu.Scoring.Mods.EasyMode))
+            if (GameBase.GameState == GameStates.Play && osu.GameModes.Player.currentScore != null && ModManager.CheckActive(osu.GameModes.Player.currentScore.enabledMods, Mods.EasyMode))
                 difficulty = Math.Max(0, difficulty / 2);
-            if (GameBase.GameState == GameStates.Play && osu.GameModes.Player.currentScore != null && ModManager.CheckActive(osu.GameModes.Player.currentScore.enabledMods, osu.Scoring.Mods.HardRock))
+            if (GameBase.GameState == GameStates.Play && osu.GameModes.Player.currentScore != null && ModManager.CheckActive(osu.GameModes.Player.currentScore.enabledMods, Mods.HardRock))
                 difficulty = Math.Min(10, difficulty * 1.4);
 
             if (difficulty > 5) return mid + (max - mid) * (difficulty - 5) / 5;
@@ -81,7 +79,7 @@ namespace osu.GameplayElements.Beatmaps
             TotalUniqueFolders = 0;
             TotalAudioOnly = 0;
 
-            foreach (string folder in Directory.GetDirectories(@"songs"))
+            foreach (string folder in Directory.GetDirectories("Songs"))
                 ProcessFolder(folder, BeatmapTreeManager.Root);
 
             Console.WriteLine("Loaded " + BeatmapAvailable.Count);
@@ -129,7 +127,7 @@ namespace osu.GameplayElements.Beatmaps
             {
                 Beatmap b = new Beatmap();
                 b.AudioFilename = audioFileName;
-                b.Filename = folder + @"\" + Path.GetFileNameWithoutExtension(audioFileName) + ".osu";
+                b.Filename = Path.Combine(folder, Path.GetFileNameWithoutExtension(audioFileName) + ".osu");
                 b.DisplayTitle = Path.GetFileName(audioFileName);
                 b.SortTitle = Path.GetFileName(audioFileName);
                 b.AudioPresent = true;
@@ -248,7 +246,7 @@ namespace osu.GameplayElements.Beatmaps
                                     break;
                                 case "AudioFilename":
                                     if (value.Length > 0)
-                                        b.AudioFilename = b.ContainingFolder + @"\" + value;
+                                        b.AudioFilename = Path.Combine(b.ContainingFolder, value);
                                     break;
                                 case "AudioHash":
                                     b.AudioExpectedMd5 = value;

@@ -5,41 +5,10 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using osu.Audio;
-using osu_common.Helpers;
 #endregion
 
 namespace osu.GameplayElements.Beatmaps
 {
-    #region Enums
-
-    internal enum TreeSortMode
-    {
-        None,
-
-        Artist,
-
-        Title,
-
-        Creator,
-
-        My_Maps,
-
-        Difficulty,
-
-        All,
-
-        Date,
-
-        Unplayed,
-
-        Recent,
-
-        FavouritesA,
-
-        FavouritesB
-    }
-    #endregion
-
     /// <summary>
     /// Static builder for the song-selection list. It flattens headers and their children into
     /// MenuItems, in display order.
@@ -687,8 +656,8 @@ namespace osu.GameplayElements.Beatmaps
                         MenuItems[i + 1].Beatmap.GroupTitle == MenuItems[i].Beatmap.GroupTitle))
                     {
                         if (MenuItems[i].SpriteCollection.Count > 0 &&
-                            MenuItems[i].SpriteCollection[0].StartColour == osu.GameplayElements.MenuItem.crimson)
-                            MenuItems[i].SpriteCollection[0].StartColour = osu.GameplayElements.MenuItem.orange;
+                            MenuItems[i].SpriteCollection[0].StartColour == MenuItem.crimson)
+                            MenuItems[i].SpriteCollection[0].StartColour = MenuItem.orange;
                     }
                     lastMapset = MenuItems[i].Beatmap.GroupTitle;
                 }

@@ -1,11 +1,8 @@
 using osu.GameplayElements.Beatmaps;
 using osu.Graphics.Renderers;
-using osu.GameplayElements.Events.Storyboard;
 using osu.Graphics.Sprites;
 using osu.GameplayElements.Events.Video;
 using osu.Helpers;
-using osu.Graphics.Skins;
-using osu.GameplayElements.Events.Storyboard.SBDrawables;
 using osu.Audio;
 
 namespace osu.GameplayElements.Events

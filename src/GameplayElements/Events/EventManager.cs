@@ -385,7 +385,7 @@ namespace osu.GameplayElements.Events
             {
                 // Videos run while the music plays and also before time zero, so a video placed in
                 // the lead-in starts before the audio does.
-                if (AudioEngine.AudioState == AudioStates.Playing || AudioEngine.Time < 0)
+                if (AudioEngine.AudioState == AudioEngine.AudioStates.Playing || AudioEngine.Time < 0)
                 {
                     VideoPlaying = true;
                     if (!p.Triggered && AudioEngine.Time >= p.StartTime)

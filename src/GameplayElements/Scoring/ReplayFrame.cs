@@ -32,10 +32,10 @@ namespace osu.GameplayElements.Scoring
         internal ReplayFrame(int time, Microsoft.Xna.Framework.Vector2 position, pButtonState mouse)
         {
             this.position = position; 
-            // Only the Left1 bit is read; any other set bits in the flag value are ignored. A zero
+            // Only the Left and Right bits are read; any other set bits in the flag value are ignored. A zero
             // flag value yields Released for both buttons.
-            this.left = ((mouse & pButtonState.Left1) > 0) ? ButtonState.Pressed : ButtonState.Released;
-            this.right = ((mouse & pButtonState.Right1) > 0) ? ButtonState.Pressed : ButtonState.Released;
+            this.left = ((mouse & pButtonState.Left) > 0) ? ButtonState.Pressed : ButtonState.Released;
+            this.right = ((mouse & pButtonState.Right) > 0) ? ButtonState.Pressed : ButtonState.Released;
             this.time = time;
         }
     }

@@ -49,7 +49,12 @@ namespace osu.Graphics.Sprites
         /// The flip flags sit above the transform bits, so they can share one value.
         /// </summary>
         ParameterFlipHorizonal = 32,
-        ParameterFlipVertical = 64            
+        ParameterFlipVertical = 64,
+
+        /// <summary>
+        /// A marker SpriteManager does not act on: a zero-length Hide only ends the sprite's life.
+        /// </summary>
+        Hide = 128
     }
 
     internal enum EasingTypes

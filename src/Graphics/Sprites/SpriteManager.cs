@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using osu.GameModes.Edit.Storyboard;
-using osu.Input;
 using osu.Audio;
 using osu.GameplayElements.HitObjects;
 
@@ -626,7 +624,7 @@ namespace osu.Graphics.Sprites
             return 0.8f - (number % 800000) / 1000000.0f;
         }
 
-        public static float easeInVal(int currTime, float start, float end, int duration)
+        public static float easeInVal(float currTime, float start, float end, float duration)
         {
             if (duration == 0) return start;
             // Quadratic with weight (1-t)^2 on start. From 0 to 100 at t=0.5 gives 75. Zero

@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Storage;
 using osu.Graphics;
+using osu.Graphics.Sprites;
 using osu;
 
 namespace osu.Graphics.UI_Elements

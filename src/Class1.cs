@@ -1,0 +1,6 @@
+namespace osu
+{
+    internal class Class1
+    {
+    }
+}

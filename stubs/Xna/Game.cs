@@ -1,0 +1,199 @@
+// Part of the XNA stand-in (a plain stand-in for the engine and renderer).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Xna.Framework.Input;
+
+namespace Microsoft.Xna.Framework
+{
+    /// <summary>
+    /// Owns the game's WinForms window and runs a fixed-step loop on its UI thread.
+    /// </summary>
+    public class Game
+    {
+        private static readonly TimeSpan TargetElapsedTime = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 60);
+
+        internal readonly GameForm form;
+        internal GraphicsDeviceManager graphicsManager;
+        private readonly List<IGameComponent> notInitialized = new List<IGameComponent>();
+        private readonly Stopwatch clock = new Stopwatch();
+        private bool initialized;
+        private bool exitRequested;
+        private bool mouseVisible;
+        private TimeSpan lastTick;
+        private TimeSpan lastUpdate;
+        private TimeSpan accumulated;
+        private TimeSpan totalGameTime;
+        private GameTime gameTime = new GameTime(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero);
+
+        public Game()
+        {
+            form = new GameForm(this);
+            Window = new GameWindow(form);
+            Services = new GameServiceContainer();
+            Components = new GameComponentCollection(this);
+            IsFixedTimeStep = true;
+            Mouse.window = form;
+            Keyboard.Attach(form);
+        }
+
+        public GameWindow Window { get; private set; }
+        public GameServiceContainer Services { get; private set; }
+        public GameComponentCollection Components { get; private set; }
+        public bool IsFixedTimeStep { get; set; }
+        public TimeSpan InactiveSleepTime { get; set; }
+
+        public bool IsMouseVisible
+        {
+            get { return mouseVisible; }
+            set
+            {
+                if (value == mouseVisible)
+                    return;
+                mouseVisible = value;
+                if (value)
+                    Cursor.Show();
+                else
+                    Cursor.Hide();
+            }
+        }
+
+        public void Run()
+        {
+            if (graphicsManager != null)
+                graphicsManager.ApplyChanges();
+            Initialize();
+            Cursor.Hide();
+            clock.Start();
+            Application.Idle += Idle;
+            Application.Run(form);
+            Application.Idle -= Idle;
+            OnExiting(this, EventArgs.Empty);
+            UnloadGraphicsContent(true);
+        }
+
+        public void Exit()
+        {
+            exitRequested = true;
+        }
+
+        protected virtual void Initialize()
+        {
+            while (notInitialized.Count > 0)
+            {
+                IGameComponent component = notInitialized[0];
+                notInitialized.RemoveAt(0);
+                component.Initialize();
+            }
+            initialized = true;
+        }
+
+        protected virtual void Update(GameTime gameTime)
+        {
+            foreach (IGameComponent component in new List<IGameComponent>(Components))
+            {
+                GameComponent c = component as GameComponent;
+                if (c != null && c.Enabled)
+                    c.Update(gameTime);
+            }
+        }
+
+        protected virtual void Draw(GameTime gameTime)
+        {
+            foreach (IGameComponent component in new List<IGameComponent>(Components))
+            {
+                DrawableGameComponent c = component as DrawableGameComponent;
+                if (c != null && c.Visible)
+                    c.Draw(gameTime);
+            }
+        }
+
+        protected virtual void OnExiting(object sender, EventArgs args)
+        {
+        }
+
+        protected virtual void UnloadGraphicsContent(bool unloadAllContent)
+        {
+        }
+
+        internal void ComponentAdded(IGameComponent component)
+        {
+            if (initialized)
+                component.Initialize();
+            else
+                notInitialized.Add(component);
+        }
+
+        internal void ComponentRemoved(IGameComponent component)
+        {
+            notInitialized.Remove(component);
+        }
+
+        /// <summary>
+        /// Runs while the message queue is empty: waits for the next step, runs the due updates and one draw,
+        /// then posts an empty message so that Idle comes again.
+        /// </summary>
+        private void Idle(object sender, EventArgs e)
+        {
+            if (exitRequested)
+            {
+                form.Close();
+                return;
+            }
+
+            TimeSpan now = clock.Elapsed;
+            accumulated += now - lastTick;
+            lastTick = now;
+            if (accumulated < TargetElapsedTime)
+                Thread.Sleep(1);
+            else
+                Step(now);
+            form.BeginInvoke(new MethodInvoker(delegate { }));
+        }
+
+        private void Step(TimeSpan now)
+        {
+            if (accumulated.Ticks > TargetElapsedTime.Ticks * 5)
+                accumulated = TimeSpan.FromTicks(TargetElapsedTime.Ticks * 5);
+
+            while (accumulated >= TargetElapsedTime && !exitRequested)
+            {
+                accumulated -= TargetElapsedTime;
+                totalGameTime += TargetElapsedTime;
+                gameTime = new GameTime(now, now - lastUpdate, totalGameTime, TargetElapsedTime);
+                lastUpdate = now;
+                Update(gameTime);
+            }
+
+            if (exitRequested)
+                return;
+
+            Draw(gameTime);
+            if (graphicsManager != null)
+                graphicsManager.GraphicsDevice.Present();
+        }
+    }
+
+    internal class GameForm : Form
+    {
+        private readonly Game game;
+
+        internal GameForm(Game game)
+        {
+            this.game = game;
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
+            BackColor = System.Drawing.Color.Black;
+            SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.Opaque, true);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            if (game.graphicsManager != null)
+                game.graphicsManager.GraphicsDevice.Present(e.Graphics);
+        }
+    }
+}
