@@ -666,9 +666,9 @@ namespace osu
             toolTipBg2.CurrentColour = Color.TransparentWhite;
             toolTipBg2.UseVectorScale = true;
 
-            spriteManagerOverlay.Add(toolTip);
-            spriteManagerOverlay.Add(toolTipBg);
             spriteManagerOverlay.Add(toolTipBg2);
+            spriteManagerOverlay.Add(toolTipBg);
+            spriteManagerOverlay.Add(toolTip);
 
             cursorTrail = new List<pSprite>();
 
@@ -1645,7 +1645,7 @@ namespace osu
             p.Tag = "notice";
             p.Transformations.Add(t);
             p.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, GameBase.Time + 200, GameBase.Time + 200 + duration));
-            GameBase.spriteManagerOverlay.Add(p);
+            GameBase.spriteManagerOverlay.spriteList.Insert(GameBase.spriteManagerOverlay.spriteList.Count - 1, p);
 
             p.IsClickable = true;
             p.OnClick += new EventHandler(p_OnClick);

@@ -37,6 +37,7 @@ namespace Microsoft.Xna.Framework
             IsFixedTimeStep = true;
             Mouse.window = form;
             Keyboard.Attach(form);
+            Cursor.Hide();
         }
 
         public GameWindow Window { get; private set; }
@@ -65,7 +66,6 @@ namespace Microsoft.Xna.Framework
             if (graphicsManager != null)
                 graphicsManager.ApplyChanges();
             Initialize();
-            Cursor.Hide();
             clock.Start();
             Application.Idle += Idle;
             Application.Run(form);

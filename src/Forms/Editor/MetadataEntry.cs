@@ -8,7 +8,7 @@ namespace osu.Forms.Editor
 {
     /// <summary>
     /// Song setup for the current beatmap. As the save-as form it returns OK only once a new
-    /// difficulty name is entered, and points the beatmap at the file of that name.
+    /// difficulty name is entered.
     /// </summary>
     internal class MetadataEntry : Form
     {
@@ -113,9 +113,6 @@ namespace osu.Forms.Editor
             b.Countdown = countdown.Checked;
             b.DefaultSampleSet = (SampleSet)sampleSet.SelectedItem;
             AudioEngine.CurrentSampleSet = b.DefaultSampleSet;
-
-            if (saveAs)
-                b.Filename = b.ContainingFolder + "\\" + GameBase.WindowsFilenameStrip(string.Format("{0} - {1} ({2}) [{3}]", b.Artist, b.Title, b.Creator, b.Version)) + ".osu";
 
             DialogResult = DialogResult.OK;
         }

@@ -52,14 +52,14 @@ namespace osu.GameplayElements.Beatmaps
             Level = level;
             Parent = parent;
             AddBackground(crimson);
-            AddText(b.DisplayTitle, new Vector2(-8, 14), 80);
-            AddText(b.Creator, new Vector2(-13, -2), 30);
+            AddText(b.DisplayTitle, new Vector2(-8, 16), 80);
+            AddText(b.Creator, new Vector2(-13, -8), 30);
             Name = b.DisplayTitle;
             if (b.BeatmapPresent)
                 for (int i = 0; i < b.DifficultyStars; i++)
                 {
                     pSprite star = new pSprite(SkinManager.Load("star2"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, Vector2.Zero, BeatmapTreeManager.drawDepth + 0.000005f, true, Color.White);
-                    star.OriginPosition = new Vector2(-570 - i * 50, -25);
+                    star.OriginPosition = new Vector2(-860 - i * 80, -40);
                     star.TagNumeric = -60;
                     SpriteCollection.Add(star);
                 }

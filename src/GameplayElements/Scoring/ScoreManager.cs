@@ -140,10 +140,14 @@ namespace osu.GameplayElements.Scoring
                 {
                     if (ex != null)
                         return;
-                    Microsoft.Xna.Framework.Graphics.Texture2D t = Microsoft.Xna.Framework.Graphics.Texture2D.FromFile(GameBase.graphics.GraphicsDevice, file);
-                    pSprite p = new pSprite(t, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, Microsoft.Xna.Framework.Vector2.Zero, 0.9f, true, Microsoft.Xna.Framework.Graphics.Color.White);
-                    p.CurrentScale = 64f / 0.625f / Math.Max(t.Width, t.Height);
-                    AvatarSprite = p;
+                    try
+                    {
+                        Microsoft.Xna.Framework.Graphics.Texture2D t = Microsoft.Xna.Framework.Graphics.Texture2D.FromFile(GameBase.graphics.GraphicsDevice, file);
+                        pSprite p = new pSprite(t, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, Microsoft.Xna.Framework.Vector2.Zero, 0.9f, true, Microsoft.Xna.Framework.Graphics.Color.White);
+                        p.CurrentScale = 64f / 0.625f / Math.Max(t.Width, t.Height);
+                        AvatarSprite = p;
+                    }
+                    catch (Exception e2) { Console.WriteLine(e2); }
                 };
 
                 if (File.Exists(file) && !refresh)

@@ -56,7 +56,7 @@ namespace osu.Graphics.Sprites
         internal int TagNumeric;
 
         internal List<Transformation> Transformations = new List<Transformation>();
-        internal bool Disposable = true;
+        internal bool Disposable;
 
         internal event EventHandler OnClick;
 

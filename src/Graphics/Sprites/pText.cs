@@ -15,7 +15,7 @@ namespace osu.Graphics.Sprites
         internal bool TextAa;
 
         public pText(string text, float textSize, Vector2 startPosition, Vector2 bounds, float drawDepth, bool alwaysDraw, Color colour, bool shadow)
-            : base((Texture2D)null, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, startPosition, drawDepth, alwaysDraw, Color.White)
+            : base((Texture2D)null, FieldTypes.WindowNoneExact, OriginTypes.TopLeft, ClockTypes.Game, startPosition, drawDepth, alwaysDraw, Color.White)
         {
             Text = text;
             Disposable = true;

@@ -66,8 +66,7 @@ namespace Microsoft.Xna.Framework.Graphics
     public enum VertexElementFormat
     {
         Vector3 = 2,
-        Vector4 = 3,
-        Color = 4
+        Vector4 = 3
     }
 
     public enum VertexElementMethod
@@ -78,7 +77,6 @@ namespace Microsoft.Xna.Framework.Graphics
     public enum VertexElementUsage
     {
         Position = 0,
-        Color = 10,
         TextureCoordinate = 5
     }
 }
