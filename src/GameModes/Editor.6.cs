@@ -100,8 +100,8 @@ namespace osu.GameModes
             {
                 // File.Copy does not overwrite, so any same-named file in the beatmap folder is
                 // deleted first. Files already inside the folder are not copied.
-                System.IO.File.Delete(BeatmapManager.Current.ContainingFolder + @"\" + System.IO.Path.GetFileName(fd.FileName));
-                System.IO.File.Copy(fd.FileName, BeatmapManager.Current.ContainingFolder + @"\" + System.IO.Path.GetFileName(fd.FileName));
+                System.IO.File.Delete(System.IO.Path.Combine(BeatmapManager.Current.ContainingFolder, System.IO.Path.GetFileName(fd.FileName)));
+                System.IO.File.Copy(fd.FileName, System.IO.Path.Combine(BeatmapManager.Current.ContainingFolder, System.IO.Path.GetFileName(fd.FileName)));
             }
 
             for (int e = 0; e < eventManager.events.Count; e++)

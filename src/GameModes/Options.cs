@@ -295,7 +295,7 @@ namespace osu.GameModes
             if (directories.Length == 0 || ConfigManager.sSkin == directories[directories.Length - 1])
                 ConfigManager.sSkin = "Default";
             else if (ConfigManager.sSkin == "Default")
-                ConfigManager.sSkin = directories[0].Replace(@"Skins\", "");
+                ConfigManager.sSkin = directories[0].Replace("Skins" + System.IO.Path.DirectorySeparatorChar, "");
             else
             {
                 bool found = false;
@@ -303,9 +303,9 @@ namespace osu.GameModes
                 // last folder was already handled above.
                 for (int i = 0; i < directories.Length - 1; i++)
                 {
-                    if (directories[i].Replace(@"Skins\", "") == ConfigManager.sSkin)
+                    if (directories[i].Replace("Skins" + System.IO.Path.DirectorySeparatorChar, "") == ConfigManager.sSkin)
                     {
-                        ConfigManager.sSkin = directories[i + 1].Replace(@"Skins\", "");
+                        ConfigManager.sSkin = directories[i + 1].Replace("Skins" + System.IO.Path.DirectorySeparatorChar, "");
                         found = true;
                         break;
                     }

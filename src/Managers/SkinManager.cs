@@ -48,9 +48,9 @@ namespace osu.Managers
 
             // If the chosen skin has no skin.ini, the setting falls back to "Default", which also
             // stops Load from searching the skin folder.
-            if (Configuration.ConfigManager.sSkin != "Default" && File.Exists("Skins\\" + Configuration.ConfigManager.sSkin + "\\skin.ini"))
+            if (Configuration.ConfigManager.sSkin != "Default" && File.Exists(Path.Combine("Skins", Configuration.ConfigManager.sSkin, "skin.ini")))
             {
-                StreamReader r = File.OpenText("Skins\\" + Configuration.ConfigManager.sSkin + "\\skin.ini");
+                StreamReader r = File.OpenText(Path.Combine("Skins", Configuration.ConfigManager.sSkin, "skin.ini"));
                 Section targetSection = Section.General;
 
                 while (!r.EndOfStream)
@@ -162,7 +162,7 @@ namespace osu.Managers
             string perBMFile = "";
 
             if (GameplayElements.Beatmaps.BeatmapManager.Current != null)
-                perBMFile = GameplayElements.Beatmaps.BeatmapManager.Current.ContainingFolder + @"\" + name + ".png";
+                perBMFile = Path.Combine(GameplayElements.Beatmaps.BeatmapManager.Current.ContainingFolder, name + ".png");
 
             if (skinnable)
             {
@@ -174,7 +174,7 @@ namespace osu.Managers
                     if (GameplayElements.Beatmaps.BeatmapManager.Current != null && File.Exists(perBMFile))
                         t = perBMFile;
                     else
-                        t = @"Skins\" + Configuration.ConfigManager.sSkin + @"\" + name + ".png";
+                        t = Path.Combine("Skins", Configuration.ConfigManager.sSkin, name + ".png");
 
                     if (File.Exists(t))
                     {

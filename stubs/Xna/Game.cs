@@ -150,7 +150,8 @@ namespace Microsoft.Xna.Framework
                 Thread.Sleep(1);
             else
                 Step(now);
-            form.BeginInvoke(new MethodInvoker(delegate { }));
+            if (form.Enabled)
+                form.BeginInvoke(new MethodInvoker(delegate { }));
         }
 
         private void Step(TimeSpan now)

@@ -130,7 +130,7 @@ namespace osu.GameplayElements.Events
         /// </summary>
         internal Event Add(string filename, int time)
         {
-            filename = BeatmapManager.Current.ContainingFolder + @"\" + filename;
+            filename = Path.Combine(BeatmapManager.Current.ContainingFolder, filename);
 
             if (!File.Exists(filename)) return null;
 

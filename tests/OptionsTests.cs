@@ -1,0 +1,94 @@
+using System;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using osu.Configuration;
+using osu.GameModes;
+using osu.Graphics.Sprites;
+using osu.Graphics.UserInterface;
+using Xunit;
+
+namespace osu.Tests
+{
+    [Collection("Game")]
+    public class OptionsTests
+    {
+        private readonly GameHost game;
+
+        public OptionsTests(GameHost game)
+        {
+            this.game = game;
+        }
+
+        private static object Member(object o, string name)
+        {
+            return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        /// <summary>
+        /// Moves the Options screen's sliders and sets its Video button, then waits for the
+        /// screen to copy them into the settings.
+        /// </summary>
+        private void SetOnOptionsScreen(int master, int music, int effect, int offset, double mouse, bool video)
+        {
+            game.ChangeModeAndWait(GameStates.Options);
+            game.Do(() =>
+            {
+                Options options = (Options)GameBase.running;
+                ((pSliderBar)Member(options, "masterVolume")).SetValue(master);
+                ((pSliderBar)Member(options, "musicVolume")).SetValue(music);
+                ((pSliderBar)Member(options, "effectVolume")).SetValue(effect);
+                ((pSliderBar)Member(options, "audioOffset")).SetValue(offset);
+                ((pSliderBar)Member(options, "mouseSpeed")).SetValue(mouse);
+                pSprite button = new pSprite(null, FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, Vector2.Zero);
+                if (ConfigManager.sVideo != video)
+                    typeof(Options).GetMethod("video_OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(options, new object[] { button, EventArgs.Empty });
+            });
+            GameHost.WaitFor(() => game.Do(() => ConfigManager.sVolumeEffect == effect && ConfigManager.sOffset == offset && ConfigManager.sMouseSpeed == mouse));
+            game.ChangeModeAndWait(GameStates.Menu);
+        }
+
+        [Fact]
+        public void SettingsMadeOnTheOptionsScreenLastAcrossAConfigSaveAndLoad()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            int master = 0, music = 0, effect = 0, offset = 0;
+            double mouse = 0;
+            bool video = false;
+            game.Do(() =>
+            {
+                master = ConfigManager.sVolumeUniversal;
+                music = ConfigManager.sVolumeMusic;
+                effect = ConfigManager.sVolumeEffect;
+                offset = ConfigManager.sOffset;
+                mouse = ConfigManager.sMouseSpeed;
+                video = ConfigManager.sVideo;
+            });
+            try
+            {
+                SetOnOptionsScreen(80, 60, 40, offset - 37, 1.5, !video);
+
+                game.Do(() =>
+                {
+                    ConfigManager.SaveConfig();
+                    ConfigManager.sVolumeMusic = 5;
+                    ConfigManager.sVideo = video;
+                    ConfigManager.LoadConfig();
+
+                    Assert.Equal(80, ConfigManager.sVolumeUniversal);
+                    Assert.Equal(60, ConfigManager.sVolumeMusic);
+                    Assert.Equal(40, ConfigManager.sVolumeEffect);
+                    Assert.Equal(offset - 37, ConfigManager.ConfigurationInt["Offset"]);
+                    Assert.Equal(1, ConfigManager.ConfigurationInt["OffsetOverride"]);
+                    Assert.Equal(1.5, ConfigManager.sMouseSpeed);
+                    Assert.Equal(!video, ConfigManager.sVideo);
+                    Assert.Equal("tester", ConfigManager.sUsername);
+                });
+            }
+            finally
+            {
+                SetOnOptionsScreen(master, music, effect, offset, mouse, video);
+                game.Do(() => ConfigManager.SaveConfig());
+            }
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using osu.Graphics.Sprites;
+using Xunit;
+
+namespace osu.Tests
+{
+    public class SpriteTests
+    {
+        private static pSprite NewSprite()
+        {
+            return new pSprite((Texture2D)null, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, Vector2.Zero);
+        }
+
+        [Fact]
+        public void FadesCalledEveryFrameDoNothingWhenAtOrFadingTowardTheTarget()
+        {
+            pSprite p = NewSprite();
+
+            p.FadeIn(200);
+            Assert.Empty(p.Transformations);
+
+            p.FadeOut(200);
+            Transformation fading = Assert.Single(p.Transformations);
+            Assert.Equal(1, fading.StartAlpha);
+            Assert.Equal(0, fading.EndAlpha);
+            p.FadeOut(200);
+            Assert.Same(fading, Assert.Single(p.Transformations));
+
+            p.FadeIn(200);
+            Transformation back = Assert.Single(p.Transformations);
+            Assert.Equal(1, back.EndAlpha);
+            p.FadeIn(200);
+            Assert.Same(back, Assert.Single(p.Transformations));
+        }
+
+        [Fact]
+        public void EachHelperReplacesAnEarlierTransformationOfItsOwnKindOnly()
+        {
+            pSprite p = NewSprite();
+            p.FadeOut(100);
+            p.MoveTo(new Vector2(10, 0), 100);
+            p.MoveTo(new Vector2(20, 0), 100);
+
+            Transformation move = Assert.Single(p.Transformations, t => t.Type == TransformationType.Movement);
+            Assert.Equal(new Vector2(20, 0), move.EndPosition);
+            Assert.Single(p.Transformations, t => t.Type == TransformationType.Fade);
+
+            p.FadeInFromZero(100);
+            Transformation fade = Assert.Single(p.Transformations, t => t.Type == TransformationType.Fade);
+            Assert.Equal(0, fade.StartAlpha);
+            Assert.Equal(1, fade.EndAlpha);
+
+            p.FadeColour(Color.Red, 100);
+            p.FadeColour(Color.Blue, 100);
+            Assert.Equal(Color.Blue, Assert.Single(p.Transformations, t => t.Type == TransformationType.Colour).EndColour);
+            Assert.Equal(3, p.Transformations.Count);
+        }
+
+        [Fact]
+        public void ClickAddsACopyOfTheClickEffectTimedFromNowAndRaisesOnClick()
+        {
+            pSprite p = NewSprite();
+            object clicked = null;
+            p.OnClick += (s, e) => clicked = s;
+
+            p.Click();
+            Assert.Same(p, clicked);
+            Assert.Empty(p.Transformations);
+
+            p.ClickEffect = new Transformation(TransformationType.Scale, 1, 1.2f, 0, 100);
+            int before = GameBase.GetTime(ClockTypes.Game);
+            p.Click();
+            int after = GameBase.GetTime(ClockTypes.Game);
+
+            Transformation t = Assert.Single(p.Transformations);
+            Assert.NotSame(p.ClickEffect, t);
+            Assert.InRange(t.Time1, before, after);
+            Assert.Equal(t.Time1 + 100, t.Time2);
+            Assert.Equal(1.2f, t.EndScale);
+            Assert.Equal(0, p.ClickEffect.Time1);
+        }
+
+        [Fact]
+        public void CloneReverseSwapsStartAndEndAndKeepsTheOriginal()
+        {
+            Transformation t = new Transformation(new Vector2(1, 2), new Vector2(3, 4), 10, 20);
+            t.Type = TransformationType.Movement | TransformationType.Fade | TransformationType.Colour;
+            t.StartAlpha = 0.6f;
+            t.EndAlpha = 1;
+            t.StartColour = Color.White;
+            t.EndColour = Color.Black;
+            t.Easing = EasingTypes.Out;
+
+            Transformation r = t.CloneReverse();
+
+            Assert.Equal(new Vector2(3, 4), r.StartPosition);
+            Assert.Equal(new Vector2(1, 2), r.EndPosition);
+            Assert.Equal(1, r.StartAlpha);
+            Assert.Equal(0.6f, r.EndAlpha);
+            Assert.Equal(Color.Black, r.StartColour);
+            Assert.Equal(Color.White, r.EndColour);
+            Assert.Equal(t.Type, r.Type);
+            Assert.Equal(EasingTypes.Out, r.Easing);
+            Assert.Equal(10, r.Time1);
+            Assert.Equal(20, r.Time2);
+            Assert.Equal(0.6f, t.StartAlpha);
+        }
+    }
+}
