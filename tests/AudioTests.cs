@@ -21,9 +21,8 @@ namespace osu.Tests
         [Fact]
         public void TimeFollowsTheStreamPlusOffsetThroughSeekPauseAndTheEnd()
         {
-            game.ChangeModeAndWait(GameStates.Menu);
             int offset = game.Do(() => ConfigManager.sOffset);
-            TestData.WriteWav("clock.wav", 2);
+            TestData.WriteWav("clock.wav", 1);
             try
             {
                 game.Do(() => ConfigManager.sOffset = 200);
@@ -35,20 +34,20 @@ namespace osu.Tests
                     Assert.Equal(AudioEngine.AudioStates.Playing, AudioEngine.AudioState);
                     Assert.True(AudioEngine.Pause());
                     Assert.True(AudioEngine.Paused);
-                    AudioEngine.seekTo(1);
-                    Assert.Equal(1200, AudioEngine.Time);
+                    AudioEngine.seekTo(0.5f);
+                    Assert.Equal(700, AudioEngine.Time);
                 });
                 int frame = game.Do(() => GameBase.Time);
                 GameHost.WaitFor(() => GameBase.Time > frame + 100);
                 game.Do(() =>
                 {
                     Assert.Equal(AudioEngine.AudioStates.Paused, AudioEngine.AudioState);
-                    Assert.Equal(1200, AudioEngine.Time);
+                    Assert.Equal(700, AudioEngine.Time);
                     Assert.False(AudioEngine.Pause());
                     Assert.Equal(AudioEngine.AudioStates.Playing, AudioEngine.AudioState);
                 });
 
-                GameHost.WaitFor(() => AudioEngine.Time > 1400);
+                GameHost.WaitFor(() => AudioEngine.Time > 900);
                 game.Do(() =>
                 {
                     int ahead = (int)(AudioEngine.audioTime * 1000) + 200 - AudioEngine.Time;
@@ -59,7 +58,7 @@ namespace osu.Tests
                 game.Do(() =>
                 {
                     Assert.Equal(AudioEngine.AudioStates.Stopped, AudioEngine.AudioState);
-                    Assert.InRange(AudioEngine.Time, 2150, 2200);
+                    Assert.InRange(AudioEngine.Time, 1150, 1200);
                     Assert.False(AudioEngine.Pause());
                     Assert.Equal(AudioEngine.AudioStates.Stopped, AudioEngine.AudioState);
                 });
@@ -74,7 +73,6 @@ namespace osu.Tests
         [Fact]
         public void BeatLengthAndOffsetComeFromTheTimingPointInForce()
         {
-            game.ChangeModeAndWait(GameStates.Menu);
             game.Do(() =>
             {
                 List<TimingPoint> saved = AudioEngine.TimingPoints;

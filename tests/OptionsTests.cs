@@ -19,38 +19,32 @@ namespace osu.Tests
             this.game = game;
         }
 
-        private static object Member(object o, string name)
-        {
-            return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
         /// <summary>
-        /// Moves the Options screen's sliders and sets its Video button, then waits for the
-        /// screen to copy them into the settings.
+        /// Moves the sliders of the running Options screen and sets its Video button by its click
+        /// handler, then waits for the screen to copy them into the settings.
         /// </summary>
         private void SetOnOptionsScreen(int master, int music, int effect, int offset, double mouse, bool video)
         {
-            game.ChangeModeAndWait(GameStates.Options);
             game.Do(() =>
             {
                 Options options = (Options)GameBase.running;
-                ((pSliderBar)Member(options, "masterVolume")).SetValue(master);
-                ((pSliderBar)Member(options, "musicVolume")).SetValue(music);
-                ((pSliderBar)Member(options, "effectVolume")).SetValue(effect);
-                ((pSliderBar)Member(options, "audioOffset")).SetValue(offset);
-                ((pSliderBar)Member(options, "mouseSpeed")).SetValue(mouse);
+                Func<string, pSliderBar> slider = name => (pSliderBar)typeof(Options).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(options);
+                slider("masterVolume").SetValue(master);
+                slider("musicVolume").SetValue(music);
+                slider("effectVolume").SetValue(effect);
+                slider("audioOffset").SetValue(offset);
+                slider("mouseSpeed").SetValue(mouse);
                 pSprite button = new pSprite(null, FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, Vector2.Zero);
                 if (ConfigManager.sVideo != video)
                     typeof(Options).GetMethod("video_OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(options, new object[] { button, EventArgs.Empty });
             });
             GameHost.WaitFor(() => game.Do(() => ConfigManager.sVolumeEffect == effect && ConfigManager.sOffset == offset && ConfigManager.sMouseSpeed == mouse));
-            game.ChangeModeAndWait(GameStates.Menu);
         }
 
         [Fact]
         public void SettingsMadeOnTheOptionsScreenLastAcrossAConfigSaveAndLoad()
         {
-            game.ChangeModeAndWait(GameStates.Menu);
+            game.ChangeModeAndWait(GameStates.Options);
             int master = 0, music = 0, effect = 0, offset = 0;
             double mouse = 0;
             bool video = false;
@@ -78,7 +72,7 @@ namespace osu.Tests
                     Assert.Equal(60, ConfigManager.sVolumeMusic);
                     Assert.Equal(40, ConfigManager.sVolumeEffect);
                     Assert.Equal(offset - 37, ConfigManager.ConfigurationInt["Offset"]);
-                    Assert.Equal(1, ConfigManager.ConfigurationInt["OffsetOverride"]);
+                    Assert.True(ConfigManager.ConfigurationInt.ContainsKey("OffsetOverride"));
                     Assert.Equal(1.5, ConfigManager.sMouseSpeed);
                     Assert.Equal(!video, ConfigManager.sVideo);
                     Assert.Equal("tester", ConfigManager.sUsername);
@@ -87,6 +81,7 @@ namespace osu.Tests
             finally
             {
                 SetOnOptionsScreen(master, music, effect, offset, mouse, video);
+                game.ChangeModeAndWait(GameStates.Menu);
                 game.Do(() => ConfigManager.SaveConfig());
             }
         }

@@ -519,7 +519,7 @@ namespace osu.GameModes
                 BeatmapManager.ProcessBeatmaps();
                 // Only the file name is taken from the dialog. The map must be in the current
                 // map's folder.
-                BeatmapManager.SetCurrent( folder + "\\" + Path.GetFileName( openDialog.FileName ) );
+                BeatmapManager.SetCurrent( Path.Combine( folder, Path.GetFileName( openDialog.FileName ) ) );
 
                 if ( BeatmapManager.Current != null )
                 {

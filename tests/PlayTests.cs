@@ -1,0 +1,100 @@
+using System.IO;
+using osu.GameModes;
+using osu.GameplayElements.Beatmaps;
+using osu.GameplayElements.Scoring;
+using Xunit;
+
+namespace osu.Tests
+{
+    [Collection("Game")]
+    public class PlayTests
+    {
+        private const string FOLDER = "Songs/Test Artist - Short Song";
+
+        /// <summary>
+        /// Four circles in under three seconds of audio, so play ends when the audio stops.
+        /// </summary>
+        private const string MAP = @"osu file format v4
+
+[General]
+AudioFilename: audio.wav
+AudioLeadIn: 0
+PreviewTime: -1
+Countdown: 0
+SampleSet: Normal
+
+[Metadata]
+Title:Short Song
+Artist:Test Artist
+Creator:tester
+Version:Replay
+
+[Difficulty]
+HPDrainRate:5
+CircleSize:4
+OverallDifficulty:5
+SliderMultiplier:1.4
+SliderTickRate:1
+
+[Events]
+
+[TimingPoints]
+0,500,4,1,0
+
+[HitObjects]
+100,100,500,1,0
+200,200,1000,1,0
+300,300,1500,1,0
+400,200,2000,1,0
+";
+
+        /// <summary>
+        /// As a live play records it: two off-screen frames, then the circle at 500 hit on time and
+        /// clicked again, the one at 1000 left alone, the one at 1500 clicked 250 ms early (outside
+        /// the 50 window) and the one at 2000 hit on time.
+        /// </summary>
+        private const string REPLAY = "0|-500|-500|0,-1|-500|-500|0,481|100|100|0,20|100|100|1,30|100|100|0,30|100|100|1,30|100|100|0," +
+                                      "600|300|300|0,60|300|300|1,30|300|300|0,720|400|200|1,50|400|200|0,450|400|200|0,100|400|200|0,";
+
+        private readonly GameHost game;
+
+        public PlayTests(GameHost game)
+        {
+            this.game = game;
+        }
+
+        [Fact]
+        public void ReplayedPlayJudgesEachCircleOnceAndReachesTheRankingScreen()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            Directory.CreateDirectory(FOLDER);
+            TestData.WriteWav(Path.Combine(FOLDER, "audio.wav"), 3);
+            File.WriteAllText(Path.Combine(FOLDER, "Test Artist - Short Song (tester) [Replay].osu"), MAP);
+            game.Do(() => BeatmapManager.ProcessBeatmaps());
+            game.ChangeModeAndWait(GameStates.SelectPlay);
+
+            game.Do(() =>
+            {
+                BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Short Song");
+                Score replay = new Score(BeatmapManager.Current.BeatmapChecksum, "tester", 0, 0);
+                replay.ReadReplayData(REPLAY);
+                GameBase.ReplayMode = true;
+                GameBase.ReplayScore = replay;
+                GameBase.Instance.ChangeMode(GameStates.Play);
+            });
+            GameHost.WaitFor(() => GameBase.GameState == GameStates.Rank && GameBase.FadeState == GameBase.FadeStates.Idle, 20);
+
+            Score played = Player.currentScore;
+            Assert.Equal(2, played.count300);
+            Assert.Equal(0, played.count100);
+            Assert.Equal(0, played.count50);
+            Assert.Equal(2, played.countMiss);
+            Assert.Equal(600, played.totalScore);
+            Assert.Equal(1, played.maxCombo);
+            Assert.True(played.pass);
+            Assert.False(GameBase.ReplayMode);
+
+            game.ChangeModeAndWait(GameStates.Menu);
+        }
+    }
+}
