@@ -1117,7 +1117,7 @@ namespace osu
 
                                 {
                                     if (osu.Online.ChatEngine.IsVisible)
-                                        ChatEngine.GameBase_OnKeyRepeat(this, k, true);
+                                        ChatEngine.GameBase_OnKeyRepeat(this, k, false);
                                     else if (wasPressed && OnKeyRepeat != null && FadeState != FadeStates.FadeOut && !thisBlockKey)
                                         OnKeyRepeat(this, k, false);
                                 }

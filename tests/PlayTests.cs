@@ -70,11 +70,10 @@ SliderTickRate:1
             Directory.CreateDirectory(FOLDER);
             TestData.WriteWav(Path.Combine(FOLDER, "audio.wav"), 3);
             File.WriteAllText(Path.Combine(FOLDER, "Test Artist - Short Song (tester) [Replay].osu"), MAP);
-            game.Do(() => BeatmapManager.ProcessBeatmaps());
-            game.ChangeModeAndWait(GameStates.SelectPlay);
-
             game.Do(() =>
             {
+                BeatmapManager.ProcessBeatmaps();
+                ScoreManager.InitializeScoreManager();
                 BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Short Song");
                 Score replay = new Score(BeatmapManager.Current.BeatmapChecksum, "tester", 0, 0);
                 replay.ReadReplayData(REPLAY);

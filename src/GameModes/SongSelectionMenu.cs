@@ -597,7 +597,7 @@ namespace osu.GameModes
 
 		private void GameBase_OnKeyRepeat(object sender, Keys k, bool first)
 		{
-			if (k == Keys.Up)
+			if (k == Keys.Up && BeatmapTreeManager.MenuItems.Count > 0)
 			{
 				this.keyCache = 600;
 				// Up wraps from the first row to the last; Count is added before subtracting so -1
@@ -605,7 +605,7 @@ namespace osu.GameModes
 				this.hoverIndex = (BeatmapTreeManager.MenuItems.Count + this.hoverIndex - 1) % BeatmapTreeManager.MenuItems.Count;
 				this.HoverLoad();
 			}
-			else if (k == Keys.Down)
+			else if (k == Keys.Down && BeatmapTreeManager.MenuItems.Count > 0)
 			{
 				this.keyCache = 600;
 				this.hoverIndex = (this.hoverIndex + 1) % BeatmapTreeManager.MenuItems.Count;
@@ -897,7 +897,7 @@ namespace osu.GameModes
 			if (this.keyCache > 0)
 			{
 				this.keyCache = Math.Max(0, this.keyCache - 16);
-				if (this.keyCache == 0)
+				if (this.keyCache == 0 && (this.hoverIndex < 0 || BeatmapTreeManager.MenuItems[this.hoverIndex].Beatmap != null))
 				{
 					this.HoverLoad();
 				}
@@ -2240,7 +2240,7 @@ namespace osu.GameModes
 
 		private pSprite userStats;
 
-		private TreeSortMode beforeSearch = TreeSortMode.All;
+		private TreeSortMode beforeSearch = TreeSortMode.None;
 
 		private bool firstMove = true;
 

@@ -124,7 +124,7 @@ namespace osu.Online
             chatBg.CurrentColour = Color.TransparentWhite;
             chatBg.UseVectorScale = true;
             chatBg.VectorScale = new Vector2(640f, 160f) * 1.6f;
-            spriteManager.Add(chatBg);
+            spriteManager.spriteList.Insert(spriteManager.spriteList.IndexOf(messageSprites[0]), chatBg);
 
             Transformation trans = new Transformation(Color.White, Color.Pink, 0, 100);
 

@@ -150,6 +150,8 @@ namespace Microsoft.Xna.Framework
                 Thread.Sleep(1);
             else
                 Step(now);
+            foreach (Control control in form.Controls)
+                control.Update();
             if (form.Enabled)
                 form.BeginInvoke(new MethodInvoker(delegate { }));
         }

@@ -70,8 +70,8 @@ namespace Microsoft.Xna.Framework
 
         protected override void InsertItem(int index, IGameComponent item)
         {
-            base.InsertItem(index, item);
             game.ComponentAdded(item);
+            base.InsertItem(index, item);
         }
 
         protected override void RemoveItem(int index)

@@ -58,8 +58,8 @@ namespace osu.GameplayElements.Beatmaps
         internal int DifficultyHpDrainRate;
         internal int DifficultyCircleSize;
         internal int DifficultyOverall;
-        internal double DifficultySliderMultiplier;
-        internal double DifficultySliderTickRate;
+        internal double DifficultySliderMultiplier = 1.4;
+        internal double DifficultySliderTickRate = 1;
 
         internal int ObjectCount;
         internal int countNormal;

@@ -30,7 +30,7 @@ namespace Microsoft.Xna.Framework.Graphics
         public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth)
         {
             Rectangle source = sourceRectangle ?? new Rectangle(0, 0, texture.Width, texture.Height);
-            if (color.A == 0 || source.Width <= 0 || source.Height <= 0 || scale.X == 0 || scale.Y == 0)
+            if (color.A == 0 || source.Width <= 0 || source.Height <= 0 || scale.X == 0 || scale.Y == 0 || float.IsNaN(position.X + position.Y + scale.X + scale.Y))
                 return;
 
             System.Drawing.Graphics g = device.graphics;

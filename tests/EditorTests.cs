@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using osu.Audio;
+using osu.Configuration;
+using osu.GameModes;
+using osu.GameplayElements.Beatmaps;
+using osu.GameplayElements.HitObjects;
+using Xunit;
+
+namespace osu.Tests
+{
+    [Collection("Game")]
+    public class EditorTests
+    {
+        private const string FOLDER = "Songs/Test Artist - Edit Song";
+
+        /// <summary>
+        /// Timed from 1000 ms at 120 BPM, with nothing placed yet.
+        /// </summary>
+        private const string MAP = @"osu file format v4
+
+[General]
+AudioFilename: audio.wav
+AudioLeadIn: 0
+PreviewTime: -1
+SampleSet: Normal
+
+[Metadata]
+Title:Edit Song
+Artist:Test Artist
+Creator:tester
+Version:Edit
+
+[Difficulty]
+HPDrainRate:5
+CircleSize:4
+OverallDifficulty:5
+SliderMultiplier:1.4
+SliderTickRate:1
+
+[Events]
+
+[TimingPoints]
+1000,500,4,1,0
+
+[HitObjects]
+";
+
+        private readonly GameHost game;
+
+        public EditorTests(GameHost game)
+        {
+            this.game = game;
+        }
+
+        private static void Call(Editor editor, string method, params object[] args)
+        {
+            typeof(Editor).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, args);
+        }
+
+        /// <summary>
+        /// Moves the pointer over a gamefield position and lets the editor see it for a few frames.
+        /// </summary>
+        private void PointAt(float x, float y)
+        {
+            int time = game.Do(() =>
+            {
+                Vector2 display = GameBase.GamefieldToDisplay(new Vector2(x, y));
+                Mouse.SetPosition((int)display.X, (int)display.Y);
+                return GameBase.Time;
+            });
+            GameHost.WaitFor(() => GameBase.Time > time + 100);
+        }
+
+        /// <summary>
+        /// A click as GameBase hands it to the editor: the button state is read by the handler.
+        /// </summary>
+        private void Click(Editor editor, bool right)
+        {
+            game.Do(() =>
+            {
+                GameBase.mouseLeft = right ? ButtonState.Released : ButtonState.Pressed;
+                GameBase.mouseRight = right ? ButtonState.Pressed : ButtonState.Released;
+                Call(editor, "Game1_OnClick", null, EventArgs.Empty);
+                GameBase.mouseLeft = GameBase.mouseRight = ButtonState.Released;
+            });
+        }
+
+        private void Key(Editor editor, Keys key)
+        {
+            game.Do(() => Call(editor, "Game1_OnKeyPressed", null, key));
+        }
+
+        private void SeekTo(int time)
+        {
+            game.Do(() => AudioEngine.seekTo((time - ConfigManager.sOffset) / 1000f));
+        }
+
+        [Fact]
+        public void PlacedObjectsAreSavedToAFileThatLoadsBackTheSame()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            Directory.CreateDirectory(FOLDER);
+            TestData.WriteWav(Path.Combine(FOLDER, "audio.wav"), 8);
+            string path = Path.Combine(FOLDER, "Test Artist - Edit Song (tester) [Edit].osu");
+            File.WriteAllText(path, MAP);
+            game.Do(() =>
+            {
+                BeatmapManager.ProcessBeatmaps();
+                BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Edit Song");
+                GameBase.Instance.ChangeMode(GameStates.Edit);
+            });
+            GameHost.WaitFor(() => GameBase.GameState == GameStates.Edit && GameBase.FadeState == GameBase.FadeStates.Idle);
+            Editor editor = game.Do(() => (Editor)GameBase.running);
+            game.Do(() =>
+            {
+                if (AudioEngine.AudioState == AudioEngine.AudioStates.Playing)
+                    AudioEngine.Pause();
+            });
+
+            SeekTo(2000);
+            PointAt(128, 128);
+            Key(editor, Keys.W);
+            Click(editor, false);
+            Key(editor, Keys.W);
+
+            Key(editor, Keys.D3);
+            Key(editor, Keys.Q);
+            SeekTo(3000);
+            PointAt(256, 192);
+            Click(editor, false);
+            PointAt(384, 192);
+            SeekTo(4000);
+            Click(editor, true);
+
+            Key(editor, Keys.D4);
+            Key(editor, Keys.E);
+            SeekTo(5000);
+            PointAt(256, 320);
+            Click(editor, false);
+            SeekTo(6000);
+            Click(editor, true);
+
+            game.Do(() =>
+            {
+                List<string> placed = HitObjectManager.hitObjects.ConvertAll(Describe);
+                Assert.Equal(new[]
+                {
+                    "HitCircle 128,128 2000-2000 Normal Whistle",
+                    "Slider 256,192 3000-3914 SliderNewCombo Normal 2x128 256,192;384,192",
+                    "Spinner 256,192 5000-6000 Spinner Finish"
+                }, placed);
+
+                editor.SaveFile();
+                Beatmap saved = BeatmapManager.Current;
+                Assert.Equal(new[] { 1, 1, 1, 3 }, new[] { saved.countNormal, saved.countSlider, saved.countSpinner, saved.ObjectCount });
+                Assert.False((bool)typeof(Editor).GetMethod("CheckForChanges", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null));
+
+                editor.LoadFile(false);
+                Assert.Equal(placed, HitObjectManager.hitObjects.ConvertAll(Describe));
+            });
+
+            Key(editor, Keys.Escape);
+            GameHost.WaitFor(() => GameBase.GameState == GameStates.SelectEdit && GameBase.FadeState == GameBase.FadeStates.Idle);
+            game.ChangeModeAndWait(GameStates.Menu);
+        }
+
+        private static string Describe(HitObject h)
+        {
+            string s = h.GetType().Name + " " + h.Position.X + "," + h.Position.Y + " " + h.StartTime + "-" + h.EndTime + " " + h.Type + " " + h.SoundType;
+            Slider slider = h as Slider;
+            if (slider != null)
+                s += " " + slider.SegmentCount + "x" + slider.sliderLength + " " + string.Join(";", slider.sliderCurvePoints.ConvertAll(p => p.X + "," + p.Y).ToArray());
+            return s;
+        }
+    }
+}
