@@ -73,6 +73,7 @@ SliderTickRate:1
             game.Do(() =>
             {
                 BeatmapManager.ProcessBeatmaps();
+                // Song selection loads the local scores before any play; Ranking needs them.
                 ScoreManager.InitializeScoreManager();
                 BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Short Song");
                 Score replay = new Score(BeatmapManager.Current.BeatmapChecksum, "tester", 0, 0);
@@ -83,7 +84,7 @@ SliderTickRate:1
             });
             GameHost.WaitFor(() => GameBase.GameState == GameStates.Rank && GameBase.FadeState == GameBase.FadeStates.Idle, 20);
 
-            Score played = Player.currentScore;
+            Score played = game.Do(() => Player.currentScore);
             Assert.Equal(2, played.count300);
             Assert.Equal(0, played.count100);
             Assert.Equal(0, played.count50);
@@ -91,7 +92,7 @@ SliderTickRate:1
             Assert.Equal(600, played.totalScore);
             Assert.Equal(1, played.maxCombo);
             Assert.True(played.pass);
-            Assert.False(GameBase.ReplayMode);
+            Assert.False(game.Do(() => GameBase.ReplayMode));
 
             game.ChangeModeAndWait(GameStates.Menu);
         }

@@ -69,7 +69,7 @@ namespace osu.Tests
             Assert.Same(p, clicked);
             Assert.Empty(p.Transformations);
 
-            p.ClickEffect = new Transformation(TransformationType.Scale, 1, 1.2f, 0, 100);
+            p.ClickEffect = new Transformation(TransformationType.Scale, 1, 1.2f, 10000000, 10000100);
             int before = GameBase.GetTime(ClockTypes.Game);
             p.Click();
             int after = GameBase.GetTime(ClockTypes.Game);
@@ -79,7 +79,7 @@ namespace osu.Tests
             Assert.InRange(t.Time1, before, after);
             Assert.Equal(t.Time1 + 100, t.Time2);
             Assert.Equal(1.2f, t.EndScale);
-            Assert.Equal(0, p.ClickEffect.Time1);
+            Assert.Equal(10000000, p.ClickEffect.Time1);
         }
 
         [Fact]

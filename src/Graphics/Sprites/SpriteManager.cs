@@ -347,9 +347,9 @@ namespace osu.Graphics.Sprites
                         // ones are trimmed here so the list does not grow forever.
                         if (pPast)
                         {
-                            // Finished non-looping transformations are dropped; the sprite keeps
-                            // their end values.
-                            p.Transformations.RemoveAll(t => t.Time2 <= time && !t.Loop);
+                            // Non-looping transformations that ended before this frame are
+                            // dropped; the pass above has given the sprite their end values.
+                            p.Transformations.RemoveAll(t => t.Time2 < time && !t.Loop);
 
                             List<Transformation> loops = p.Transformations.FindAll(t => t.Time2 <= time && t.Loop);
 
