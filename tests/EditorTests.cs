@@ -13,13 +13,17 @@ using Xunit;
 
 namespace osu.Tests
 {
+    /// <summary>
+    /// Under Xvfb the game window is never the active form, so GameBase raises no input events:
+    /// the test moves the real pointer and calls the editor's own handlers as GameBase would.
+    /// </summary>
     [Collection("Game")]
     public class EditorTests
     {
         private const string FOLDER = "Songs/Test Artist - Edit Song";
 
         /// <summary>
-        /// Timed from 1000 ms at 120 BPM, with nothing placed yet.
+        /// Timed from 1000 ms at 150 BPM, with nothing placed yet.
         /// </summary>
         private const string MAP = @"osu file format v4
 
@@ -45,7 +49,7 @@ SliderTickRate:1
 [Events]
 
 [TimingPoints]
-1000,500,4,1,0
+1000,400,4,1,0
 
 [HitObjects]
 ";
@@ -76,9 +80,6 @@ SliderTickRate:1
             GameHost.WaitFor(() => GameBase.Time > time + 100);
         }
 
-        /// <summary>
-        /// A click as GameBase hands it to the editor: the button state is read by the handler.
-        /// </summary>
         private void Click(Editor editor, bool right)
         {
             game.Do(() =>
@@ -112,61 +113,63 @@ SliderTickRate:1
             {
                 BeatmapManager.ProcessBeatmaps();
                 BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Edit Song");
-                GameBase.Instance.ChangeMode(GameStates.Edit);
             });
-            GameHost.WaitFor(() => GameBase.GameState == GameStates.Edit && GameBase.FadeState == GameBase.FadeStates.Idle);
-            Editor editor = game.Do(() => (Editor)GameBase.running);
-            game.Do(() =>
+            game.ChangeModeAndWait(GameStates.SelectEdit);
+            try
             {
-                if (AudioEngine.AudioState == AudioEngine.AudioStates.Playing)
-                    AudioEngine.Pause();
-            });
+                game.Do(() => GameBase.Instance.ChangeMode(GameStates.Edit));
+                GameHost.WaitFor(() => GameBase.GameState == GameStates.Edit && GameBase.FadeState == GameBase.FadeStates.Idle);
+                Editor editor = game.Do(() => (Editor)GameBase.running);
 
-            SeekTo(2000);
-            PointAt(128, 128);
-            Key(editor, Keys.W);
-            Click(editor, false);
-            Key(editor, Keys.W);
+                SeekTo(1800);
+                PointAt(128, 128);
+                Key(editor, Keys.W);
+                Click(editor, false);
+                Key(editor, Keys.W);
 
-            Key(editor, Keys.D3);
-            Key(editor, Keys.Q);
-            SeekTo(3000);
-            PointAt(256, 192);
-            Click(editor, false);
-            PointAt(384, 192);
-            SeekTo(4000);
-            Click(editor, true);
+                Key(editor, Keys.D3);
+                Key(editor, Keys.Q);
+                SeekTo(2600);
+                PointAt(256, 192);
+                Click(editor, false);
+                PointAt(384, 192);
+                SeekTo(3400);
+                Click(editor, true);
 
-            Key(editor, Keys.D4);
-            Key(editor, Keys.E);
-            SeekTo(5000);
-            PointAt(256, 320);
-            Click(editor, false);
-            SeekTo(6000);
-            Click(editor, true);
+                Key(editor, Keys.D4);
+                Key(editor, Keys.E);
+                SeekTo(4200);
+                PointAt(256, 320);
+                Click(editor, false);
+                SeekTo(5000);
+                Click(editor, true);
 
-            game.Do(() =>
-            {
-                List<string> placed = HitObjectManager.hitObjects.ConvertAll(Describe);
-                Assert.Equal(new[]
+                game.Do(() =>
                 {
-                    "HitCircle 128,128 2000-2000 Normal Whistle",
-                    "Slider 256,192 3000-3914 SliderNewCombo Normal 2x128 256,192;384,192",
-                    "Spinner 256,192 5000-6000 Spinner Finish"
-                }, placed);
+                    editor.SaveFile();
+                    List<string> placed = HitObjectManager.hitObjects.ConvertAll(Describe);
+                    Assert.Equal(new[]
+                    {
+                        "HitCircle 128,128 1800-1800 Normal Whistle",
+                        "Slider 256,192 2600-3331 SliderNewCombo Normal 2x128 256,192;384,192",
+                        "Spinner 256,192 4200-5000 Spinner Finish"
+                    }, placed);
 
-                editor.SaveFile();
-                Beatmap saved = BeatmapManager.Current;
-                Assert.Equal(new[] { 1, 1, 1, 3 }, new[] { saved.countNormal, saved.countSlider, saved.countSpinner, saved.ObjectCount });
-                Assert.False((bool)typeof(Editor).GetMethod("CheckForChanges", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null));
+                    Beatmap saved = BeatmapManager.Current;
+                    Assert.Equal(new[] { 1, 1, 1, 3 }, new[] { saved.countNormal, saved.countSlider, saved.countSpinner, saved.ObjectCount });
 
-                editor.LoadFile(false);
-                Assert.Equal(placed, HitObjectManager.hitObjects.ConvertAll(Describe));
-            });
+                    editor.LoadFile(false);
+                    Assert.Equal(placed, HitObjectManager.hitObjects.ConvertAll(Describe));
+                    Assert.False((bool)typeof(Editor).GetMethod("CheckForChanges", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null));
+                });
 
-            Key(editor, Keys.Escape);
-            GameHost.WaitFor(() => GameBase.GameState == GameStates.SelectEdit && GameBase.FadeState == GameBase.FadeStates.Idle);
-            game.ChangeModeAndWait(GameStates.Menu);
+                Key(editor, Keys.Escape);
+                GameHost.WaitFor(() => GameBase.GameState == GameStates.SelectEdit && GameBase.FadeState == GameBase.FadeStates.Idle);
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
         }
 
         private static string Describe(HitObject h)

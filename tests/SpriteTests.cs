@@ -1,4 +1,3 @@
-using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using osu.Graphics.Sprites;
@@ -106,6 +105,52 @@ namespace osu.Tests
             Assert.Equal(10, r.Time1);
             Assert.Equal(20, r.Time2);
             Assert.Equal(0.6f, t.StartAlpha);
+        }
+    }
+
+    [Collection("Game")]
+    public class SpriteManagerTests
+    {
+        private readonly GameHost game;
+
+        public SpriteManagerTests(GameHost game)
+        {
+            this.game = game;
+        }
+
+        [Fact]
+        public void DrawAppliesTheFirstActiveTransformationOfAKindAndHoldsEndAndStartValues()
+        {
+            game.Do(() =>
+            {
+                SpriteManager manager = new SpriteManager();
+                try
+                {
+                    int now = GameBase.Time;
+                    pSprite p = new pSprite((Texture2D)null, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, Vector2.Zero, 0, true, Color.White);
+                    p.Transformations.Add(new Transformation(Vector2.Zero, new Vector2(100, 0), now - 50, now + 50));
+                    p.Transformations.Add(new Transformation(Vector2.Zero, new Vector2(0, 100), now - 50, now + 50));
+                    p.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0.5f, now - 100, now - 10));
+                    p.Transformations.Add(new Transformation(TransformationType.Scale, 2, 3, now + 100, now + 200));
+                    pSprite burst = new pSprite((Texture2D)null, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, Vector2.Zero);
+                    burst.Disposable = true;
+                    burst.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, now - 300, now - 200));
+                    manager.Add(p);
+                    manager.Add(burst);
+
+                    manager.Draw();
+
+                    Assert.Equal(new Vector2(50, 0), p.CurrentPosition);
+                    Assert.Equal(127, p.CurrentColour.A);
+                    Assert.Equal(2, p.CurrentScale);
+                    Assert.DoesNotContain(p.Transformations, t => t.Type == TransformationType.Fade);
+                    Assert.Equal(new[] { p }, manager.spriteList);
+                }
+                finally
+                {
+                    manager.Dispose();
+                }
+            });
         }
     }
 }

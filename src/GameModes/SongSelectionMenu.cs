@@ -321,6 +321,7 @@ namespace osu.GameModes
 			}
 			this.rouletteActive = false;
 			this.ResetSearch();
+			this.beforeSearch = TreeSortMode.None;
 			this.LoadTree((TreeSortMode)((pSprite)sender).TagNumeric);
 		}
 
