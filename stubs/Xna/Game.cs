@@ -23,10 +23,8 @@ namespace Microsoft.Xna.Framework
         private bool exitRequested;
         private bool mouseVisible;
         private TimeSpan lastTick;
-        private TimeSpan lastUpdate;
         private TimeSpan accumulated;
         private TimeSpan totalGameTime;
-        private GameTime gameTime = new GameTime(TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero);
 
         public Game()
         {
@@ -34,7 +32,6 @@ namespace Microsoft.Xna.Framework
             Window = new GameWindow(form);
             Services = new GameServiceContainer();
             Components = new GameComponentCollection(this);
-            IsFixedTimeStep = true;
             Mouse.window = form;
             Keyboard.Attach(form);
             Cursor.Hide();
@@ -63,8 +60,7 @@ namespace Microsoft.Xna.Framework
 
         public void Run()
         {
-            if (graphicsManager != null)
-                graphicsManager.ApplyChanges();
+            graphicsManager.ApplyChanges();
             Initialize();
             clock.Start();
             Application.Idle += Idle;
@@ -95,7 +91,7 @@ namespace Microsoft.Xna.Framework
             foreach (IGameComponent component in new List<IGameComponent>(Components))
             {
                 GameComponent c = component as GameComponent;
-                if (c != null && c.Enabled)
+                if (c != null)
                     c.Update(gameTime);
             }
         }
@@ -105,7 +101,7 @@ namespace Microsoft.Xna.Framework
             foreach (IGameComponent component in new List<IGameComponent>(Components))
             {
                 DrawableGameComponent c = component as DrawableGameComponent;
-                if (c != null && c.Visible)
+                if (c != null)
                     c.Draw(gameTime);
             }
         }
@@ -161,12 +157,12 @@ namespace Microsoft.Xna.Framework
             if (accumulated.Ticks > TargetElapsedTime.Ticks * 5)
                 accumulated = TimeSpan.FromTicks(TargetElapsedTime.Ticks * 5);
 
+            GameTime gameTime = null;
             while (accumulated >= TargetElapsedTime && !exitRequested)
             {
                 accumulated -= TargetElapsedTime;
                 totalGameTime += TargetElapsedTime;
-                gameTime = new GameTime(now, now - lastUpdate, totalGameTime, TargetElapsedTime);
-                lastUpdate = now;
+                gameTime = new GameTime(now, TimeSpan.Zero, totalGameTime, TargetElapsedTime);
                 Update(gameTime);
             }
 
@@ -174,8 +170,7 @@ namespace Microsoft.Xna.Framework
                 return;
 
             Draw(gameTime);
-            if (graphicsManager != null)
-                graphicsManager.GraphicsDevice.Present();
+            graphicsManager.GraphicsDevice.Present();
         }
     }
 
@@ -195,8 +190,7 @@ namespace Microsoft.Xna.Framework
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            if (game.graphicsManager != null)
-                game.graphicsManager.GraphicsDevice.Present(e.Graphics);
+            game.graphicsManager.GraphicsDevice.Present(e.Graphics);
         }
     }
 }

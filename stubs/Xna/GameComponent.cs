@@ -15,11 +15,9 @@ namespace Microsoft.Xna.Framework
         public GameComponent(Game game)
         {
             Game = game;
-            Enabled = true;
         }
 
         public Game Game { get; private set; }
-        public bool Enabled { get; set; }
 
         public virtual void Initialize()
         {
@@ -44,10 +42,7 @@ namespace Microsoft.Xna.Framework
         public DrawableGameComponent(Game game)
             : base(game)
         {
-            Visible = true;
         }
-
-        public bool Visible { get; set; }
 
         public GraphicsDevice GraphicsDevice
         {

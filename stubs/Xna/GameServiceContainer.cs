@@ -1,16 +1,10 @@
 // Part of the XNA stand-in (a plain stand-in for the engine and renderer).
-using System;
-
 namespace Microsoft.Xna.Framework
 {
     /// <summary>
-    /// Nothing registers services in this stand-in, so none is found.
+    /// Nothing registers or asks for services in this stand-in.
     /// </summary>
-    public class GameServiceContainer : IServiceProvider
+    public class GameServiceContainer
     {
-        public object GetService(Type serviceType)
-        {
-            return null;
-        }
     }
 }

@@ -8,13 +8,11 @@ namespace Microsoft.Xna.Framework
         public GameTime(TimeSpan totalRealTime, TimeSpan elapsedRealTime, TimeSpan totalGameTime, TimeSpan elapsedGameTime)
         {
             TotalRealTime = totalRealTime;
-            ElapsedRealTime = elapsedRealTime;
             TotalGameTime = totalGameTime;
             ElapsedGameTime = elapsedGameTime;
         }
 
         public TimeSpan TotalRealTime { get; private set; }
-        public TimeSpan ElapsedRealTime { get; private set; }
         public TimeSpan TotalGameTime { get; private set; }
         public TimeSpan ElapsedGameTime { get; private set; }
     }

@@ -1,10 +1,7 @@
 // Part of the XNA stand-in (a plain stand-in for the engine and renderer).
-using System;
-
 namespace Microsoft.Xna.Framework
 {
-    [Serializable]
-    public struct Point : IEquatable<Point>
+    public struct Point
     {
         public int X;
         public int Y;
@@ -13,24 +10,6 @@ namespace Microsoft.Xna.Framework
         {
             X = x;
             Y = y;
-        }
-
-        public static bool operator ==(Point a, Point b) { return a.X == b.X && a.Y == b.Y; }
-        public static bool operator !=(Point a, Point b) { return !(a == b); }
-
-        public bool Equals(Point other)
-        {
-            return this == other;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is Point && this == (Point)obj;
-        }
-
-        public override int GetHashCode()
-        {
-            return X ^ (Y * 397);
         }
     }
 }

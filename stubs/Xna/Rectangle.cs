@@ -1,10 +1,7 @@
 // Part of the XNA stand-in (a plain stand-in for the engine and renderer).
-using System;
-
 namespace Microsoft.Xna.Framework
 {
-    [Serializable]
-    public struct Rectangle : IEquatable<Rectangle>
+    public struct Rectangle
     {
         public int X;
         public int Y;
@@ -37,28 +34,6 @@ namespace Microsoft.Xna.Framework
         public bool Intersects(Rectangle value)
         {
             return value.X < Right && X < value.Right && value.Y < Bottom && Y < value.Bottom;
-        }
-
-        public static bool operator ==(Rectangle a, Rectangle b)
-        {
-            return a.X == b.X && a.Y == b.Y && a.Width == b.Width && a.Height == b.Height;
-        }
-
-        public static bool operator !=(Rectangle a, Rectangle b) { return !(a == b); }
-
-        public bool Equals(Rectangle other)
-        {
-            return this == other;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is Rectangle && this == (Rectangle)obj;
-        }
-
-        public override int GetHashCode()
-        {
-            return X ^ (Y * 397) ^ (Width * 7919) ^ (Height * 104729);
         }
     }
 }

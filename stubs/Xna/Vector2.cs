@@ -3,7 +3,6 @@ using System;
 
 namespace Microsoft.Xna.Framework
 {
-    [Serializable]
     public struct Vector2 : IEquatable<Vector2>
     {
         public float X;
@@ -35,7 +34,7 @@ namespace Microsoft.Xna.Framework
 
         public static Vector2 Lerp(Vector2 value1, Vector2 value2, float amount)
         {
-            return new Vector2(value1.X + (value2.X - value1.X) * amount, value1.Y + (value2.Y - value1.Y) * amount);
+            return new Vector2(MathHelper.Lerp(value1.X, value2.X, amount), MathHelper.Lerp(value1.Y, value2.Y, amount));
         }
 
         public static void Lerp(ref Vector2 value1, ref Vector2 value2, float amount, out Vector2 result)
@@ -45,11 +44,9 @@ namespace Microsoft.Xna.Framework
 
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.X + b.X, a.Y + b.Y); }
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.X - b.X, a.Y - b.Y); }
-        public static Vector2 operator -(Vector2 a) { return new Vector2(-a.X, -a.Y); }
         public static Vector2 operator *(Vector2 a, Vector2 b) { return new Vector2(a.X * b.X, a.Y * b.Y); }
         public static Vector2 operator *(Vector2 a, float s) { return new Vector2(a.X * s, a.Y * s); }
         public static Vector2 operator *(float s, Vector2 a) { return new Vector2(a.X * s, a.Y * s); }
-        public static Vector2 operator /(Vector2 a, Vector2 b) { return new Vector2(a.X / b.X, a.Y / b.Y); }
         public static Vector2 operator /(Vector2 a, float s) { return new Vector2(a.X / s, a.Y / s); }
         public static bool operator ==(Vector2 a, Vector2 b) { return a.X == b.X && a.Y == b.Y; }
         public static bool operator !=(Vector2 a, Vector2 b) { return !(a == b); }

@@ -1,9 +1,6 @@
 // Part of the XNA stand-in (a plain stand-in for the engine and renderer).
-using System;
-
 namespace Microsoft.Xna.Framework
 {
-    [Serializable]
     public struct Vector4
     {
         public float X;

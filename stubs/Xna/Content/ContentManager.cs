@@ -16,13 +16,6 @@ namespace Microsoft.Xna.Framework.Content
         private const int PlaceholderSize = 64;
         private readonly Dictionary<string, object> loaded = new Dictionary<string, object>();
 
-        public ContentManager(IServiceProvider serviceProvider)
-        {
-            ServiceProvider = serviceProvider;
-        }
-
-        public IServiceProvider ServiceProvider { get; private set; }
-
         public virtual T Load<T>(string assetName)
         {
             string key = typeof(T).Name + ":" + assetName;

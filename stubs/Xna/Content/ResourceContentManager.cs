@@ -1,5 +1,4 @@
 // Part of the XNA stand-in (a plain stand-in for the engine and renderer).
-using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -14,8 +13,7 @@ namespace Microsoft.Xna.Framework.Content
     {
         private readonly ResourceManager resourceManager;
 
-        public ResourceContentManager(IServiceProvider servicesProvider, ResourceManager resourceManager)
-            : base(servicesProvider)
+        public ResourceContentManager(GameServiceContainer services, ResourceManager resourceManager)
         {
             this.resourceManager = resourceManager;
         }

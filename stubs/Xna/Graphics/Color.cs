@@ -3,13 +3,12 @@ using System;
 
 namespace Microsoft.Xna.Framework.Graphics
 {
-    [Serializable]
     public struct Color : IEquatable<Color>
     {
-        public byte R { get; set; }
-        public byte G { get; set; }
-        public byte B { get; set; }
-        public byte A { get; set; }
+        public byte R { get; private set; }
+        public byte G { get; private set; }
+        public byte B { get; private set; }
+        public byte A { get; private set; }
 
         public Color(byte r, byte g, byte b, byte a)
             : this()

@@ -1,7 +1,4 @@
 // Part of the XNA stand-in (a plain stand-in for the engine and renderer): effects are accepted and do nothing.
-using System.Collections;
-using System.Collections.Generic;
-
 namespace Microsoft.Xna.Framework.Graphics
 {
     public class Effect
@@ -30,46 +27,29 @@ namespace Microsoft.Xna.Framework.Graphics
     }
 
     /// <summary>
-    /// Named members of an effect; a name not seen before is added on first use.
+    /// Named members of an effect: effects keep no state here, so each name gives a new, empty member.
     /// </summary>
-    public class EffectCollection<T> : IEnumerable<T> where T : new()
+    public class EffectCollection<T> where T : new()
     {
-        private readonly Dictionary<string, T> items = new Dictionary<string, T>();
-
         internal EffectCollection()
         {
         }
 
         public T this[string name]
         {
-            get
-            {
-                T item;
-                if (!items.TryGetValue(name, out item))
-                    items[name] = item = new T();
-                return item;
-            }
-        }
-
-        public IEnumerator<T> GetEnumerator()
-        {
-            return items.Values.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
+            get { return new T(); }
         }
     }
 
+    /// <summary>
+    /// Has no passes, so nothing is drawn through it.
+    /// </summary>
     public class EffectTechnique
     {
-        public EffectTechnique()
+        public EffectPass[] Passes
         {
-            Passes = new EffectCollection<EffectPass>();
+            get { return new EffectPass[0]; }
         }
-
-        public EffectCollection<EffectPass> Passes { get; private set; }
     }
 
     public class EffectPass

@@ -5,24 +5,18 @@ namespace Microsoft.Xna.Framework.Graphics
 {
     public enum SpriteBlendMode
     {
-        None,
         AlphaBlend,
         Additive
     }
 
     public enum SpriteSortMode
     {
-        Deferred,
-        Immediate,
-        Texture,
-        BackToFront,
-        FrontToBack
+        Immediate
     }
 
     public enum SaveStateMode
     {
-        None,
-        SaveState
+        None
     }
 
     [Flags]
@@ -48,7 +42,6 @@ namespace Microsoft.Xna.Framework.Graphics
 
     public enum ResourceManagementMode
     {
-        Manual,
         Automatic
     }
 

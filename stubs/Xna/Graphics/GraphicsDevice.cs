@@ -21,13 +21,13 @@ namespace Microsoft.Xna.Framework.Graphics
         {
             this.target = target;
             GraphicsDeviceCapabilities = new GraphicsDeviceCapabilities();
-            Vertices = new VertexStreamCollection();
+            Vertices = new[] { new VertexStream() };
             Reset(width, height);
         }
 
         public GraphicsDeviceCapabilities GraphicsDeviceCapabilities { get; private set; }
         public VertexDeclaration VertexDeclaration { get; set; }
-        public VertexStreamCollection Vertices { get; private set; }
+        public VertexStream[] Vertices { get; private set; }
 
         public void Clear(Color color)
         {
@@ -96,20 +96,6 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public Version PixelShaderVersion { get; private set; }
-    }
-
-    public class VertexStreamCollection
-    {
-        private readonly VertexStream[] streams = { new VertexStream(), new VertexStream() };
-
-        internal VertexStreamCollection()
-        {
-        }
-
-        public VertexStream this[int index]
-        {
-            get { return streams[index]; }
-        }
     }
 
     public class VertexStream

@@ -19,7 +19,7 @@ namespace Microsoft.Xna.Framework.Graphics
             LineSpacing = font.Height;
         }
 
-        public int LineSpacing { get; set; }
+        public int LineSpacing { get; private set; }
 
         public Vector2 MeasureString(string text)
         {

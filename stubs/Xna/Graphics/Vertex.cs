@@ -1,25 +1,10 @@
 // Part of the XNA stand-in (a plain stand-in for the engine and renderer).
-using System;
-
 namespace Microsoft.Xna.Framework.Graphics
 {
     public struct VertexElement
     {
-        public short Stream;
-        public short Offset;
-        public VertexElementFormat VertexElementFormat;
-        public VertexElementMethod VertexElementMethod;
-        public VertexElementUsage VertexElementUsage;
-        public byte UsageIndex;
-
         public VertexElement(short stream, short offset, VertexElementFormat elementFormat, VertexElementMethod elementMethod, VertexElementUsage elementUsage, byte usageIndex)
         {
-            Stream = stream;
-            Offset = offset;
-            VertexElementFormat = elementFormat;
-            VertexElementMethod = elementMethod;
-            VertexElementUsage = elementUsage;
-            UsageIndex = usageIndex;
         }
     }
 
@@ -27,29 +12,19 @@ namespace Microsoft.Xna.Framework.Graphics
     {
         public VertexDeclaration(GraphicsDevice graphicsDevice, VertexElement[] elements)
         {
-            Elements = elements;
         }
-
-        public VertexElement[] Elements { get; private set; }
     }
 
     /// <summary>
     /// Keeps no data: vertex buffers are only drawn through effects, which this renderer does not run.
     /// </summary>
-    public class VertexBuffer : IDisposable
+    public class VertexBuffer
     {
         public VertexBuffer(GraphicsDevice graphicsDevice, int sizeInBytes, ResourceUsage usage)
         {
-            SizeInBytes = sizeInBytes;
         }
-
-        public int SizeInBytes { get; private set; }
 
         public void SetData<T>(T[] data) where T : struct
-        {
-        }
-
-        public void Dispose()
         {
         }
     }
