@@ -155,34 +155,28 @@ namespace Un4seen.Bass
         }
 
         /// <summary>
-        /// BASS_ATTRIB_FREQ sets the speed of the channel's clock against its file's own rate.
+        /// BASS_ATTRIB_FREQ sets the speed of the channel's clock against its file's own rate; volume and pan
+        /// change nothing, as nothing is heard.
         /// </summary>
         public static bool BASS_ChannelSetAttribute(int handle, BASSAttribute attrib, float value)
         {
             Channel c;
             if (!channels.TryGetValue(handle, out c))
                 return false;
-            switch (attrib)
-            {
-                case BASSAttribute.BASS_ATTRIB_FREQ:
-                    c.SetFrequency(value);
-                    break;
-                case BASSAttribute.BASS_ATTRIB_VOL:
-                    c.Volume = value;
-                    break;
-                case BASSAttribute.BASS_ATTRIB_PAN:
-                    c.Pan = value;
-                    break;
-            }
+            if (attrib == BASSAttribute.BASS_ATTRIB_FREQ)
+                c.SetFrequency(value);
             return true;
         }
 
+        /// <summary>
+        /// Only BASS_ATTRIB_FREQ is kept.
+        /// </summary>
         public static bool BASS_ChannelGetAttribute(int handle, BASSAttribute attrib, ref float value)
         {
             Channel c;
-            if (!channels.TryGetValue(handle, out c))
+            if (!channels.TryGetValue(handle, out c) || attrib != BASSAttribute.BASS_ATTRIB_FREQ)
                 return false;
-            value = attrib == BASSAttribute.BASS_ATTRIB_FREQ ? c.Freq : attrib == BASSAttribute.BASS_ATTRIB_VOL ? c.Volume : c.Pan;
+            value = c.Freq;
             return true;
         }
 

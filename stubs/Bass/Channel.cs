@@ -16,8 +16,6 @@ namespace Un4seen.Bass
         internal readonly string Title;
         internal readonly string Artist;
         internal float Freq;
-        internal float Volume = 1;
-        internal float Pan;
         internal bool Paused;
         private double position;
         private readonly Stopwatch clock = new Stopwatch();

@@ -1,5 +1,7 @@
 // Stands in for the game's web server and chat server: both listen on 127.0.0.1 only.
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 
 namespace Server
@@ -30,26 +32,33 @@ namespace Server
 
         public static void Main(string[] args)
         {
-            Start(args.Length > 0 ? args[0] : "ServerData",
-                  args.Length > 1 ? int.Parse(args[1]) : 80,
-                  args.Length > 2 ? int.Parse(args[2]) : 6667);
+            Start(args.Length > 0 ? args[0] : "ServerData", 80, 6667);
             Console.WriteLine("listening");
             Thread.Sleep(Timeout.Infinite);
         }
 
         /// <summary>
-        /// The nick a name gets in the chat, without "-osu": other players' stats are asked for by
-        /// the name read back from the nick, so accounts are matched on this form.
+        /// Listens on 127.0.0.1 and serves each connection on a thread of its own until the listener is stopped.
         /// </summary>
-        internal static string NameKey(string name)
+        internal static TcpListener Listen(int port, Action<TcpClient> serve)
         {
-            string h = "";
-            foreach (char c in name)
-                if (c == ' ' || c < 128 && (char.IsLetterOrDigit(c) || "-^_\\[]{}`".IndexOf(c) >= 0))
-                    h += c;
-            if (h.Length > 0 && char.IsDigit(h[0]))
-                h = "u" + h;
-            return h.Replace(' ', '_').ToLowerInvariant();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient c = listener.AcceptTcpClient();
+                        new Thread(() => serve(c)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
         }
     }
 }

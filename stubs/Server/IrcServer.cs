@@ -39,9 +39,7 @@ namespace Server
 
         public IrcServer(int port)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
+            listener = GameServer.Listen(port, Serve);
         }
 
         public void Stop()
@@ -50,21 +48,6 @@ namespace Server
             lock (sync)
                 foreach (Client c in clients.ToList())
                     c.Writer.BaseStream.Close();
-        }
-
-        void Accept()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient t = listener.AcceptTcpClient();
-                    new Thread(() => Serve(t)) { IsBackground = true }.Start();
-                }
-            }
-            catch (Exception)
-            {
-            }
         }
 
         void Serve(TcpClient t)

@@ -6,11 +6,9 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Web;
 
 namespace Server
@@ -31,10 +29,7 @@ namespace Server
             internal string Name;
             internal string Md5;
             internal byte[] Data;
-            internal int SetId;
             internal int Status;
-            internal string Owner;
-            internal List<int> Votes = new List<int>();
         }
 
         class PlayRecord
@@ -56,7 +51,6 @@ namespace Server
         readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
         readonly List<MapFile> maps = new List<MapFile>();
         readonly List<PlayRecord> best = new List<PlayRecord>();
-        readonly HashSet<string> submitted = new HashSet<string>();
         readonly Dictionary<int, string> setOwners = new Dictionary<int, string>();
         int nextSetId = 1;
 
@@ -66,31 +60,14 @@ namespace Server
             string ranked = Path.Combine(data, "maps");
             if (Directory.Exists(ranked))
                 foreach (string f in Directory.GetFiles(ranked, "*.osu"))
-                    AddMap(Path.GetFileName(f), File.ReadAllBytes(f), 0, Ranked, "");
+                    AddMap(Path.GetFileName(f), File.ReadAllBytes(f), Ranked);
 
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
+            listener = GameServer.Listen(port, Serve);
         }
 
         public void Stop()
         {
             listener.Stop();
-        }
-
-        void Accept()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient c = listener.AcceptTcpClient();
-                    new Thread(() => Serve(c)) { IsBackground = true }.Start();
-                }
-            }
-            catch (Exception)
-            {
-            }
         }
 
         /// <summary>
@@ -135,7 +112,7 @@ namespace Server
                     {
                         string ct;
                         headers.TryGetValue("Content-Type", out ct);
-                        answer = Handle(requestLine[0], path, query, ct, body);
+                        answer = Handle(path, query, ct, body);
                     }
                     catch (HttpError e)
                     {
@@ -186,7 +163,7 @@ namespace Server
             }
         }
 
-        byte[] Handle(string method, string path, NameValueCollection q, string contentType, byte[] body)
+        byte[] Handle(string path, NameValueCollection q, string contentType, byte[] body)
         {
             lock (sync)
             {
@@ -226,7 +203,7 @@ namespace Server
                     case "/web/osu-submit.php":
                         {
                             Dictionary<string, byte[]> parts = Multipart(contentType, body);
-                            return Text(Submit(Login(q["u"], q["p"]), Encoding.UTF8.GetString(parts["score"]), parts.ContainsKey("replay") ? parts["replay"] : new byte[0]));
+                            return Text(Submit(Login(q["u"], q["p"]), Encoding.UTF8.GetString(parts["score"]), parts["replay"]));
                         }
                     case "/web/osu-bmsubmit-getid2.php":
                         {
@@ -241,7 +218,7 @@ namespace Server
                             string owner;
                             if (!setOwners.TryGetValue(set, out owner) || owner != a.Name)
                                 throw new HttpError(403, "not your beatmap set");
-                            Upload(Multipart(contentType, body)["osz"], set, a.Name);
+                            Upload(Multipart(contentType, body)["osz"]);
                             return Text("ok");
                         }
                 }
@@ -254,9 +231,19 @@ namespace Server
             return Encoding.UTF8.GetBytes(s);
         }
 
+        /// <summary>
+        /// The nick a name gets in the chat, without "-osu": other players' stats are asked for by
+        /// the name read back from the nick, so accounts are matched on this form.
+        /// </summary>
         static string NameKey(string name)
         {
-            return GameServer.NameKey(name ?? "");
+            string h = "";
+            foreach (char c in name ?? "")
+                if (c == ' ' || c < 128 && (char.IsLetterOrDigit(c) || "-^_\\[]{}`".IndexOf(c) >= 0))
+                    h += c;
+            if (h.Length > 0 && char.IsDigit(h[0]))
+                h = "u" + h;
+            return h.Replace(' ', '_').ToLowerInvariant();
         }
 
         static string Md5(byte[] b)
@@ -384,8 +371,6 @@ namespace Server
                 throw new HttpError(400, "bad score");
             if (StatusOf(f[0], null) != Ranked)
                 throw new HttpError(404, "beatmap not ranked");
-            if (!submitted.Add(a.Name + "|" + line.Trim()))
-                return "ok";
 
             a.Plays++;
             a.TotalScore += long.Parse(f[1]);
@@ -403,8 +388,7 @@ namespace Server
 
         string Rate(Account a, string checksum, string vote)
         {
-            MapFile m = maps.FirstOrDefault(x => x.Md5 == checksum);
-            if (m == null)
+            if (!maps.Any(x => x.Md5 == checksum))
                 throw new HttpError(404, "unknown beatmap");
             if (a.Rated.Contains(checksum))
                 return "no";
@@ -414,11 +398,10 @@ namespace Server
             if (v < 1 || v > 10)
                 throw new HttpError(400, "bad vote");
             a.Rated.Add(checksum);
-            m.Votes.Add(v);
             return "ok";
         }
 
-        void Upload(byte[] osz, int set, string owner)
+        void Upload(byte[] osz)
         {
             using (ZipArchive zip = new ZipArchive(new MemoryStream(osz)))
                 foreach (ZipArchiveEntry e in zip.Entries)
@@ -427,13 +410,13 @@ namespace Server
                         {
                             MemoryStream ms = new MemoryStream();
                             s.CopyTo(ms);
-                            AddMap(e.Name, ms.ToArray(), set, Pending, owner);
+                            AddMap(e.Name, ms.ToArray(), Pending);
                         }
         }
 
-        void AddMap(string name, byte[] content, int set, int status, string owner)
+        void AddMap(string name, byte[] content, int status)
         {
-            maps.Add(new MapFile { Name = name, Data = content, Md5 = Md5(content), SetId = set, Status = status, Owner = owner });
+            maps.Add(new MapFile { Name = name, Data = content, Md5 = Md5(content), Status = status });
         }
 
         static Dictionary<string, byte[]> Multipart(string contentType, byte[] body)
