@@ -20,17 +20,12 @@ namespace osu.Audio
             this.beatLength = beatLength;
         }
 
-        internal TimingPoint(double offset, double beatLength, TimeSignatures timeSignature, SampleSet sampleSet, bool customSamples)
+        internal TimingPoint(double offset, double beatLength, TimeSignatures timeSignature, SampleSet sampleSet, bool customSamples, int sampleVolume)
             : this(offset, beatLength)
         {
             this.timeSignature = timeSignature;
             this.sampleSet = sampleSet;
             this.customSamples = customSamples;
-        }
-
-        internal TimingPoint(double offset, double beatLength, TimeSignatures timeSignature, SampleSet sampleSet, bool customSamples, int sampleVolume)
-            : this(offset, beatLength, timeSignature, sampleSet, customSamples)
-        {
             this.sampleVolume = sampleVolume;
         }
 

@@ -131,6 +131,22 @@ namespace osu.GameplayElements.Scoring
         }
 
         /// <summary>
+        /// The replay in the format ReadReplayData reads, deltas counted from 0.
+        /// </summary>
+        internal string WriteReplayData()
+        {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            int lastTime = 0;
+            foreach (ReplayFrame f in replay)
+            {
+                sb.AppendFormat("{0}|{1}|{2}|{3},", f.time - lastTime, f.position.X.ToString(GameBase.nfi),
+                                f.position.Y.ToString(GameBase.nfi), (int)pMouseCreate(f.left, f.right));
+                lastTime = f.time;
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
         /// Reads a local score's replay from the file ScoreManager saved it to.
         /// </summary>
         internal void LoadReplay()
@@ -154,20 +170,11 @@ namespace osu.GameplayElements.Scoring
                 return;
             submitted = true;
 
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            int lastTime = 0;
-            foreach (ReplayFrame f in replay)
-            {
-                sb.AppendFormat("{0}|{1}|{2}|{3},", f.time - lastTime, f.position.X.ToString(GameBase.nfi),
-                                f.position.Y.ToString(GameBase.nfi), (int)pMouseCreate(f.left, f.right));
-                lastTime = f.time;
-            }
-
             string line = String.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}|{7}|{8}|{9}|{10}|{11}|{12}", fileChecksum, totalScore,
                                         maxCombo, count50, count100, count300, countMiss, countKatu, countGeki, perfect ? 1 : 0,
                                         (int)enabledMods, date.ToString("yyyyMMddHHmmss"), pass ? 1 : 0);
 
-            osu.Online.FileUploadNetRequest r = new osu.Online.FileUploadNetRequest(System.Text.Encoding.UTF8.GetBytes(sb.ToString()),
+            osu.Online.FileUploadNetRequest r = new osu.Online.FileUploadNetRequest(System.Text.Encoding.UTF8.GetBytes(WriteReplayData()),
                 String.Format(osu.Constants.Urls.SCORE_SUBMIT, osu.Configuration.ConfigManager.sUsername, osu.Configuration.ConfigManager.sPassword),
                 delegate(string boundary)
                 {

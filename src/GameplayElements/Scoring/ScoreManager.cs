@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using osu.GameplayElements.Beatmaps;
 using osu.Graphics.Sprites;
 
@@ -67,16 +66,8 @@ namespace osu.GameplayElements.Scoring
                 File.Delete(ReplayFilename(dropped));
             }
 
-            StringBuilder sb = new StringBuilder();
-            int lastTime = 0;
-            foreach (ReplayFrame f in score.replay)
-            {
-                sb.AppendFormat("{0}|{1}|{2}|{3},", f.time - lastTime, f.position.X.ToString(GameBase.nfi),
-                                f.position.Y.ToString(GameBase.nfi), (int)Score.pMouseCreate(f.left, f.right));
-                lastTime = f.time;
-            }
             Directory.CreateDirectory("Replays");
-            File.WriteAllText(ReplayFilename(score), sb.ToString());
+            File.WriteAllText(ReplayFilename(score), score.WriteReplayData());
 
             List<string> lines = new List<string>();
             foreach (Score s in scoreList)

@@ -63,7 +63,6 @@ namespace osu.Graphics.Sprites
                 }
                 return base.Texture;
             }
-            set { base.Texture = value; }
         }
 
         internal void Start()
