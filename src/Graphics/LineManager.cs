@@ -59,10 +59,9 @@ namespace osu.Graphics
             foreach (Line l in lines)
             {
                 Color c = l.color.A > 0 ? l.color : colour;
-                float length = Vector2.Distance(l.p1, l.p2);
                 float angle = (float)Math.Atan2(l.p2.Y - l.p1.Y, l.p2.X - l.p1.X);
-                if (length > 0)
-                    spriteBatch.Draw(GameBase.White, l.p1, null, c, angle, new Vector2(0, 0.5f), new Vector2(length, radius * 2), SpriteEffects.None, 0);
+                if (l.rho > 0)
+                    spriteBatch.Draw(GameBase.White, l.p1, null, c, angle, new Vector2(0, 0.5f), new Vector2(l.rho, radius * 2), SpriteEffects.None, 0);
                 spriteBatch.Draw(end, l.p1, null, c, angle, endOrigin, endScale, SpriteEffects.None, 0);
                 spriteBatch.Draw(end, l.p2, null, c, angle + MathHelper.Pi, endOrigin, endScale, SpriteEffects.None, 0);
             }

@@ -45,9 +45,9 @@ namespace osu.Forms.Editor
             ToolStripMenuItem compose = new ToolStripMenuItem("Compose");
             menuDivisor = Group("Beat snap divisor", new string[] { "1/1", "1/2", "1/3", "1/4", "1/6", "1/8" },
                                 new object[] { 1, 2, 3, 4, 6, 8 }, delegate(object v) { editor.ChangeSnapDivisor((int)v); });
-            menuGrid = Group("Grid size", Enum.GetNames(typeof(GameModes.Editor.GridSizes)), ToObjects(Enum.GetValues(typeof(GameModes.Editor.GridSizes))),
+            menuGrid = Group("Grid size", Enum.GetNames(typeof(GameModes.Editor.GridSizes)), Enum.GetValues(typeof(GameModes.Editor.GridSizes)),
                              delegate(object v) { editor.ChangeGridSize((GameModes.Editor.GridSizes)v); });
-            menuCurve = Group("Slider curve type", Enum.GetNames(typeof(Slider.CurveTypes)), ToObjects(Enum.GetValues(typeof(Slider.CurveTypes))),
+            menuCurve = Group("Slider curve type", Enum.GetNames(typeof(Slider.CurveTypes)), Enum.GetValues(typeof(Slider.CurveTypes)),
                               delegate(object v) { editor.ChangeSliderCurve((Slider.CurveTypes)v); });
             menuRate = Group("Playback rate", new string[] { "25%", "50%", "75%", "100%" },
                              new object[] { 25, 50, 75, 100 }, delegate(object v) { editor.ChangeAudioRate((int)v); });
@@ -68,19 +68,12 @@ namespace osu.Forms.Editor
             Items.AddRange(new ToolStripItem[] { file, edit, menuScreens, compose, timing });
         }
 
-        private static object[] ToObjects(Array values)
-        {
-            object[] objects = new object[values.Length];
-            values.CopyTo(objects, 0);
-            return objects;
-        }
-
-        private static ToolStripMenuItem Group(string text, string[] names, object[] values, Action<object> click)
+        private static ToolStripMenuItem Group(string text, string[] names, Array values, Action<object> click)
         {
             ToolStripMenuItem menu = new ToolStripMenuItem(text);
             for (int i = 0; i < names.Length; i++)
             {
-                object value = values[i];
+                object value = values.GetValue(i);
                 ToolStripMenuItem item = new ToolStripMenuItem(names[i], null, delegate { click(value); });
                 item.Tag = value;
                 menu.DropDownItems.Add(item);

@@ -22,7 +22,6 @@ namespace osu.Forms.Editor
         private readonly NumericUpDown overallDifficulty;
         private readonly CheckBox countdown;
         private readonly ComboBox sampleSet;
-        private int rowY = 12;
 
         internal MetadataEntry()
             : this(false)
@@ -34,6 +33,7 @@ namespace osu.Forms.Editor
             this.saveAs = saveAs;
             Beatmap b = BeatmapManager.Current;
             Text = saveAs ? "Save as new difficulty" : "Song Setup";
+            int rowY = 12;
 
             artist = (TextBox)AddRow(this, "Artist", new TextBox(), ref rowY);
             title = (TextBox)AddRow(this, "Title", new TextBox(), ref rowY);

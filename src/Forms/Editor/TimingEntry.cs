@@ -19,7 +19,6 @@ namespace osu.Forms.Editor
         private readonly CheckBox customSamples;
         private readonly NumericUpDown volume;
         private bool loading;
-        private int rowY = 176;
 
         internal TimingEntry()
         {
@@ -35,6 +34,7 @@ namespace osu.Forms.Editor
             Controls.Add(add);
             Controls.Add(remove);
 
+            int rowY = 176;
             offset = (NumericUpDown)MetadataEntry.AddRow(this, "Offset (ms)", new NumericUpDown(), ref rowY);
             bpm = (NumericUpDown)MetadataEntry.AddRow(this, "BPM", new NumericUpDown(), ref rowY);
             timeSignature = (ComboBox)MetadataEntry.AddRow(this, "Time signature", new ComboBox(), ref rowY);
