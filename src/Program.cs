@@ -15,11 +15,11 @@ namespace osu
         [STAThread]
         private static void Main(string[] args)
         {
-            Environment.CurrentDirectory = Path.GetDirectoryName(Application.ExecutablePath);
-
             bool startupNewFiles = false;
             foreach (string file in args)
                 startupNewFiles |= GameBase.AcceptNewFile(file);
+
+            Environment.CurrentDirectory = Path.GetDirectoryName(Application.ExecutablePath);
 
             try
             {
