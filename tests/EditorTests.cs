@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -20,39 +19,10 @@ namespace osu.Tests
     [Collection("Game")]
     public class EditorTests
     {
-        private const string FOLDER = "Songs/Test Artist - Edit Song";
-
         /// <summary>
         /// Timed from 1000 ms at 150 BPM, with nothing placed yet.
         /// </summary>
-        private const string MAP = @"osu file format v4
-
-[General]
-AudioFilename: audio.wav
-AudioLeadIn: 0
-PreviewTime: -1
-SampleSet: Normal
-
-[Metadata]
-Title:Edit Song
-Artist:Test Artist
-Creator:tester
-Version:Edit
-
-[Difficulty]
-HPDrainRate:5
-CircleSize:4
-OverallDifficulty:5
-SliderMultiplier:1.4
-SliderTickRate:1
-
-[Events]
-
-[TimingPoints]
-1000,400,4,1,0
-
-[HitObjects]
-";
+        private static readonly string MAP = TestData.Map("Edit Song", "Edit", "", "1000,400,4,1,0", "");
 
         private readonly GameHost game;
 
@@ -61,9 +31,9 @@ SliderTickRate:1
             this.game = game;
         }
 
-        private static void Call(Editor editor, string method, params object[] args)
+        private static object Call(Editor editor, string method, params object[] args)
         {
-            typeof(Editor).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, args);
+            return typeof(Editor).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, args);
         }
 
         /// <summary>
@@ -105,10 +75,7 @@ SliderTickRate:1
         public void PlacedObjectsAreSavedToAFileThatLoadsBackTheSame()
         {
             game.ChangeModeAndWait(GameStates.Menu);
-            Directory.CreateDirectory(FOLDER);
-            TestData.WriteWav(Path.Combine(FOLDER, "audio.wav"), 8);
-            string path = Path.Combine(FOLDER, "Test Artist - Edit Song (tester) [Edit].osu");
-            File.WriteAllText(path, MAP);
+            TestData.WriteMap("Edit Song", "Edit", 8, MAP);
             game.Do(() =>
             {
                 BeatmapManager.ProcessBeatmaps();
@@ -160,7 +127,7 @@ SliderTickRate:1
 
                     editor.LoadFile(false);
                     Assert.Equal(placed, HitObjectManager.hitObjects.ConvertAll(Describe));
-                    Assert.False((bool)typeof(Editor).GetMethod("CheckForChanges", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(editor, null));
+                    Assert.False((bool)Call(editor, "CheckForChanges"));
                 });
 
                 Key(editor, Keys.Escape);

@@ -23,7 +23,7 @@ namespace osu.Tests
                 File.Delete(file);
             File.WriteAllText("osu!.cfg", "Username = tester\nPassword = secret\nAutoUpdate = 0\n");
             Directory.CreateDirectory("Songs");
-            TestData.WriteMap("Songs/Test Artist - Test Song");
+            TestData.WriteMap("Test Song", "Normal", 12, TestData.MAP);
 
             thread = new Thread(() => new GameBase(false).Run());
             thread.SetApartmentState(ApartmentState.STA);

@@ -1,4 +1,3 @@
-using System.IO;
 using osu.GameModes;
 using osu.GameplayElements.Beatmaps;
 using osu.GameplayElements.Scoring;
@@ -9,44 +8,11 @@ namespace osu.Tests
     [Collection("Game")]
     public class PlayTests
     {
-        private const string FOLDER = "Songs/Test Artist - Short Song";
-
         /// <summary>
         /// Four circles in under three seconds of audio, so play ends when the audio stops.
         /// </summary>
-        private const string MAP = @"osu file format v4
-
-[General]
-AudioFilename: audio.wav
-AudioLeadIn: 0
-PreviewTime: -1
-Countdown: 0
-SampleSet: Normal
-
-[Metadata]
-Title:Short Song
-Artist:Test Artist
-Creator:tester
-Version:Replay
-
-[Difficulty]
-HPDrainRate:5
-CircleSize:4
-OverallDifficulty:5
-SliderMultiplier:1.4
-SliderTickRate:1
-
-[Events]
-
-[TimingPoints]
-0,500,4,1,0
-
-[HitObjects]
-100,100,500,1,0
-200,200,1000,1,0
-300,300,1500,1,0
-400,200,2000,1,0
-";
+        private static readonly string MAP = TestData.Map("Short Song", "Replay", "", "0,500,4,1,0",
+                                                          "100,100,500,1,0\n200,200,1000,1,0\n300,300,1500,1,0\n400,200,2000,1,0\n");
 
         /// <summary>
         /// As a live play records it: two off-screen frames, then the circle at 500 hit on time and
@@ -67,9 +33,7 @@ SliderTickRate:1
         public void ReplayedPlayJudgesEachCircleOnceAndReachesTheRankingScreen()
         {
             game.ChangeModeAndWait(GameStates.Menu);
-            Directory.CreateDirectory(FOLDER);
-            TestData.WriteWav(Path.Combine(FOLDER, "audio.wav"), 3);
-            File.WriteAllText(Path.Combine(FOLDER, "Test Artist - Short Song (tester) [Replay].osu"), MAP);
+            TestData.WriteMap("Short Song", "Replay", 3, MAP);
             game.Do(() =>
             {
                 BeatmapManager.ProcessBeatmaps();

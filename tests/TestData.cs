@@ -28,16 +28,25 @@ namespace osu.Tests
             }
         }
 
-        internal static string WriteMap(string folder)
+        /// <summary>
+        /// Writes the map to "Songs/Test Artist - title" beside a silent audio.wav and returns its path.
+        /// </summary>
+        internal static string WriteMap(string title, string version, int seconds, string map)
         {
+            string folder = "Songs/Test Artist - " + title;
             Directory.CreateDirectory(folder);
-            WriteWav(Path.Combine(folder, "audio.wav"), 12);
-            string path = Path.Combine(folder, "Test Artist - Test Song (tester) [Normal].osu");
-            File.WriteAllText(path, MAP);
+            WriteWav(Path.Combine(folder, "audio.wav"), seconds);
+            string path = Path.Combine(folder, "Test Artist - " + title + " (tester) [" + version + "].osu");
+            File.WriteAllText(path, map);
             return path;
         }
 
-        internal const string MAP = @"osu file format v4
+        /// <summary>
+        /// A map by Test Artist and tester playing audio.wav; events and hitObjects are whole lines.
+        /// </summary>
+        internal static string Map(string title, string version, string events, string timingPoint, string hitObjects)
+        {
+            return string.Format(@"osu file format v4
 
 [General]
 AudioFilename: audio.wav
@@ -46,10 +55,10 @@ PreviewTime: -1
 SampleSet: Normal
 
 [Metadata]
-Title:Test Song
+Title:{0}
 Artist:Test Artist
 Creator:tester
-Version:Normal
+Version:{1}
 
 [Difficulty]
 HPDrainRate:5
@@ -59,15 +68,17 @@ SliderMultiplier:1.4
 SliderTickRate:1
 
 [Events]
-2,3000,5000
-
+{2}
 [TimingPoints]
-1000,500,4,1,0
+{3}
 
 [HitObjects]
-256,192,1000,1,0
-100,100,2000,1,0
-300,300,6000,1,0
-";
+{4}", title, version, events, timingPoint, hitObjects);
+        }
+
+        /// <summary>
+        /// The map GameHost puts in Songs, with a break from 3000 to 5000 ms.
+        /// </summary>
+        internal static readonly string MAP = Map("Test Song", "Normal", "2,3000,5000\n", "1000,500,4,1,0", "256,192,1000,1,0\n100,100,2000,1,0\n300,300,6000,1,0\n");
     }
 }
