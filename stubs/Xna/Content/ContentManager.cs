@@ -9,11 +9,14 @@ namespace Microsoft.Xna.Framework.Content
 {
     /// <summary>
     /// Loads assets by name: fonts are made from system fonts, textures are read from OpenStream, and a texture
-    /// that cannot be read is a blank, thinly outlined placeholder. Loaded assets are kept until Unload.
+    /// that cannot be read is a blank, thinly outlined placeholder, a wide bar for the menu buttons and rows the
+    /// game lays out from "menu-button" textures. Loaded assets are kept until Unload.
     /// </summary>
     public class ContentManager
     {
         private const int PlaceholderSize = 64;
+        private const int BarWidth = 800;
+        private const int BarHeight = 100;
         private readonly Dictionary<string, object> loaded = new Dictionary<string, object>();
 
         public virtual T Load<T>(string assetName)
@@ -57,7 +60,7 @@ namespace Microsoft.Xna.Framework.Content
             catch (Exception)
             {
             }
-            return CreatePlaceholder();
+            return assetName.StartsWith("menu-button") ? CreatePlaceholder(BarWidth, BarHeight) : CreatePlaceholder(PlaceholderSize, PlaceholderSize);
         }
 
         private static SpriteFont CreateFont(string name)
@@ -71,12 +74,12 @@ namespace Microsoft.Xna.Framework.Content
             return new SpriteFont(FontFamily.GenericSansSerif, 20, FontStyle.Regular);
         }
 
-        private static Texture2D CreatePlaceholder()
+        private static Texture2D CreatePlaceholder(int width, int height)
         {
-            Bitmap bitmap = new Bitmap(PlaceholderSize, PlaceholderSize, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            Bitmap bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
             using (Pen pen = new Pen(System.Drawing.Color.FromArgb(160, 255, 255, 255)))
-                g.DrawRectangle(pen, 0, 0, PlaceholderSize - 1, PlaceholderSize - 1);
+                g.DrawRectangle(pen, 0, 0, width - 1, height - 1);
             return new Texture2D(bitmap);
         }
     }
