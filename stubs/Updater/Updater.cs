@@ -44,7 +44,8 @@ namespace Updater
         }
 
         /// <summary>
-        /// The game starts this program and then exits; its settings are saved on the way out.
+        /// The game starts this program and then exits; its settings are saved on the way out. Once the game has
+        /// exited this program has another parent, whose command line does not name the game.
         /// </summary>
         static void WaitForGame()
         {
@@ -52,7 +53,7 @@ namespace Updater
                 return;
             string stat = File.ReadAllText("/proc/self/stat");
             string parent = "/proc/" + stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
-            while (Directory.Exists(parent))
+            while (Directory.Exists(parent) && File.ReadAllText(parent + "/cmdline").Contains("osu!.exe"))
                 Thread.Sleep(100);
         }
 
