@@ -1689,6 +1689,7 @@ namespace osu
         {
             try
             {
+                Directory.CreateDirectory(Path.Combine(Application.StartupPath, "Songs"));
                 //move the file
                 if (Path.GetExtension(file) == ".osz")
                     File.Move(file, Path.Combine(Application.StartupPath, "Songs", Path.GetFileName(file)));
