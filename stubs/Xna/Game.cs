@@ -129,7 +129,7 @@ namespace Microsoft.Xna.Framework
 
         /// <summary>
         /// Runs while the message queue is empty: waits for the next step, runs the due updates and one draw,
-        /// then posts an empty message so that Idle comes again.
+        /// paints the child controls and their open drop-downs, then posts an empty message so that Idle comes again.
         /// </summary>
         private void Idle(object sender, EventArgs e)
         {
@@ -147,9 +147,27 @@ namespace Microsoft.Xna.Framework
             else
                 Step(now);
             foreach (Control control in form.Controls)
+            {
                 control.Update();
+                ToolStrip strip = control as ToolStrip;
+                if (strip != null)
+                    UpdateDropDowns(strip.Items);
+            }
             if (form.Enabled)
                 form.BeginInvoke(new MethodInvoker(delegate { }));
+        }
+
+        private static void UpdateDropDowns(ToolStripItemCollection items)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                ToolStripDropDownItem menu = item as ToolStripDropDownItem;
+                if (menu != null && menu.HasDropDownItems && menu.DropDown.Visible)
+                {
+                    menu.DropDown.Update();
+                    UpdateDropDowns(menu.DropDownItems);
+                }
+            }
         }
 
         private void Step(TimeSpan now)

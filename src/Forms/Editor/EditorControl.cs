@@ -66,6 +66,8 @@ namespace osu.Forms.Editor
                 new ToolStripMenuItem("Recalculate slider lengths", null, delegate { editor.beatRecalcSliders(); }) });
 
             Items.AddRange(new ToolStripItem[] { file, edit, menuScreens, compose, timing });
+            MenuActivate += delegate { GameBase.MenuActive = true; };
+            MenuDeactivate += delegate { GameBase.MenuActive = false; };
         }
 
         private static ToolStripMenuItem Group(string text, string[] names, Array values, Action<object> click)
