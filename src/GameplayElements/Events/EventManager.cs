@@ -97,7 +97,10 @@ namespace osu.GameplayElements.Events
         {
             events.Add(e);
 
-            if (e.Sprite != null)
+            // A break's sprite (depth 0.02) lies behind the beatmap's background, just over the playfield.
+            if (e.Type == EventTypes.Break)
+                spriteManager.spriteList.Insert(spriteManager.spriteList.IndexOf(backgroundTexture) + 1, e.Sprite);
+            else if (e.Sprite != null)
                 spriteManager.Add(e.Sprite);
 
             switch (e.Type)
@@ -135,7 +138,7 @@ namespace osu.GameplayElements.Events
             if (!File.Exists(filename)) return null;
 
             // Each file added gets a slightly higher depth, so a background added later draws in
-            // front of an earlier one.
+            // front of an earlier one. Backgrounds go in before the break bars (depth 0.5), which draw over them.
             BackgroundDrawDepth += 0.001f;
 
             try
@@ -199,7 +202,7 @@ namespace osu.GameplayElements.Events
                             v.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0,
                                                                      v.EndTime - 1000,
                                                                      v.EndTime));
-                            spriteManager.Add(v);
+                            spriteManager.spriteList.Insert(spriteManager.spriteList.IndexOf(breakTop), v);
 
                             ((EventVideo) returning).Sprite.Depth = BackgroundDrawDepth;
                         }
@@ -217,7 +220,7 @@ namespace osu.GameplayElements.Events
                     events.Add(returning);
 
                     if (returning.Sprite != null)
-                        spriteManager.Add(returning.Sprite);
+                        spriteManager.spriteList.Insert(spriteManager.spriteList.IndexOf(breakTop), returning.Sprite);
                 }
                 else
                     events.Add(returning);
