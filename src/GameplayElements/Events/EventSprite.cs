@@ -30,24 +30,22 @@ namespace osu.GameplayElements.Events
             Filename = System.IO.Path.GetFileName(filename);
         }
 
-        public EventSprite(string filename, Vector2 startPosition, OriginTypes origin, StoryLayer layer)
-        {
-            // Texture is resolved against the current beatmap's folder. This constructor adds no
-            // transformations, and both times stay 0 until set.
-            Microsoft.Xna.Framework.Graphics.Texture2D texture = SpriteCache.GetTexture(BeatmapManager.Current.ContainingFolder + "\\" + filename);
-            Sprite = new pSprite(texture, 
+        /// <summary>
+        /// A storyboard sprite shown from start to end. Texture is resolved against the current beatmap's folder.
+        /// </summary>
+        public EventSprite(string filename, Vector2 startPosition, OriginTypes origin, StoryLayer layer, int start, int end)
+            : this(new pSprite(SpriteCache.GetTexture(System.IO.Path.Combine(BeatmapManager.Current.ContainingFolder, filename)),
                 FieldTypes.GamefieldRatio, 
                 origin, 
                 ClockTypes.Audio, 
                 startPosition, 
                 EventManager.GetIncreasingDrawDepth(layer), 
                 false, 
-                Color.White);
+                Color.White), filename, start, end)
+        {
             Layer = layer;
             Origin = origin;
             Type = EventTypes.Sprite;
-
-            Filename = System.IO.Path.GetFileName(filename);
         }
 
         internal override int StartTime

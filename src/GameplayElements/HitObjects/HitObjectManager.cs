@@ -215,7 +215,7 @@ namespace osu.GameplayElements.HitObjects
 
         /// <summary>
         /// 0,0,file (background); 1,time,file (video); 2,start,end (break); 3,0,r,g,b (colour);
-        /// 4,layer,origin,x,y,file (sprite); 5,time,layer,file (sample).
+        /// 4,layer,origin,x,y,start,end,file (sprite); 5,time,layer,file (sample).
         /// </summary>
         private static void ParseEvent(string line)
         {
@@ -233,9 +233,10 @@ namespace osu.GameplayElements.HitObjects
                     EventManager.ChangeColour(new Color(byte.Parse(split[2]), byte.Parse(split[3]), byte.Parse(split[4])));
                     break;
                 case EventTypes.Sprite:
-                    split = line.Split(new char[] { ',' }, 6);
-                    eventManager.Add(new EventSprite(split[5], new Vector2(float.Parse(split[3], GameBase.nfi), float.Parse(split[4], GameBase.nfi)),
-                                                     (OriginTypes)Enum.Parse(typeof(OriginTypes), split[2]), (StoryLayer)Enum.Parse(typeof(StoryLayer), split[1])));
+                    split = line.Split(new char[] { ',' }, 8);
+                    eventManager.Add(new EventSprite(split[7], new Vector2(float.Parse(split[3], GameBase.nfi), float.Parse(split[4], GameBase.nfi)),
+                                                     (OriginTypes)Enum.Parse(typeof(OriginTypes), split[2]), (StoryLayer)Enum.Parse(typeof(StoryLayer), split[1]),
+                                                     int.Parse(split[5]), int.Parse(split[6])));
                     break;
                 case EventTypes.Sample:
                     split = line.Split(new char[] { ',' }, 4);
@@ -303,7 +304,7 @@ namespace osu.GameplayElements.HitObjects
                         break;
                     case EventTypes.Sprite:
                         lines.Add("4," + e.Layer + "," + ((EventSprite)e).Origin + "," + e.Sprite.StartPosition.X.ToString(GameBase.nfi) + "," +
-                                  e.Sprite.StartPosition.Y.ToString(GameBase.nfi) + "," + e.Filename);
+                                  e.Sprite.StartPosition.Y.ToString(GameBase.nfi) + "," + e.StartTime + "," + e.EndTime + "," + e.Filename);
                         break;
                     case EventTypes.Sample:
                         lines.Add("5," + e.StartTime + "," + e.Layer + "," + e.Filename);
