@@ -880,7 +880,7 @@ namespace osu.Online
 
         internal static void SetWatching(string s)
         {
-            SetWatchingRaw(UserToActual(s));
+            SetWatchingRaw(s == "" || s == "none" ? s : UserToIrc(s));
         }
 
         internal static void SetWatchingRaw(string target)
