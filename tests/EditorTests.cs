@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -20,9 +21,10 @@ namespace osu.Tests
     public class EditorTests
     {
         /// <summary>
-        /// Timed from 1000 ms at 150 BPM, with nothing placed yet.
+        /// Timed from 1000 ms at 150 BPM, with a storyboard sprite and nothing placed yet.
         /// </summary>
-        private static readonly string MAP = TestData.Map("Edit Song", "Edit", "", "1000,400,4,1,0", "");
+        private const string SPRITE = "4,Foreground,Centre,100,100,2000,3000,over.png";
+        private static readonly string MAP = TestData.Map("Edit Song", "Edit", SPRITE + "\n", "1000,400,4,1,0", "");
 
         private readonly GameHost game;
 
@@ -75,7 +77,7 @@ namespace osu.Tests
         public void PlacedObjectsAreSavedToAFileThatLoadsBackTheSame()
         {
             game.ChangeModeAndWait(GameStates.Menu);
-            TestData.WriteMap("Edit Song", "Edit", 8, MAP);
+            TestData.WriteImage(Path.Combine(Path.GetDirectoryName(TestData.WriteMap("Edit Song", "Edit", 8, MAP)), "over.png"), 8, 8);
             game.Do(() =>
             {
                 BeatmapManager.ProcessBeatmaps();
@@ -124,6 +126,7 @@ namespace osu.Tests
 
                     Beatmap saved = BeatmapManager.Current;
                     Assert.Equal(new[] { 1, 1, 1, 3 }, new[] { saved.countNormal, saved.countSlider, saved.countSpinner, saved.ObjectCount });
+                    Assert.Contains(SPRITE, File.ReadAllLines(saved.Filename));
 
                     editor.LoadFile(false);
                     Assert.Equal(placed, HitObjectManager.hitObjects.ConvertAll(Describe));

@@ -26,7 +26,7 @@ namespace osu.Tests
     /// </summary>
     public class ServerFixture : IDisposable
     {
-        private readonly string data = Path.Combine(Path.GetTempPath(), "online-tests-" + Guid.NewGuid().ToString("N"));
+        internal readonly string data = Path.Combine(Path.GetTempPath(), "online-tests-" + Guid.NewGuid().ToString("N"));
         private readonly GameServer server;
 
         public ServerFixture()
@@ -51,10 +51,12 @@ namespace osu.Tests
     public class OnlineTests : IClassFixture<ServerFixture>
     {
         private readonly GameHost game;
+        private readonly ServerFixture server;
 
         public OnlineTests(GameHost game, ServerFixture server)
         {
             this.game = game;
+            this.server = server;
         }
 
         /// <summary>
@@ -227,6 +229,51 @@ namespace osu.Tests
             Score missing = new Score(game.Do(() => BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Test Song").BeatmapChecksum), "nobody", 0, 0);
             FetchReplay(missing);
             Assert.Null(missing.replay);
+        }
+
+        /// <summary>
+        /// Asks for the update list as Initialize does when AutoUpdate is on, into the game's own handler.
+        /// </summary>
+        private void CheckForUpdate()
+        {
+            bool done = false;
+            game.Do(() =>
+            {
+                StringNetRequest request = new StringNetRequest("http://updates.example/release/update2.php");
+                request.onFinish += (StringNetRequest.RequestCompleteHandler)Delegate.CreateDelegate(typeof(StringNetRequest.RequestCompleteHandler), GameBase.Instance, "updateCheckFinished");
+                request.onFinish += (r, e) => done = true;
+                NetManager.AddRequest(request);
+            });
+            GameHost.WaitFor(() => done, 10);
+        }
+
+        [Fact]
+        public void UpdateBannerShowsOnlyWhenTheListedGameDiffersFromThisOne()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            string release = Path.Combine(server.data, "release");
+            Directory.CreateDirectory(release);
+            try
+            {
+                File.Copy("osu!.exe", Path.Combine(release, "osu!.exe"));
+                CheckForUpdate();
+                Assert.False(GameBase.UpdateAvailable);
+                Assert.Empty(game.Do(() => GameBase.spriteManagerOverlay.GetTagged("update")));
+
+                File.AppendAllText(Path.Combine(release, "osu!.exe"), "changed");
+                CheckForUpdate();
+                Assert.True(GameBase.UpdateAvailable);
+                Assert.NotEmpty(game.Do(() => GameBase.spriteManagerOverlay.GetTagged("update")));
+            }
+            finally
+            {
+                Directory.Delete(release, true);
+                game.Do(() =>
+                {
+                    GameBase.spriteManagerOverlay.RemoveTagged("update");
+                    GameBase.UpdateAvailable = false;
+                });
+            }
         }
 
         /// <summary>

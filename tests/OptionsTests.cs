@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using osu.Configuration;
 using osu.GameModes;
 using osu.Graphics.Sprites;
 using osu.Graphics.UserInterface;
+using osu.Managers;
 using Xunit;
 
 namespace osu.Tests
@@ -83,6 +85,42 @@ namespace osu.Tests
                 SetOnOptionsScreen(master, music, effect, offset, mouse, video);
                 game.ChangeModeAndWait(GameStates.Menu);
                 game.Do(() => ConfigManager.SaveConfig());
+            }
+        }
+
+        [Fact]
+        public void ChosenSkinReplacesADefaultTextureAndAFolderWithoutSkinIniFallsBack()
+        {
+            foreach (string skin in new[] { "Blue", "Bare" })
+            {
+                Directory.CreateDirectory(Path.Combine("Skins", skin));
+                TestData.WriteImage(Path.Combine("Skins", skin, "hitcircle.png"), 17, 13);
+            }
+            File.WriteAllText(Path.Combine("Skins", "Blue", "skin.ini"), "[General]\nName: Blue\nAuthor: tester\n");
+            try
+            {
+                game.Do(() =>
+                {
+                    ConfigManager.sSkin = "Blue";
+                    SkinManager.LoadSkin();
+                    Assert.Equal("Blue", SkinManager.SkinName);
+                    Assert.Equal(17, SkinManager.Load("hitcircle").Width);
+
+                    ConfigManager.sSkin = "Bare";
+                    SkinManager.LoadSkin();
+                    Assert.Equal("Default", ConfigManager.sSkin);
+                    Assert.NotEqual(17, SkinManager.Load("hitcircle").Width);
+                });
+            }
+            finally
+            {
+                game.Do(() =>
+                {
+                    ConfigManager.sSkin = "Default";
+                    SkinManager.LoadSkin();
+                });
+                Directory.Delete(Path.Combine("Skins", "Blue"), true);
+                Directory.Delete(Path.Combine("Skins", "Bare"), true);
             }
         }
     }

@@ -1,6 +1,14 @@
+using System;
+using System.IO;
+using System.Reflection;
+using osu.Audio;
 using osu.GameModes;
+using osu.GameplayElements;
 using osu.GameplayElements.Beatmaps;
+using osu.GameplayElements.Events;
+using osu.GameplayElements.HitObjects;
 using osu.GameplayElements.Scoring;
+using osu.Graphics.Sprites;
 using Xunit;
 
 namespace osu.Tests
@@ -22,6 +30,16 @@ namespace osu.Tests
         private const string REPLAY = "0|-500|-500|0,-1|-500|-500|0,481|100|100|0,20|100|100|1,30|100|100|0,30|100|100|1,30|100|100|0," +
                                       "600|300|300|0,60|300|300|1,30|300|300|0,720|400|200|1,50|400|200|0,450|400|200|0,100|400|200|0,";
 
+        /// <summary>
+        /// A circle before and after a break from 1500 to 4500, over a background image, with a storyboard sprite in
+        /// each layer: under (1000-5000), fail and pass (0-6000), over (2000-3000).
+        /// </summary>
+        private static readonly string STORY = TestData.Map("Story Song", "Normal",
+                                                            "0,0,bg.png\n2,1500,4500\n4,Background,Centre,100,100,1000,5000,under.png\n" +
+                                                            "4,Failing,Centre,200,100,0,6000,fail.png\n4,Passing,Centre,300,100,0,6000,pass.png\n" +
+                                                            "4,Foreground,Centre,400,100,2000,3000,over.png\n",
+                                                            "0,500,4,1,0", "256,192,500,1,0\n256,192,5500,1,0\n");
+
         private readonly GameHost game;
 
         public PlayTests(GameHost game)
@@ -29,17 +47,42 @@ namespace osu.Tests
             this.game = game;
         }
 
-        [Fact]
-        public void ReplayedPlayJudgesEachCircleOnceAndReachesTheRankingScreen()
+        /// <summary>
+        /// Writes the map and makes it the current beatmap, as song selection does before a play.
+        /// </summary>
+        private string SelectMap(string title, string version, int seconds, string map)
         {
             game.ChangeModeAndWait(GameStates.Menu);
-            TestData.WriteMap("Short Song", "Replay", 3, MAP);
+            string path = TestData.WriteMap(title, version, seconds, map);
             game.Do(() =>
             {
                 BeatmapManager.ProcessBeatmaps();
                 // Song selection loads the local scores before any play; Ranking needs them.
                 ScoreManager.InitializeScoreManager();
-                BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Short Song");
+                BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == title);
+            });
+            return Path.GetDirectoryName(path);
+        }
+
+        /// <summary>
+        /// Waits for the play's audio to reach from, then checks the frame last drawn, which must be before to.
+        /// </summary>
+        private void At(int from, int to, Action check)
+        {
+            GameHost.WaitFor(() => game.Do(() => AudioEngine.Time) >= from, 15);
+            game.Do(() =>
+            {
+                Assert.InRange(AudioEngine.Time, from, to);
+                check();
+            });
+        }
+
+        [Fact]
+        public void ReplayedPlayJudgesEachCircleOnceAndReachesTheRankingScreen()
+        {
+            SelectMap("Short Song", "Replay", 3, MAP);
+            game.Do(() =>
+            {
                 Score replay = new Score(BeatmapManager.Current.BeatmapChecksum, "tester", 0, 0);
                 replay.ReadReplayData(REPLAY);
                 GameBase.ReplayMode = true;
@@ -59,6 +102,82 @@ namespace osu.Tests
             Assert.False(game.Do(() => GameBase.ReplayMode));
 
             game.ChangeModeAndWait(GameStates.Menu);
+        }
+
+        [Fact]
+        public void ChosenSuddenDeathFailsThePlayAtTheFirstMiss()
+        {
+            SelectMap("Short Song", "Replay", 3, MAP);
+            try
+            {
+                game.Do(() =>
+                {
+                    ModManager.ModSuddenDeath = true;
+                    GameBase.ReplayMode = false;
+                    GameBase.Instance.ChangeMode(GameStates.Play);
+                });
+                GameHost.WaitFor(() => game.Do(() => Player.Failed), 10);
+                Assert.Equal(1, game.Do(() => Player.currentScore.countMiss));
+            }
+            finally
+            {
+                game.Do(() => ModManager.Reset());
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        [Fact]
+        public void BreakAndStoryboardLayersShowAtTheirTimes()
+        {
+            string folder = SelectMap("Story Song", "Normal", 7, STORY);
+            foreach (string image in new[] { "bg.png", "under.png", "fail.png", "pass.png", "over.png" })
+                TestData.WriteImage(Path.Combine(folder, image), 16, 16);
+            try
+            {
+                game.Do(() =>
+                {
+                    GameBase.ReplayMode = false;
+                    GameBase.Instance.ChangeMode(GameStates.Play);
+                });
+                GameHost.WaitFor(() => GameBase.GameState == GameStates.Play && HitObjectManager.eventManager != null);
+                EventManager events = game.Do(() => HitObjectManager.eventManager);
+                Func<string, pSprite> sprite = name => events.events.Find(e => e.Filename == name).Sprite;
+                Func<string, bool> shown = name => sprite(name).IsVisible && events.spriteManager.spriteList.Contains(sprite(name));
+
+                At(100, 900, () =>
+                {
+                    Assert.False(shown("under.png"));
+                    Assert.True(shown("pass.png"));
+                    Assert.False(shown("fail.png"));
+                });
+                At(2300, 2900, () =>
+                {
+                    Assert.True(EventManager.BreakMode);
+                    Assert.True(events.spriteManager.Blackness <= 0);
+                    pSprite bar = (pSprite)typeof(EventManager).GetField("breakTop", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(events);
+                    Assert.True(bar.IsVisible);
+                    Assert.Equal(new[] { events.eventBreaks[0].Sprite, sprite("bg.png"), bar },
+                                 events.spriteManager.spriteList.FindAll(p => p == events.eventBreaks[0].Sprite || p == sprite("bg.png") || p == bar));
+                    Assert.True(shown("under.png"));
+                    Assert.True(shown("over.png"));
+                    Player.Passing = false;
+                });
+                At(3200, 4400, () =>
+                {
+                    Assert.False(shown("over.png"));
+                    Assert.True(shown("fail.png"));
+                    Assert.False(shown("pass.png"));
+                });
+                At(5100, 5400, () =>
+                {
+                    Assert.False(EventManager.BreakMode);
+                    Assert.False(shown("under.png"));
+                });
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
         }
     }
 }

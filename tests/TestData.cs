@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 
 namespace osu.Tests
@@ -26,6 +28,12 @@ namespace osu.Tests
                 w.Write(bytes);
                 w.Write(new byte[bytes]);
             }
+        }
+
+        internal static void WriteImage(string path, int width, int height)
+        {
+            using (Bitmap image = new Bitmap(width, height))
+                image.Save(path, ImageFormat.Png);
         }
 
         /// <summary>
