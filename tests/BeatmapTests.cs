@@ -65,6 +65,71 @@ namespace osu.Tests
         }
 
         /// <summary>
+        /// Zips a one-map set (plus any further staged files) into Songs as an archive to import.
+        /// </summary>
+        private static void WriteOsz(string archive, string title, params string[] extraFiles)
+        {
+            string staging = Path.GetFullPath("osz-staging");
+            Directory.CreateDirectory(staging);
+            TestData.WriteWav(Path.Combine(staging, "audio.wav"), 1);
+            File.WriteAllText(Path.Combine(staging, "Easy.osu"), string.Format(SET_MAP, "Zip Artist", title, "packer", "Easy", 2));
+            foreach (string file in extraFiles)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(staging, file)));
+                File.WriteAllText(Path.Combine(staging, file), file);
+            }
+            new FastZip().CreateZip(Path.Combine("Songs", archive), staging, true, null);
+            Directory.Delete(staging, true);
+        }
+
+        [Fact]
+        public void ArchiveOverAnExistingSongFolderMovesItsSubfoldersToo()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            Directory.CreateDirectory("Songs/Zip Artist - Sub Song");
+            WriteOsz("sub.osz", "Sub Song", "sb/bg.png");
+            try
+            {
+                game.ChangeModeAndWait(GameStates.SelectPlay);
+
+                Assert.True(File.Exists("Songs/Zip Artist - Sub Song/Easy.osu"));
+                Assert.True(File.Exists("Songs/Zip Artist - Sub Song/sb/bg.png"));
+                Assert.False(Directory.Exists("Songs/_tmp"));
+                Assert.False(File.Exists("Songs/sub.osz"));
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+                Directory.Delete("Songs/Zip Artist - Sub Song", true);
+            }
+        }
+
+        /// <summary>
+        /// A file that has the song folder's name stops the move; the archive then stays to be imported again.
+        /// </summary>
+        [Fact]
+        public void ArchiveWhoseFilesCannotBeMovedIsKept()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            File.WriteAllText("Songs/Zip Artist - Kept Song", "");
+            WriteOsz("kept.osz", "Kept Song");
+            try
+            {
+                game.ChangeModeAndWait(GameStates.SelectPlay);
+
+                Assert.True(File.Exists("Songs/kept.osz"));
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+                File.Delete("Songs/Zip Artist - Kept Song");
+                File.Delete("Songs/kept.osz");
+                if (Directory.Exists("Songs/_tmp"))
+                    Directory.Delete("Songs/_tmp", true);
+            }
+        }
+
+        /// <summary>
         /// A v3 file: two-field timing points, breaks inside the play, every object kind.
         /// </summary>
         private const string HEADERS = @"osu file format v3

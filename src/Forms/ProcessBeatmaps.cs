@@ -76,16 +76,12 @@ namespace osu.Forms
                     string newLoc = directory + "_tmp";
                     try
                     {
-                        // The _tmp folder is reused for every archive. Leftover files are cleared
-                        // so they don't land in this archive's folder.
-                        if (!Directory.Exists(newLoc))
-                            Directory.CreateDirectory(newLoc);
-                        else
-                            foreach (string file in Directory.GetFiles(newLoc))
-                                File.Delete(file);
+                        // The _tmp folder is reused for every archive. Leftover files and folders
+                        // are cleared so they don't land in this archive's folder.
+                        if (Directory.Exists(newLoc))
+                            Directory.Delete(newLoc, true);
+                        Directory.CreateDirectory(newLoc);
                         ExtractArchive(s, newLoc);
-                        // The archive is deleted only after extraction finished without throwing.
-                        File.Delete(s);
                         string folder = Path.GetFileNameWithoutExtension(s);
                         foreach (string diffFile in Directory.GetFiles(newLoc, "*.osu"))
                         {
@@ -104,11 +100,12 @@ namespace osu.Forms
                         //If destination folder exists, overwrite old one with new one
                         if (Directory.Exists(directory + folder))
                         {
-                            foreach (string tmp in Directory.GetFiles(newLoc))
+                            foreach (string tmp in Directory.GetFiles(newLoc, "*", SearchOption.AllDirectories))
                             {
-                                string dstFile = Path.Combine(directory + folder, Path.GetFileName(tmp));
+                                string dstFile = Path.Combine(directory + folder, tmp.Substring(newLoc.Length + 1));
                                 try
                                 {
+                                    Directory.CreateDirectory(Path.GetDirectoryName(dstFile));
                                     if (File.Exists(dstFile))
                                         File.Delete(dstFile);
                                     File.Move(tmp, dstFile);
@@ -120,12 +117,13 @@ namespace osu.Forms
                                         File.Delete(tmp);
                                 }
                             }
-                            Directory.Delete(newLoc);
+                            Directory.Delete(newLoc, true);
                         }
                         else
                             Directory.Move(newLoc, directory + folder);
-                        // Only set once the extracted files have been moved. Any exception skips
-                        // this archive silently.
+                        // The archive is deleted and hasNewFiles set only once the extracted files
+                        // have been moved. Any exception skips this archive silently and keeps it.
+                        File.Delete(s);
                         hasNewFiles = true;
                     }
                     catch (System.Exception) { }
