@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -127,6 +128,41 @@ namespace osu.Tests
                 if (Directory.Exists("Songs/_tmp"))
                     Directory.Delete("Songs/_tmp", true);
             }
+        }
+
+        /// <summary>
+        /// A map changed an hour ago is Today's; one changed yesterday, half of today's hours before this time of day, is Yesterday's.
+        /// </summary>
+        [Fact]
+        public void DateSortFilesYesterdaysMapUnderYesterday()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            TreeSortMode sortMode = game.Do(() => BeatmapTreeManager.CurrentSortMode);
+            game.Do(() =>
+            {
+                List<Beatmap> available = BeatmapManager.BeatmapAvailable;
+                BeatmapManager.BeatmapAvailable = new List<Beatmap>();
+                try
+                {
+                    foreach (DateTime modified in new[] { DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddDays(-1).AddTicks(-(DateTime.Now - DateTime.Today).Ticks / 2) })
+                    {
+                        Beatmap b = new Beatmap();
+                        b.BeatmapPresent = true;
+                        b.DateModified = modified;
+                        b.SortTitle = b.DisplayTitle = "Changed " + modified.ToString("s");
+                        BeatmapManager.BeatmapAvailable.Add(b);
+                    }
+                    BeatmapTreeManager.SortTree(TreeSortMode.Date, false);
+
+                    Assert.Equal(new[] { "Today (1 item)", BeatmapManager.BeatmapAvailable[0].DisplayTitle, "Yesterday (1 item)", BeatmapManager.BeatmapAvailable[1].DisplayTitle },
+                                 BeatmapTreeManager.MenuItems.ConvertAll(m => m.Name).ToArray());
+                }
+                finally
+                {
+                    BeatmapManager.BeatmapAvailable = available;
+                    BeatmapTreeManager.CurrentSortMode = sortMode;
+                }
+            });
         }
 
         /// <summary>

@@ -52,10 +52,8 @@ namespace osu.GameplayElements.Beatmaps
                 if (!MenuItems[i].Hidden)
                     visible++;
 
-            // When m is absent every item is scanned, and the result is MenuItems.Count only if
-            // none is hidden, which gives -1. If some items are hidden, the count of visible items
-            // is returned even though m was not found.
-            if (visible < MenuItems.Count) return visible;
+            // When m is absent the result is -1.
+            if (MenuItems.Contains(m)) return visible;
             return -1;
         }
 
@@ -88,13 +86,12 @@ namespace osu.GameplayElements.Beatmaps
                         BeatmapManager.BeatmapAvailable.Sort((b1, b2) =>
                         {
                             // Every comparer in this method pushes maps whose BeatmapPresent is
-                            // false to the end before comparing any key. When both are absent the
-                            // first argument wins, so the relative order of absent maps is not
-                            // fixed.
+                            // false to the end before comparing any key. Two absent maps compare
+                            // equal, so the relative order of absent maps is not fixed.
                             if (ReferenceEquals(b1, b2))
                                 return 0;
                             if (!b1.BeatmapPresent)
-                                return 1;
+                                return b2.BeatmapPresent ? 1 : 0;
                             if (!b2.BeatmapPresent)
                                 return -1;
 
@@ -187,7 +184,7 @@ namespace osu.GameplayElements.Beatmaps
                             if (ReferenceEquals(b1, b2))
                                 return 0;
                             if (!b1.BeatmapPresent)
-                                return 1;
+                                return b2.BeatmapPresent ? 1 : 0;
                             if (!b2.BeatmapPresent)
                                 return -1;
 
@@ -269,7 +266,7 @@ namespace osu.GameplayElements.Beatmaps
                         if (ReferenceEquals(b1, b2))
                             return 0;
                         if (!b1.BeatmapPresent)
-                            return 1;
+                            return b2.BeatmapPresent ? 1 : 0;
                         if (!b2.BeatmapPresent)
                             return -1;
 
@@ -288,12 +285,9 @@ namespace osu.GameplayElements.Beatmaps
 
                     foreach (Beatmap b in BeatmapManager.BeatmapAvailable)
                     {
-                        // The check against the lower-cased name only blocks a duplicate if an
-                        // all-lowercase spelling was added earlier, so "Abc" followed by "abc"
-                        // skips the second, while "abc" followed by "Abc" adds both. Because of
-                        // that, two headings can collect the same maps, since membership below
-                        // ignores case.
-                        if (!creators.Contains(b.Creator) && !creators.Contains(b.Creator.ToLowerInvariant()))
+                        // One heading per creator whatever the case of its spellings, as membership
+                        // below ignores case; the first spelling names it.
+                        if (!creators.Exists(c => c.ToLowerInvariant() == b.Creator.ToLowerInvariant()))
                             creators.Add(b.Creator);
                     }
 
@@ -328,7 +322,7 @@ namespace osu.GameplayElements.Beatmaps
                             if (ReferenceEquals(b1, b2))
                                 return 0;
                             if (!b1.BeatmapPresent)
-                                return 1;
+                                return b2.BeatmapPresent ? 1 : 0;
                             if (!b2.BeatmapPresent)
                                 return -1;
 
@@ -362,7 +356,7 @@ namespace osu.GameplayElements.Beatmaps
                         if (ReferenceEquals(b1, b2))
                             return 0;
                         if (!b1.BeatmapPresent)
-                            return 1;
+                            return b2.BeatmapPresent ? 1 : 0;
                         if (!b2.BeatmapPresent)
                             return -1;
 
@@ -406,7 +400,7 @@ namespace osu.GameplayElements.Beatmaps
                             if (ReferenceEquals(b1, b2))
                                 return 0;
                             if (!b1.BeatmapPresent)
-                                return 1;
+                                return b2.BeatmapPresent ? 1 : 0;
                             if (!b2.BeatmapPresent)
                                 return -1;
 
@@ -439,7 +433,7 @@ namespace osu.GameplayElements.Beatmaps
                             if (ReferenceEquals(b1, b2))
                                 return 0;
                             if (!b1.BeatmapPresent)
-                                return 1;
+                                return b2.BeatmapPresent ? 1 : 0;
                             if (!b2.BeatmapPresent)
                                 return -1;
 
@@ -456,9 +450,8 @@ namespace osu.GameplayElements.Beatmaps
                         });
 
                         m = new MenuItem("Today", 0);
-                        // Today is midnight of the current date, so a map modified later today
-                        // gives a negative span and still counts as less than 24 hours.
-                        foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s => DateTime.Today - s.DateModified < new TimeSpan(24, 0, 0)))
+                        // Spans run from now back to the map's DateModified, both in UTC.
+                        foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s => DateTime.UtcNow - s.DateModified < new TimeSpan(24, 0, 0)))
                         {
                             MenuItem temp = new MenuItem(b, 1, m);
                             temp.Hidden = true;
@@ -474,10 +467,8 @@ namespace osu.GameplayElements.Beatmaps
                         }
 
                         m = new MenuItem("Yesterday", 0);
-                        // The 23-hour lower bound overlaps the Today window, so a map modified
-                        // between 23 and 24 hours before midnight is listed under both Today and
-                        // Yesterday.
-                        foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s => DateTime.Today - s.DateModified < new TimeSpan(48, 0, 0) && DateTime.Today - s.DateModified > new TimeSpan(23, 0, 0)))
+                        // The 24-hour lower bound is where the Today window ends.
+                        foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s => DateTime.UtcNow - s.DateModified < new TimeSpan(48, 0, 0) && DateTime.UtcNow - s.DateModified >= new TimeSpan(24, 0, 0)))
                         {
                             MenuItem temp = new MenuItem(b, 1, m);
                             temp.Hidden = true;
@@ -496,7 +487,7 @@ namespace osu.GameplayElements.Beatmaps
 
                         // Spans of 2 up to 7 days. The 48-hour Yesterday limit ends exactly where
                         // this one starts.
-                        foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s => DateTime.Today - s.DateModified >= new TimeSpan(2, 0, 0, 0) && DateTime.Today - s.DateModified < new TimeSpan(7, 0, 0, 0)))
+                        foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s => DateTime.UtcNow - s.DateModified >= new TimeSpan(2, 0, 0, 0) && DateTime.UtcNow - s.DateModified < new TimeSpan(7, 0, 0, 0)))
                         {
                             MenuItem temp = new MenuItem(b, 1, m);
                             temp.Hidden = true;
@@ -519,7 +510,7 @@ namespace osu.GameplayElements.Beatmaps
                             // Month n covers 30*(n-1) to 30*n days, with a 7-day floor so Month 1
                             // starts at 7 days and does not overlap Last Week. Maps older than 150
                             // days fall into no heading.
-                            foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s2 => DateTime.Today - s2.DateModified >= new TimeSpan(7, 0, 0, 0) && DateTime.Today - s2.DateModified >= new TimeSpan(30 * (i - 1), 0, 0, 0) && DateTime.Today - s2.DateModified < new TimeSpan(30 * i, 0, 0, 0)))
+                            foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s2 => DateTime.UtcNow - s2.DateModified >= new TimeSpan(7, 0, 0, 0) && DateTime.UtcNow - s2.DateModified >= new TimeSpan(30 * (i - 1), 0, 0, 0) && DateTime.UtcNow - s2.DateModified < new TimeSpan(30 * i, 0, 0, 0)))
                             {
                                 MenuItem temp = new MenuItem(b, 1, m);
                                 temp.Hidden = true;
@@ -545,7 +536,7 @@ namespace osu.GameplayElements.Beatmaps
                             if (ReferenceEquals(b1, b2))
                                 return 0;
                             if (!b1.BeatmapPresent)
-                                return 1;
+                                return b2.BeatmapPresent ? 1 : 0;
                             if (!b2.BeatmapPresent)
                                 return -1;
 
@@ -577,7 +568,7 @@ namespace osu.GameplayElements.Beatmaps
                             if (ReferenceEquals(b1, b2))
                                 return 0;
                             if (!b1.BeatmapPresent)
-                                return 1;
+                                return b2.BeatmapPresent ? 1 : 0;
                             if (!b2.BeatmapPresent)
                                 return -1;
 
@@ -606,7 +597,7 @@ namespace osu.GameplayElements.Beatmaps
                             if (ReferenceEquals(b1, b2))
                                 return 0;
                             if (!b1.BeatmapPresent)
-                                return 1;
+                                return b2.BeatmapPresent ? 1 : 0;
                             if (!b2.BeatmapPresent)
                                 return -1;
 
