@@ -781,7 +781,7 @@ namespace osu.GameModes
 
 		private void StartRoulette()
 		{
-			if (BeatmapTreeManager.MenuItems.Count == 0)
+			if (!BeatmapTreeManager.MenuItems.Exists(m => m.Level == 0 || (m.Beatmap.BeatmapPresent && !m.Hidden)))
 			{
 				return;
 			}
@@ -1464,6 +1464,7 @@ namespace osu.GameModes
 				this.rankingModeButton.Text = "Local Ranking";
 				text = "Click the globe icon to go online!";
 				list = BeatmapManager.Current.Scores;
+				this.OnlineScoresPending = false;
 			}
 			if (this.ScorePage > 0 && this.OnlineScoreDisplay)
 			{
@@ -1670,6 +1671,7 @@ namespace osu.GameModes
 					// The download goes to the file name plus "_" so the existing file stays until
 					// the download finishes.
 					this.newBeatmapName = BeatmapManager.Current.Filename + "_";
+					this.updateBeatmap = BeatmapManager.Current;
 					FileNetRequest fileNetRequest = new FileNetRequest(BeatmapManager.Current.Filename + "_", "http://updates.example/web/maps/" + Path.GetFileName(BeatmapManager.Current.Filename));
 					fileNetRequest.onFinish += new FileNetRequest.RequestCompleteHandler(this.c_DownloadFileCompleted);
 					NetManager.AddRequest(fileNetRequest);
@@ -1697,19 +1699,19 @@ namespace osu.GameModes
 				{
 					'_'
 				}));
-				string beatmapChecksum = BeatmapManager.Current.BeatmapChecksum;
-				bool inFavouritesA = GameBase.FavouritesA.Contains(BeatmapManager.Current.BeatmapChecksum);
-				bool inFavouritesB = GameBase.FavouritesB.Contains(BeatmapManager.Current.BeatmapChecksum);
-				BeatmapManager.ProcessHeaders(BeatmapManager.Current);
+				string beatmapChecksum = this.updateBeatmap.BeatmapChecksum;
+				bool inFavouritesA = GameBase.FavouritesA.Contains(this.updateBeatmap.BeatmapChecksum);
+				bool inFavouritesB = GameBase.FavouritesB.Contains(this.updateBeatmap.BeatmapChecksum);
+				BeatmapManager.ProcessHeaders(this.updateBeatmap);
 				if (inFavouritesA)
 				{
 					GameBase.FavouritesA.Remove(beatmapChecksum);
-					GameBase.FavouritesA.Add(BeatmapManager.Current.BeatmapChecksum);
+					GameBase.FavouritesA.Add(this.updateBeatmap.BeatmapChecksum);
 				}
 				if (inFavouritesB)
 				{
 					GameBase.FavouritesB.Remove(beatmapChecksum);
-					GameBase.FavouritesB.Add(BeatmapManager.Current.BeatmapChecksum);
+					GameBase.FavouritesB.Add(this.updateBeatmap.BeatmapChecksum);
 				}
 				this.RefreshScores();
 				return;
@@ -2002,7 +2004,7 @@ namespace osu.GameModes
 			this.rankingModeButton.CurrentScale = 1.3f;
 			this.spriteManager.Add(this.rankingModeButton);
 			this.rankingDetails = new pSprite(GameBase.NormalFont, "", FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(5f, 78f), 1f, true, Color.White);
-			this.rankingModeButton.CurrentScale = 1.2f;
+			this.rankingDetails.CurrentScale = 1.2f;
 			this.spriteManager.Add(this.rankingDetails);
 			pSprite playfield = new pSprite(SkinManager.Load("playfield"), FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, Vector2.Zero, 0f, true, new Color(85, 143, 208));
 			this.spriteManager.Add(playfield);
@@ -2238,6 +2240,8 @@ namespace osu.GameModes
 		private osu.Graphics.Sprites.SpriteManager spriteManager;
 
 		private List<pSprite[]> Tabs;
+
+		private Beatmap updateBeatmap;
 
 		private pSprite userStats;
 
