@@ -231,6 +231,7 @@ namespace osu.Gameplay_Elements
             int firstObject = -1;
                 int lastObject = -1;
 
+            using (sr)
             while (!sr.EndOfStream)
             {
                 string line = sr.ReadLine().Trim();
@@ -255,15 +256,15 @@ namespace osu.Gameplay_Elements
                     val = line.Substring(line.IndexOf(':') + 1).Trim();
                 }
 
-                // An unknown section name throws inside Enum.Parse. The catch keeps the previous
-                // section, so that section's lines go on being read under its rules.
+                // An unknown section name throws inside Enum.Parse. The catch sets the section to
+                // Unknown, so its lines are skipped.
                 if (line[0] == '[')
                 {
                     try
                     {
                         section = (FileSection)Enum.Parse(typeof(FileSection), line.Trim(new char[] { '[', ']' }));
                     }
-                    catch { continue; }
+                    catch { section = FileSection.Unknown; continue; }
                     continue;
                 }
 

@@ -213,6 +213,7 @@ namespace osu.GameplayElements.Beatmaps
                         }
                         catch
                         {
+                            currentSection = FileSection.Unknown;
                             continue;
                         }
                     }
