@@ -71,7 +71,7 @@ namespace osu.Game_Modes
 
         bool searchMode;
 
-        TreeSortMode beforeSearch = TreeSortMode.All;
+        TreeSortMode beforeSearch = TreeSortMode.None;
 
         bool OnlineScoreDisplay;
         private bool PlayMode;
@@ -126,6 +126,7 @@ namespace osu.Game_Modes
         int openLevel;
 
         string newBeatmapName;
+        Beatmap updateBeatmap;
 
         static bool forceRefresh = false;
 
@@ -401,7 +402,7 @@ namespace osu.Game_Modes
 
             rankingDetails = new pSprite(GameBase.NormalFont, "",
                 FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(5, 78), 1.0F, true, Color.White);
-            rankingModeButton.CurrentScale = 1.2f;
+            rankingDetails.CurrentScale = 1.2f;
             spriteManager.Add(rankingDetails);
 
             pSprite mrField = new pSprite(SkinManager.Load("playfield"), FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, Vector2.Zero, 0F, true, new Color(85, 143, 208));
@@ -1054,13 +1055,13 @@ namespace osu.Game_Modes
 
         void GameBase_OnKeyRepeat(object sender, Keys k, bool first)
         {
-            if (k == Keys.Up)
+            if (k == Keys.Up && TreeManager.MenuItems.Count > 0)
             {
                 keyCache = 600;
                 hoverIndex = (TreeManager.MenuItems.Count + hoverIndex - 1) % TreeManager.MenuItems.Count;
                 HoverLoad();
             }
-            else if (k == Keys.Down)
+            else if (k == Keys.Down && TreeManager.MenuItems.Count > 0)
             {
                 keyCache = 600;
                 hoverIndex = (hoverIndex + 1) % TreeManager.MenuItems.Count;
@@ -1196,7 +1197,7 @@ namespace osu.Game_Modes
 
         private void StartRoulette()
         {
-            if (TreeManager.MenuItems.Count == 0)
+            if (!TreeManager.MenuItems.Exists(delegate(MenuItem m) { return m.Level == 0 || (m.Beatmap.BeatmapPresent && !m.Hidden); }))
                 return;
 
             if (rouletteActive)
@@ -1229,6 +1230,8 @@ namespace osu.Game_Modes
             GameBase.OnClick -= GameBase_OnClick;
 
             ConfigManager.sOnlineDefault = OnlineScoreDisplay;
+            if (BeatmapManager.Current != null)
+                BeatmapManager.Current.OnGotOnlineScores -= Current_OnGotOnlineScores;
 
             content.Unload();
             if(spriteManager != null)
@@ -1619,6 +1622,9 @@ namespace osu.Game_Modes
 
             ScorePage = 0;
 
+            if (BeatmapManager.Current != null)
+                BeatmapManager.Current.OnGotOnlineScores -= Current_OnGotOnlineScores;
+
             if (BeatmapManager.Current != null && OnlineScoresPending)
             {
                 OnlineScoresPending = false;
@@ -1693,6 +1699,7 @@ namespace osu.Game_Modes
             {
                 rankingDetails.Text = "Loading..";
                 BeatmapManager.Current.GetOnlineScores();
+                BeatmapManager.Current.OnGotOnlineScores -= Current_OnGotOnlineScores;
                 BeatmapManager.Current.OnGotOnlineScores += Current_OnGotOnlineScores;
             }
         }
@@ -1744,6 +1751,7 @@ namespace osu.Game_Modes
                 rankingModeButton.Text = "Local Ranking";
                 pages = "Click the globe icon to go online!";
                 sl = BeatmapManager.Current.Scores;
+                OnlineScoresPending = false;
             }
 
             if (ScorePage > 0 && OnlineScoreDisplay)
@@ -1971,6 +1979,7 @@ namespace osu.Game_Modes
             try
             {
                 newBeatmapName = BeatmapManager.Current.Filename + "_";
+                updateBeatmap = BeatmapManager.Current;
 
                 string url = "http://maps.example/web/maps/" + Path.GetFileName(BeatmapManager.Current.Filename);
 
@@ -1988,23 +1997,23 @@ namespace osu.Game_Modes
                 File.Delete(newBeatmapName.Trim('_'));
                 File.Move(newBeatmapName, newBeatmapName.Trim('_'));
 
-                string oldChecksum = BeatmapManager.Current.BeatmapChecksum;
+                string oldChecksum = updateBeatmap.BeatmapChecksum;
 
-                bool favouritedA = GameBase.FavouritesA.Contains(BeatmapManager.Current.BeatmapChecksum);
-                bool favouritedB = GameBase.FavouritesB.Contains(BeatmapManager.Current.BeatmapChecksum);
+                bool favouritedA = GameBase.FavouritesA.Contains(updateBeatmap.BeatmapChecksum);
+                bool favouritedB = GameBase.FavouritesB.Contains(updateBeatmap.BeatmapChecksum);
 
-                BeatmapManager.ProcessHeaders(BeatmapManager.Current);
+                BeatmapManager.ProcessHeaders(updateBeatmap);
 
                 if (favouritedA)
                 {
                     GameBase.FavouritesA.Remove(oldChecksum);
-                    GameBase.FavouritesA.Add(BeatmapManager.Current.BeatmapChecksum);
+                    GameBase.FavouritesA.Add(updateBeatmap.BeatmapChecksum);
                 }
 
                 if (favouritedB)
                 {
                     GameBase.FavouritesB.Remove(oldChecksum);
-                    GameBase.FavouritesB.Add(BeatmapManager.Current.BeatmapChecksum);
+                    GameBase.FavouritesB.Add(updateBeatmap.BeatmapChecksum);
                 }
 
                 RefreshScores();
