@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using osu.Audio;
+using osu.Configuration;
 using osu.GameModes;
 using osu.GameplayElements;
 using osu.GameplayElements.Beatmaps;
@@ -176,6 +180,98 @@ namespace osu.Tests
             }
             finally
             {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        [Fact]
+        public void RemovedStoryboardSpriteStaysOutWhenThePassStateChanges()
+        {
+            string folder = SelectMap("Story Song", "Normal", 7, STORY);
+            foreach (string image in new[] { "bg.png", "under.png", "fail.png", "pass.png", "over.png" })
+                TestData.WriteImage(Path.Combine(folder, image), 16, 16);
+            try
+            {
+                game.Do(() =>
+                {
+                    GameBase.ReplayMode = false;
+                    GameBase.Instance.ChangeMode(GameStates.Play);
+                });
+                GameHost.WaitFor(() => GameBase.GameState == GameStates.Play && HitObjectManager.eventManager != null);
+                EventManager events = game.Do(() => HitObjectManager.eventManager);
+                Event fail = game.Do(() => events.events.Find(e => e.Filename == "fail.png"));
+
+                At(100, 900, () =>
+                {
+                    events.Remove(fail);
+                    Player.Passing = false;
+                });
+                At(1000, 1500, () => Assert.DoesNotContain(fail.Sprite, events.spriteManager.spriteList));
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+    }
+
+    [Collection("Game")]
+    public class RatingTests : IClassFixture<ServerFixture>
+    {
+        private readonly GameHost game;
+
+        public RatingTests(GameHost game, ServerFixture server)
+        {
+            this.game = game;
+        }
+
+        private static string Check(string name, string password, string checksum)
+        {
+            using (WebClient web = new WebClient())
+                try
+                {
+                    return web.DownloadString("http://rating.example/rating/ingame-rate.php?u=" + Uri.EscapeDataString(name) +
+                                              "&p=" + Uri.EscapeDataString(password) + "&c=" + checksum);
+                }
+                catch (WebException)
+                {
+                    return "";
+                }
+        }
+
+        /// <summary>
+        /// Two players on one server, "tom" and "tom&jerry": the ranking screen checks and sends the rating as the second.
+        /// </summary>
+        [Fact]
+        public void RankingChecksAndSendsTheRatingAsTheLoggedInPlayer()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            string checksum = game.Do(() => BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Test Song").BeatmapChecksum);
+            Check("tom", "other", checksum);
+            try
+            {
+                game.Do(() =>
+                {
+                    ConfigManager.sUsername = "tom&jerry";
+                    ScoreManager.InitializeScoreManager();
+                    BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Test Song");
+                    Player.currentScore = new Score(checksum, "tom&jerry", 0, 0);
+                    Player.currentScore.pass = true;
+                    GameBase.ReplayMode = false;
+                });
+                game.ChangeModeAndWait(GameStates.Rank);
+                Ranking ranking = (Ranking)GameBase.running;
+                FieldInfo acceptRating = typeof(Ranking).GetField("acceptRating", BindingFlags.NonPublic | BindingFlags.Instance);
+                GameHost.WaitFor(() => (bool)acceptRating.GetValue(ranking), 10);
+
+                pSprite star = new pSprite((Texture2D)null, FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, Vector2.Zero);
+                star.TagNumeric = 7;
+                game.Do(() => typeof(Ranking).GetMethod("Ranking_OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ranking, new object[] { star, EventArgs.Empty }));
+                GameHost.WaitFor(() => Check("tom&jerry", ConfigManager.sPassword, checksum) == "no", 10);
+            }
+            finally
+            {
+                game.Do(() => ConfigManager.sUsername = "tester");
                 game.ChangeModeAndWait(GameStates.Menu);
             }
         }

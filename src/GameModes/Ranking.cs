@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Web;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -206,7 +207,7 @@ namespace osu.GameModes
 
                 if (ConfigManager.sUsername != "")
                 {
-                    string url = "http://rating.example/rating/ingame-rate.php?u=" + ConfigManager.sUsername + "&p=" + ConfigManager.sPassword + "&c=" + BeatmapManager.Current.BeatmapChecksum;
+                    string url = "http://rating.example/rating/ingame-rate.php?u=" + HttpUtility.UrlEncode(ConfigManager.sUsername) + "&p=" + HttpUtility.UrlEncode(ConfigManager.sPassword) + "&c=" + BeatmapManager.Current.BeatmapChecksum;
                     StringNetRequest w = new StringNetRequest(url);
                     w.onFinish += checkRatingAvailable;
                     NetManager.AddRequest(w);
@@ -994,8 +995,8 @@ namespace osu.GameModes
 
         private void Ranking_OnClick(object sender, EventArgs e)
         {
-            string url = "http://rating.example/rating/ingame-rate.php?u=" + ConfigManager.sUsername + "&p=" +
-                         ConfigManager.sPassword + "&c=" + BeatmapManager.Current.BeatmapChecksum + "&v=" +
+            string url = "http://rating.example/rating/ingame-rate.php?u=" + HttpUtility.UrlEncode(ConfigManager.sUsername) + "&p=" +
+                         HttpUtility.UrlEncode(ConfigManager.sPassword) + "&c=" + BeatmapManager.Current.BeatmapChecksum + "&v=" +
                          ((pSprite)sender).TagNumeric;
             StringNetRequest w = new StringNetRequest(url);
             w.onFinish += submitSuccess;

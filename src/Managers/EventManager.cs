@@ -249,10 +249,16 @@ namespace osu.Managers
                     eventBreaks.Remove((EventBreak) e);
                     break;
                 case EventTypes.Video:
-                    videoSprites.Remove((pVideo) e.Sprite);
+                    if (videoSprites.Remove((pVideo) e.Sprite))
+                        ((pVideo) e.Sprite).Dispose();
                     break;
                 case EventTypes.Sample:
+                    storyLayerSets[(int) e.Layer].Remove(e);
+                    AudioEngine.SampleCache.Remove(((EventSample) e).SampleCache);
                     eventSamples.Remove((EventSample) e);
+                    break;
+                case EventTypes.Sprite:
+                    storyLayerSets[(int) e.Layer].Remove(e);
                     break;
             }
         }
