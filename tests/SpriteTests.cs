@@ -1,6 +1,9 @@
+using System.IO;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using osu.Configuration;
 using osu.Graphics.Sprites;
+using osu.Managers;
 using Xunit;
 
 namespace osu.Tests
@@ -151,6 +154,57 @@ namespace osu.Tests
                     manager.Dispose();
                 }
             });
+        }
+
+        [Fact]
+        public void ManagerAlphaBelowOneKeepsASpriteWithoutFadeShownFrameAfterFrame()
+        {
+            game.Do(() =>
+            {
+                SpriteManager manager = new SpriteManager();
+                try
+                {
+                    manager.Alpha = 0.5f;
+                    pSprite p = new pSprite((Texture2D)null, FieldTypes.WindowNone, OriginTypes.TopLeft, ClockTypes.Game, Vector2.Zero, 0, true, Color.White);
+                    manager.Add(p);
+
+                    for (int i = 0; i < 10; i++)
+                        manager.Draw();
+
+                    Assert.True(p.IsVisible);
+                }
+                finally
+                {
+                    manager.Dispose();
+                }
+            });
+        }
+
+        [Fact]
+        public void SkinIniColourLineWithTooFewPartsIsSkippedAndTheRestLoads()
+        {
+            Directory.CreateDirectory(Path.Combine("Skins", "Short"));
+            File.WriteAllText(Path.Combine("Skins", "Short", "skin.ini"),
+                              "[Colours]\nCombo1: 255,128\nCombo2: 10,20,30\n[General]\nName: Short\n");
+            try
+            {
+                game.Do(() =>
+                {
+                    ConfigManager.sSkin = "Short";
+                    SkinManager.LoadSkin();
+                    Assert.Equal("Short", SkinManager.SkinName);
+                    Assert.Equal(new Color(10, 20, 30), SkinManager.Colours["Combo2"]);
+                });
+            }
+            finally
+            {
+                game.Do(() =>
+                {
+                    ConfigManager.sSkin = "Default";
+                    SkinManager.LoadSkin();
+                });
+                Directory.Delete(Path.Combine("Skins", "Short"), true);
+            }
         }
     }
 }

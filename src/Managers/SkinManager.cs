@@ -50,9 +50,9 @@ namespace osu.Managers
             // stops Load from searching the skin folder.
             if (Configuration.ConfigManager.sSkin != "Default" && File.Exists(Path.Combine("Skins", Configuration.ConfigManager.sSkin, "skin.ini")))
             {
-                StreamReader r = File.OpenText(Path.Combine("Skins", Configuration.ConfigManager.sSkin, "skin.ini"));
                 Section targetSection = Section.General;
 
+                using (StreamReader r = File.OpenText(Path.Combine("Skins", Configuration.ConfigManager.sSkin, "skin.ini")))
                 while (!r.EndOfStream)
                 {
                     string line = r.ReadLine();
@@ -104,7 +104,7 @@ namespace osu.Managers
 
                                 case "SliderBallFrames":
                                     // Convert.ToInt32 throws on a non-numeric value, which aborts
-                                    // the load with the reader still open.
+                                    // the load.
                                     SliderBallFrames = Convert.ToInt32(split[1].Trim());
                                     break;
                             }
@@ -114,14 +114,13 @@ namespace osu.Managers
                             switch (split[0].Trim())
                             {
                                 default:
-                                    Colours[split[0].Trim()] = new Color((byte)Convert.ToInt32(hex[0]), (byte)Convert.ToInt32(hex[1]), (byte)Convert.ToInt32(hex[2]));
+                                    if (hex.Length > 2)
+                                        Colours[split[0].Trim()] = new Color((byte)Convert.ToInt32(hex[0]), (byte)Convert.ToInt32(hex[1]), (byte)Convert.ToInt32(hex[2]));
                                     break;
                             }
                             break;
                     }
                 }
-
-                r.Close();
             }
             else
             {

@@ -333,13 +333,13 @@ namespace osu.Graphics.Sprites
                     // example, Blackness 0.5 gives 127, so a red of 200 becomes 73 and 100 becomes
                     // 0.
                     Byte blackness = (byte)(MathHelper.Clamp(Blackness,0,1) * 255);
-                    // Manager Alpha multiplies the sprite's own alpha. A=200 with Alpha 0.5 gives
-                    // 100.
+                    // Manager Alpha multiplies the sprite's own alpha when drawn; the sprite keeps
+                    // its own. A=200 with Alpha 0.5 draws at 100.
                     Byte alpha = (byte)(p.CurrentColour.A * Alpha);
                     p.CurrentColour = new Color((byte)Math.Max(0, p.StartColour.R - blackness),
                                                 (byte)Math.Max(0, p.StartColour.G - blackness),
                                                 (byte)Math.Max(0, p.StartColour.B - blackness),
-                                                alpha);
+                                                p.CurrentColour.A);
 
                     if (p.AlwaysDraw)
                     {
@@ -439,7 +439,7 @@ namespace osu.Graphics.Sprites
                         position.Y = (int)position.Y;
 
                     }
-                    if (usable && p.CurrentColour.A > 0)
+                    if (usable && alpha > 0)
                     {
                         p.IsVisible = true;
                         // Once a universal-focus sprite is hovered, only other CatchUniversal
@@ -559,7 +559,7 @@ namespace osu.Graphics.Sprites
                             GameBase.spriteBatch.Draw(p.Texture,
                                             position,
                                             new Rectangle(p.DrawLeft, p.DrawTop, p.DrawWidth, p.DrawHeight),
-                                            p.CurrentColour,
+                                            new Color(p.CurrentColour.R, p.CurrentColour.G, p.CurrentColour.B, alpha),
                                             p.CurrentRotation,
                                             origin,
                                             scaleVect,
@@ -572,7 +572,7 @@ namespace osu.Graphics.Sprites
                             GameBase.spriteBatch.DrawString(p.Font,
                                             p.Text,
                                             position,
-                                            p.CurrentColour,
+                                            new Color(p.CurrentColour.R, p.CurrentColour.G, p.CurrentColour.B, alpha),
                                             p.CurrentRotation,
                                             origin,
                                             scale,
