@@ -78,6 +78,7 @@ namespace osu.GameModes
         private int scorePreviousFrame;
         private pSprite skip;
         private VertexBuffer vb;
+        private VertexDeclaration vd;
         private bool flameFlash;
         private int flameFlashLast;
         private int lastFrame;
@@ -271,6 +272,7 @@ namespace osu.GameModes
                 vb = new VertexBuffer(GraphicsDevice,
                                       customvertex.SizeInBytes*6, ResourceUsage.WriteOnly);
                 vb.SetData(vertices);
+                vd = new VertexDeclaration(GraphicsDevice, customvertex.Elements);
             }
 
             #region Setup sprites
@@ -1077,6 +1079,8 @@ namespace osu.GameModes
             if (hitObjectManager != null) HitObjectManager.Dispose();
             if (eventManager != null) eventManager.Dispose();
             if (spriteManager != null) spriteManager.Dispose();
+            if (vb != null) vb.Dispose();
+            if (vd != null) vd.Dispose();
 
             GameBase.spriteManagerOverlay.RemoveTagged("play");
 
@@ -1791,9 +1795,7 @@ namespace osu.GameModes
                     foreach (EffectPass pass in fire.CurrentTechnique.Passes)
                     {
                         pass.Begin();
-                        GraphicsDevice.VertexDeclaration =
-                            new VertexDeclaration(GraphicsDevice,
-                                                  customvertex.Elements);
+                        GraphicsDevice.VertexDeclaration = vd;
                         GraphicsDevice.Vertices[0].
                             SetSource(vb, 0,
                                       customvertex.SizeInBytes);
@@ -1821,7 +1823,7 @@ namespace osu.GameModes
 
         private static void GameBase_OnMouseWheelUp(object sender, EventArgs e)
         {
-            AudioEngine.VolumeUniversal = Math.Min(100, AudioEngine.VolumeMusicRaw + 5);
+            AudioEngine.VolumeUniversal = Math.Min(100, AudioEngine.VolumeUniversal + 5);
         }
 
         private static void GameBase_OnKeyRepeat(object sender, Keys k, bool first)
@@ -1832,7 +1834,7 @@ namespace osu.GameModes
                     AudioEngine.VolumeUniversal = Math.Max(0, AudioEngine.VolumeUniversal - 5);
                     break;
                 case Keys.Up:
-                    AudioEngine.VolumeUniversal = Math.Min(100, AudioEngine.VolumeMusicRaw + 5);
+                    AudioEngine.VolumeUniversal = Math.Min(100, AudioEngine.VolumeUniversal + 5);
                     break;
             }
         }
@@ -2349,7 +2351,7 @@ namespace osu.GameModes
                                                                                      Default,
                                                                                  VertexElementUsage.
                                                                                      Position, 0),
-                                                               new VertexElement(0, 0,
+                                                               new VertexElement(0, 16,
                                                                                  VertexElementFormat.
                                                                                      Vector3,
                                                                                  VertexElementMethod.

@@ -635,7 +635,7 @@ namespace osu.Game_Modes
                     TogglePause();
             }
 
-            if (k == Keys.F && GameBase.ReplayMode)
+            if (k == Keys.F && GameBase.ReplayMode && !ModManager.CheckActive(currentScore.enabledMods, Mods.DoubleTime))
                 ToggleFF();
 
             if (k == Keys.Space)
@@ -1482,7 +1482,7 @@ namespace osu.Game_Modes
 
         void GameBase_OnMouseWheelUp(object sender, EventArgs e)
         {
-            AudioEngine.VolumeUniversal = Math.Min(100, AudioEngine.VolumeMusicRaw + 5);
+            AudioEngine.VolumeUniversal = Math.Min(100, AudioEngine.VolumeUniversal + 5);
         }
 
         void GameBase_OnKeyRepeat(object sender, Keys k, bool first)
@@ -1490,7 +1490,7 @@ namespace osu.Game_Modes
             switch (k)
             {
                 case Keys.Up:
-                    AudioEngine.VolumeUniversal = Math.Min(100, AudioEngine.VolumeMusicRaw + 5);
+                    AudioEngine.VolumeUniversal = Math.Min(100, AudioEngine.VolumeUniversal + 5);
                     break;
                 case Keys.Down:
                     AudioEngine.VolumeUniversal = Math.Max(0, AudioEngine.VolumeUniversal - 5);
@@ -1972,7 +1972,7 @@ namespace osu.Game_Modes
             internal static VertexElement[] Elements =
             {
                 new VertexElement(0, 0, VertexElementFormat.Vector4, VertexElementMethod.Default, VertexElementUsage.Position, 0),
-                new VertexElement(0, 0, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 0)
+                new VertexElement(0, 16, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 0)
             };
             /// <summary>
             /// 16 bytes of Vector4 plus 12 of Vector3. This must match the fields above.

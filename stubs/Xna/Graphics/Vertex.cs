@@ -13,6 +13,10 @@ namespace Microsoft.Xna.Framework.Graphics
         public VertexDeclaration(GraphicsDevice graphicsDevice, VertexElement[] elements)
         {
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
@@ -25,6 +29,10 @@ namespace Microsoft.Xna.Framework.Graphics
         }
 
         public void SetData<T>(T[] data) where T : struct
+        {
+        }
+
+        public void Dispose()
         {
         }
     }
