@@ -75,7 +75,7 @@ namespace osu.Chat
                         output += s[i];
                 }
 
-                if (Char.IsNumber(output[0])) output = 'u' + output;
+                if (output.Length == 0 || Char.IsNumber(output[0])) output = 'u' + output;
 
                 return output.Replace(" ", "_") + "-osu";
             }
@@ -380,25 +380,25 @@ namespace osu.Chat
                 irc.eventReceiving += new CommandReceived(IrcCommandReceived);
                 irc.eventTopicSet += new TopicSet(IrcTopicSet);
                 irc.eventTopicOwner += new TopicOwner(IrcTopicOwner);
-                irc.eventNamesList += new NamesList(IrcNamesList);
+                irc.eventNamesList += delegate(string c, string n) { GameBase.Form.BeginInvoke(new NamesList(IrcNamesList), c, n); };
                 irc.eventServerMessage += new ServerMessage(IrcServerMessage);
-                irc.eventJoin += new Join(IrcJoin);
-                irc.eventPart += new Part(IrcPart);
-                irc.eventNickChange += new NickChange(IrcNickChange);
-                irc.eventKick += new Kick(IrcKick);
-                irc.eventQuit += new Quit(IrcQuit);
-                irc.eventMessage += new osu.Online.Message(irc_eventMessage);
+                irc.eventJoin += delegate(string c, string u) { GameBase.Form.BeginInvoke(new Join(IrcJoin), c, u); };
+                irc.eventPart += delegate(string c, string u) { GameBase.Form.BeginInvoke(new Part(IrcPart), c, u); };
+                irc.eventNickChange += delegate(string o, string n) { GameBase.Form.BeginInvoke(new NickChange(IrcNickChange), o, n); };
+                irc.eventKick += delegate(string c, string k, string u, string m) { GameBase.Form.BeginInvoke(new Kick(IrcKick), c, k, u, m); };
+                irc.eventQuit += delegate(string u, string m) { GameBase.Form.BeginInvoke(new Quit(IrcQuit), u, m); };
+                irc.eventMessage += delegate(string c, string u, string m) { GameBase.Form.BeginInvoke(new osu.Online.Message(irc_eventMessage), c, u, m); };
 
                 IsConnected = true;
 
                 irc.Connect("irc.example", 6667); //use this to connect to server-side
                 Console.WriteLine("Lost connection.. Close and re-open to reconnect.");
-                Disconnected();
+                GameBase.Form.Invoke(new Action(Disconnected));
             }
             catch (Exception x)
             {
                 Console.WriteLine("IRC Exception - " + (x == null ? null : x.ToString()));
-                Disconnected();
+                GameBase.Form.Invoke(new Action(Disconnected));
             }
 
             IsConnected = false;
@@ -409,6 +409,7 @@ namespace osu.Chat
             if (channel == ChannelOsu)
             {
                 bool OsuStaff = Username.Contains("-osu");
+                bool self = Username.Replace("-osu", "") == ConfigManager.sUsername;
 
                 if (message.StartsWith("/me "))
                 {
@@ -439,7 +440,7 @@ namespace osu.Chat
                         length = 80;
 
                     Color colour = first ?
-                        (Username.Replace("-osu", "") == ConfigManager.sUsername ?
+                        (self ?
                             Color.White :
                             (OsuStaff ?
                                 Color.Orange :
@@ -793,9 +794,6 @@ namespace osu.Chat
                 ti.Focus();
 
             string sendText = ti.TextBox.Text;
-            sendText = sendText.Insert(ti.TextBox.SelectionStart, "|");
-            if (ti.TextBox.SelectedText != "")
-                sendText = sendText.Replace(ti.TextBox.SelectedText, '[' + ti.TextBox.SelectedText + ']');
 
             if (sendText != "" && Player.Playing && IsVisible)
             {
@@ -815,6 +813,10 @@ namespace osu.Chat
                 ti.TextBox.Text = sendText;
                 ti.TextBox.SelectionStart = ti.TextBox.Text.Length;
             }
+
+            sendText = sendText.Insert(ti.TextBox.SelectionStart, "|");
+            if (ti.TextBox.SelectedText != "")
+                sendText = sendText.Replace(ti.TextBox.SelectedText, '[' + ti.TextBox.SelectedText + ']');
 
             if (IsVisible)
                 sendLine.Text = '>' + (sendText.Length > 80 ? sendText.Remove(0, sendText.Length - 80) : sendText);
@@ -898,7 +900,11 @@ namespace osu.Chat
                 sendBuffer.Insert(historyCurrent, m);
             }
 
-            if (!IsConnected) messageBuffer.Add(new Message("You are not connected.", "", Color.Red));
+            if (!IsConnected)
+            {
+                messageBuffer.Add(new Message("You are not connected.", "", Color.Red));
+                return;
+            }
             if (m.StartsWith("/watch"))
             {
                 try 
@@ -922,7 +928,7 @@ namespace osu.Chat
 
         internal static void SetWatching(string s)
         {
-            SetWatchingRaw(UserToActual(s));
+            SetWatchingRaw(s == "" || s == "none" ? s : UserToIrc(s));
         }
         
         static bool watching = false;

@@ -61,7 +61,7 @@ namespace osu.Online
                     if (Array.IndexOf(ids, s[i]) >= 0)
                         h += s[i];
 
-                if (Char.IsNumber(h[0])) h = "u" + h;
+                if (h.Length == 0 || Char.IsNumber(h[0])) h = "u" + h;
                 return h.Replace(" ", "_") + "-osu";
             }
         }
@@ -361,22 +361,22 @@ namespace osu.Online
                 irc.eventReceiving += new CommandReceived(IrcCommandReceived);
                 irc.eventTopicSet += new TopicSet(IrcTopicSet);
                 irc.eventTopicOwner += new TopicOwner(IrcTopicOwner);
-                irc.eventNamesList += new NamesList(IrcNamesList);
+                irc.eventNamesList += (c, n) => GameBase.Form.BeginInvoke(new NamesList(IrcNamesList), c, n);
                 irc.eventServerMessage += new ServerMessage(IrcServerMessage);
-                irc.eventJoin += new Join(IrcJoin);
-                irc.eventPart += new Part(IrcPart);
-                irc.eventNickChange += new NickChange(IrcNickChange);
-                irc.eventKick += new Kick(IrcKick);
-                irc.eventQuit += new Quit(IrcQuit);
-                irc.eventMessage += new RecvMessage(irc_eventMessage);
+                irc.eventJoin += (c, u) => GameBase.Form.BeginInvoke(new Join(IrcJoin), c, u);
+                irc.eventPart += (c, u) => GameBase.Form.BeginInvoke(new Part(IrcPart), c, u);
+                irc.eventNickChange += (o, n) => GameBase.Form.BeginInvoke(new NickChange(IrcNickChange), o, n);
+                irc.eventKick += (c, k, u, m) => GameBase.Form.BeginInvoke(new Kick(IrcKick), c, k, u, m);
+                irc.eventQuit += (u, m) => GameBase.Form.BeginInvoke(new Quit(IrcQuit), u, m);
+                irc.eventMessage += (c, u, m) => GameBase.Form.BeginInvoke(new RecvMessage(irc_eventMessage), c, u, m);
                 IsConnected = true;
                 irc.Connect("irc.chat.example", 6667);
-                Disconnected();
+                GameBase.Form.Invoke(new Action(Disconnected));
             }
             catch (Exception ex)
             {
                 Console.WriteLine("IRC Exception - " + ex.ToString());
-                Disconnected();
+                GameBase.Form.Invoke(new Action(Disconnected));
             }
 
             IsConnected = false;
@@ -387,6 +387,7 @@ namespace osu.Online
             if (channel == "#osu")
             {
                 bool isBotPrefix = Username.Contains("-osu");
+                bool isSelf = Username.Replace("-osu", "") == ConfigManager.sUsername;
 
                 if (message.StartsWith("/me "))
                 {
@@ -421,7 +422,7 @@ namespace osu.Online
                     if (pos < 40) pos = 80;
                     if (!cont)
                         col = Color.TransparentWhite;
-                    else if (Username.Replace("-osu", "") == ConfigManager.sUsername)
+                    else if (isSelf)
                         col = Color.White;
                     else if (isBotPrefix)
                         col = Color.Orange;
@@ -852,6 +853,7 @@ namespace osu.Online
             if (!IsConnected)
             {
                 messageBuffer.Add(new Message("You are not connected.", "", Color.Red));
+                return;
             }
 
             if (m.StartsWith("/watch"))
