@@ -50,8 +50,10 @@ namespace osu.Tests
             int master = 0, music = 0, effect = 0, offset = 0;
             double mouse = 0;
             bool video = false;
+            string password = null;
             game.Do(() =>
             {
+                password = ConfigManager.sPassword;
                 master = ConfigManager.sVolumeUniversal;
                 music = ConfigManager.sVolumeMusic;
                 effect = ConfigManager.sVolumeEffect;
@@ -65,6 +67,7 @@ namespace osu.Tests
 
                 game.Do(() =>
                 {
+                    ConfigManager.sPassword = "se=cr=et";
                     ConfigManager.SaveConfig();
                     ConfigManager.sVolumeMusic = 5;
                     ConfigManager.sVideo = video;
@@ -78,10 +81,12 @@ namespace osu.Tests
                     Assert.Equal(1.5, ConfigManager.sMouseSpeed);
                     Assert.Equal(!video, ConfigManager.sVideo);
                     Assert.Equal("tester", ConfigManager.sUsername);
+                    Assert.Equal("se=cr=et", ConfigManager.sPassword);
                 });
             }
             finally
             {
+                game.Do(() => ConfigManager.sPassword = password);
                 SetOnOptionsScreen(master, music, effect, offset, mouse, video);
                 game.ChangeModeAndWait(GameStates.Menu);
                 game.Do(() => ConfigManager.SaveConfig());

@@ -263,10 +263,9 @@ namespace osu.Configuration
 
             while (!sr.EndOfStream)
             {
-                // Only the text between the first and second '=' is kept, so a value that itself
-                // contains '=' is cut short. Lines without '=' are skipped, and a repeated key
-                // keeps its last value.
-                string[] split = sr.ReadLine().Split('=');
+                // The key ends at the first '=', and the value is the rest of the line. Lines without
+                // '=' are skipped, and a repeated key keeps its last value.
+                string[] split = sr.ReadLine().Split(new char[] { '=' }, 2);
                 if (split.Length < 2)
                     continue;
                 Configuration[split[0].Trim()] = split[1].Trim();
