@@ -125,6 +125,7 @@ namespace osu.Online
 
                 int width = altTex.Width;
                 int height = altTex.Height;
+                altTex.Dispose();
 
                 int borderX = (128 - altTex.Width) / 2;
                 int borderY = (128 - altTex.Height) / 2;
@@ -158,11 +159,11 @@ namespace osu.Online
 
         private void wc_StatsReceived(string _result, Exception e)
         {
+            StatsLoading = false;
             if (e != null) return;
             try
             {
                 StatsLoaded = true;
-                StatsLoading = false;
 
                 if (Sprites != null)
                     Sprites[0].StartColour = Color.Black;
