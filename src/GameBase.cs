@@ -390,7 +390,7 @@ namespace osu
 
                     using (Microsoft.Win32.RegistryKey progKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(progId))
                     {
-                        if (progKey == null || progKey.OpenSubKey("shell\\open\\command").GetValue(string.Empty).ToString() != string.Format("\"{0}\" \"%1\"", executable))
+                        if (progKey == null || progKey.OpenSubKey("shell\\open\\command") == null || progKey.OpenSubKey("shell\\open\\command").GetValue(string.Empty).ToString() != string.Format("\"{0}\" \"%1\"", executable))
                         {
                             using (Microsoft.Win32.RegistryKey pKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(progId))
                             {
@@ -1418,6 +1418,7 @@ namespace osu
             if (newMode == GameState && !force)
                 return;
             GameQueuedState = newMode;
+            FadeOutComplete -= new EventHandler(ChangeModeCallback);
             FadeOutComplete += new EventHandler(ChangeModeCallback);
             FadeState = FadeStates.FadeOut;
         }
@@ -1483,7 +1484,7 @@ namespace osu
                     break;
                 case GameStates.Edit:
                     osu.Audio.AudioEngine.ResetMp3();
-                    foreach (pSprite p in GameBase.spriteManager.GetTagged("update"))
+                    foreach (pSprite p in GameBase.spriteManagerOverlay.GetTagged("update"))
                     {
                         p.FadeOut(200);
                         p.IsClickable = false;
@@ -1493,7 +1494,7 @@ namespace osu
                     break;
                 case GameStates.Play:
                     osu.Audio.AudioEngine.ResetMp3();
-                    foreach (pSprite p in GameBase.spriteManager.GetTagged("update"))
+                    foreach (pSprite p in GameBase.spriteManagerOverlay.GetTagged("update"))
                     {
                         p.FadeOut(200);
                         p.IsClickable = false;
@@ -1503,7 +1504,7 @@ namespace osu
                     break;
                 case GameStates.SelectPlay:
                     running = new SongSelectionMenu(this);
-                    foreach (pSprite p in GameBase.spriteManager.GetTagged("update"))
+                    foreach (pSprite p in GameBase.spriteManagerOverlay.GetTagged("update"))
                     {
                         p.Transformations.Add(new Transformation(TransformationType.Fade, 0, 40, GameBase.Time, GameBase.Time + 200));
                         p.IsClickable = true;
@@ -1512,7 +1513,7 @@ namespace osu
                     break;
                 case GameStates.SelectEdit:
                     running = new SongSelectionMenu(this);
-                    foreach (pSprite p in GameBase.spriteManager.GetTagged("update"))
+                    foreach (pSprite p in GameBase.spriteManagerOverlay.GetTagged("update"))
                     {
                         p.Transformations.Add(new Transformation(TransformationType.Fade, 0, 40, GameBase.Time, GameBase.Time + 200));
                         p.IsClickable = true;
@@ -1526,7 +1527,7 @@ namespace osu
                 case GameStates.Menu:
                     running = new osu.GameModes.Menu(this);
                     if (GameBase.spriteManager != null)
-                        foreach (pSprite p in GameBase.spriteManager.GetTagged("update"))
+                        foreach (pSprite p in GameBase.spriteManagerOverlay.GetTagged("update"))
                         {
                             p.Transformations.Add(new Transformation(TransformationType.Fade, 0, 40, GameBase.Time, GameBase.Time + 200));
                             p.IsClickable = true;

@@ -51,9 +51,10 @@ namespace osu.Helpers
 
         internal static string GetMd5(string path)
         {
+            Stream fileStream = null;
             try
             {
-                Stream fileStream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);              
+                fileStream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);              
                 byte[] hash = md5Hasher.ComputeHash(fileStream);
 
                 StringBuilder sb = new StringBuilder();
@@ -70,6 +71,8 @@ namespace osu.Helpers
             {
                 // Errors are returned as text beginning with "fail" instead of thrown, so callers
                 // must check the prefix.
+                if (fileStream != null)
+                    fileStream.Close();
                 return "fail" + e;
             }
         }

@@ -14,6 +14,8 @@ namespace osu.IPC
 
         public static void ChangeMode(IAsyncResult ar)
         {
+            tcp.EndAcceptSocket(ar).Close();
+
             //refresh song select if it's open
             if (GameBase.GameState == GameStates.SelectEdit || GameBase.GameState == GameStates.SelectPlay)
                 SongSelectionMenu.Refresh();
