@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -229,6 +230,91 @@ namespace osu.Tests
             Score missing = new Score(game.Do(() => BeatmapManager.BeatmapAvailable.Find(b => b.Title == "Test Song").BeatmapChecksum), "nobody", 0, 0);
             FetchReplay(missing);
             Assert.Null(missing.replay);
+
+            Exception uploadError = null;
+            bool uploaded = false;
+            FileUploadNetRequest upload = new FileUploadNetRequest(new byte[] { 1 }, "http://game.example/web/osu-missing.php", b => "--" + b + "\r\n");
+            upload.onFinish += (r, e) =>
+            {
+                uploadError = e;
+                uploaded = true;
+            };
+            NetManager.AddRequest(upload);
+            GameHost.WaitFor(() => uploaded, 10);
+            Assert.IsType<WebException>(uploadError);
+
+            User user = new User("tester-osu");
+            typeof(User).GetField("StatsLoading", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(user, true);
+            typeof(User).GetMethod("wc_StatsReceived", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(user, new object[] { null, new WebException("refused") });
+            Assert.True(user.PullStats(true));
+        }
+
+        private static List<User> ChatNames()
+        {
+            return (List<User>)typeof(ChatEngine).GetField("Names", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>
+        /// Connects the game's chat if it is not, and waits until it lists itself in #osu.
+        /// </summary>
+        private void JoinGameChat()
+        {
+            game.Do(() => ChatEngine.fullyDisplayed = true);
+            GameHost.WaitFor(() => game.Do(() =>
+            {
+                if (!ChatEngine.IsConnected)
+                    ChatEngine.Connect();
+                else if (!ChatNames().Contains(new User("tester-osu")))
+                    ChatEngine.irc.JoinChannels();
+                return ChatNames().Contains(new User("tester-osu"));
+            }), 10);
+        }
+
+        private static ChatClient JoinAs(string nick)
+        {
+            ChatClient c = new ChatClient(nick, 6667);
+            c.Expect(l => l.StartsWith("server ") && l.Contains(" 001 "));
+            c.Irc.JoinChannels();
+            c.Expect(l => l.StartsWith("names #osu "));
+            return c;
+        }
+
+        [Fact]
+        public void ChatEventsChangeTheGamesUserListOnlyBetweenItsFrames()
+        {
+            JoinGameChat();
+            ChatClient zed = null;
+            bool listedDuringFrame = game.Do(() =>
+            {
+                zed = JoinAs("zed-osu");
+                Thread.Sleep(500);
+                return ChatNames().Contains(new User("zed-osu"));
+            });
+            Assert.False(listedDuringFrame);
+            GameHost.WaitFor(() => game.Do(() => ChatNames().Contains(new User("zed-osu"))), 10);
+            zed.Irc.SendMessage("#osu", "/quit");
+            zed.Expect("closed");
+        }
+
+        [Fact]
+        public void WatchCommandWithAPlayersNameJoinsTheirReplayChannel()
+        {
+            JoinGameChat();
+            ChatClient player = JoinAs("Some_Player-osu");
+            player.Irc.Join("#Some_Player-osu-r");
+            player.Expect(l => l.StartsWith("names #Some_Player-osu-r "));
+            GameHost.WaitFor(() => game.Do(() => ChatNames().Contains(new User("Some_Player-osu"))), 10);
+            try
+            {
+                game.Do(() => ChatEngine.SendMessage("/watch Some Player", false));
+                player.Expect("join #Some_Player-osu-r tester-osu");
+            }
+            finally
+            {
+                game.Do(() => ChatEngine.SetWatching(""));
+                player.Irc.SendMessage("#osu", "/quit");
+                player.Expect("closed");
+            }
         }
 
         /// <summary>
