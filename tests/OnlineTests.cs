@@ -16,6 +16,7 @@ using osu.GameplayElements;
 using osu.GameplayElements.Beatmaps;
 using osu.GameplayElements.Scoring;
 using osu.Graphics.Sprites;
+using osu.IPC;
 using osu.Online;
 using Server;
 using Xunit;
@@ -315,6 +316,28 @@ namespace osu.Tests
                 player.Irc.SendMessage("#osu", "/quit");
                 player.Expect("closed");
             }
+        }
+
+        [Fact]
+        public void SignalFromAnotherInstanceChangesModeBetweenGameFrames()
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            if (CommManager.tcp == null)
+            {
+                CommManager.tcp = new TcpListener(IPAddress.Loopback, 0);
+                CommManager.tcp.Start();
+                CommManager.tcp.BeginAcceptSocket(CommManager.ChangeMode, null);
+            }
+            bool changedDuringFrame = game.Do(() =>
+            {
+                using (TcpClient client = new TcpClient())
+                    client.Connect((IPEndPoint)CommManager.tcp.LocalEndpoint);
+                Thread.Sleep(500);
+                return GameBase.FadeState != GameBase.FadeStates.Idle;
+            });
+            Assert.False(changedDuringFrame);
+            GameHost.WaitFor(() => GameBase.GameState == GameStates.SelectPlay && GameBase.FadeState == GameBase.FadeStates.Idle);
+            game.ChangeModeAndWait(GameStates.Menu);
         }
 
         /// <summary>

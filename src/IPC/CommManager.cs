@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Remoting.Lifetime;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using osu.GameModes;
 
 namespace osu.IPC
@@ -16,12 +17,16 @@ namespace osu.IPC
         {
             tcp.EndAcceptSocket(ar).Close();
 
-            //refresh song select if it's open
-            if (GameBase.GameState == GameStates.SelectEdit || GameBase.GameState == GameStates.SelectPlay)
-                SongSelectionMenu.Refresh();
-            //otherwise change mode to song select
-            else if (GameBase.Instance != null)
-                GameBase.Instance.ChangeMode(GameStates.SelectPlay);
+            if (GameBase.Form != null)
+                GameBase.Form.BeginInvoke((MethodInvoker)delegate
+                {
+                    //refresh song select if it's open
+                    if (GameBase.GameState == GameStates.SelectEdit || GameBase.GameState == GameStates.SelectPlay)
+                        SongSelectionMenu.Refresh();
+                    //otherwise change mode to song select
+                    else if (GameBase.Instance != null)
+                        GameBase.Instance.ChangeMode(GameStates.SelectPlay);
+                });
 
             // Accepting again keeps the listener answering later signals. Each callback handles
             // only one signal.
