@@ -125,10 +125,10 @@ namespace osu.Online
 
                 int width = altTex.Width;
                 int height = altTex.Height;
-                altTex.Dispose();
 
                 int borderX = (128 - altTex.Width) / 2;
                 int borderY = (128 - altTex.Height) / 2;
+                altTex.Dispose();
 
                 Color[] dimensions = new Color[16384]; //128x128 image
                 for (int u = 0; u < 128; u++)
