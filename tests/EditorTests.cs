@@ -73,6 +73,24 @@ namespace osu.Tests
             game.Do(() => AudioEngine.seekTo((time - ConfigManager.sOffset) / 1000f));
         }
 
+        /// <summary>
+        /// Writes an empty map with the given timing beside a silent audio of the given length and opens it in the editor.
+        /// </summary>
+        private Editor Edit(string title, string timingPoint, int seconds)
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            TestData.WriteMap(title, "Edit", seconds, TestData.Map(title, "Edit", "", timingPoint, ""));
+            game.Do(() =>
+            {
+                BeatmapManager.ProcessBeatmaps();
+                BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == title);
+            });
+            game.ChangeModeAndWait(GameStates.SelectEdit);
+            game.Do(() => GameBase.Instance.ChangeMode(GameStates.Edit));
+            GameHost.WaitFor(() => GameBase.GameState == GameStates.Edit && GameBase.FadeState == GameBase.FadeStates.Idle);
+            return game.Do(() => (Editor)GameBase.running);
+        }
+
         [Fact]
         public void PlacedObjectsAreSavedToAFileThatLoadsBackTheSame()
         {
@@ -135,6 +153,44 @@ namespace osu.Tests
 
                 Key(editor, Keys.Escape);
                 GameHost.WaitFor(() => GameBase.GameState == GameStates.SelectEdit && GameBase.FadeState == GameBase.FadeStates.Idle);
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        [Fact]
+        public void DragsAndClonesAreUndoneOneStepEach()
+        {
+            Editor editor = Edit("Undo Song", "1000,400,4,1,0", 8);
+            try
+            {
+                SeekTo(1800);
+                PointAt(128, 128);
+                Click(editor, false);
+                Key(editor, Keys.D1);
+                PointAt(128, 128);
+                Click(editor, false);
+                PointAt(128, 128);
+
+                game.Do(() => Call(editor, "Game1_OnDrag", null, EventArgs.Empty));
+                PointAt(192, 192);
+                game.Do(() => Call(editor, "Game1_OnDrag", null, EventArgs.Empty));
+                PointAt(-64, 192);
+                game.Do(() =>
+                {
+                    Call(editor, "Game1_OnEndDrag", null, EventArgs.Empty);
+                    Assert.Equal(new[] { "HitCircle 192,192 1800-1800 Normal Normal" }, HitObjectManager.hitObjects.ConvertAll(Describe));
+                    editor.Undo();
+                    Assert.Equal(new[] { "HitCircle 128,128 1800-1800 Normal Normal" }, HitObjectManager.hitObjects.ConvertAll(Describe));
+
+                    editor.SelectAll();
+                    editor.CloneSelection();
+                    Assert.Equal(2, HitObjectManager.hitObjects.Count);
+                    editor.Undo();
+                    Assert.Equal(new[] { "HitCircle 128,128 1800-1800 Normal Normal" }, HitObjectManager.hitObjects.ConvertAll(Describe));
+                });
             }
             finally
             {

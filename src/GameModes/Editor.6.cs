@@ -708,6 +708,8 @@ namespace osu.GameModes
             if (selectedObjects.Count < 1)
                 return;
 
+            UndoPush();
+
             List<HitObject> newSelection = new List<HitObject>();
 
 

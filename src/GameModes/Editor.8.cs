@@ -336,14 +336,13 @@ namespace osu.GameModes
             if ( bookmarkMenuActive )
                 return;
             
-            // The drag handler sets this flag when anything actually moves. If nothing moves,
-            // OnEndDrag discards the undo state pushed at drag start.
-            IsDragModified = false;
-
             // Capture is decided once, on the first drag event. Later events keep the same target
             // even if the mouse leaves that area.
             if ( !IsDragging )
             {
+                // The drag handler sets this flag when anything actually moves. If nothing moves,
+                // OnEndDrag discards the undo state pushed at drag start.
+                IsDragModified = false;
                 UndoPush();
                 IsDragging = true;
 
