@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using osu.Audio;
@@ -10,6 +12,8 @@ using osu.GameModes;
 using osu.GameplayElements.Beatmaps;
 using osu.GameplayElements.HitObjects;
 using Xunit;
+using ButtonState = Microsoft.Xna.Framework.Input.ButtonState;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
 
 namespace osu.Tests
 {
@@ -89,6 +93,23 @@ namespace osu.Tests
             game.Do(() => GameBase.Instance.ChangeMode(GameStates.Edit));
             GameHost.WaitFor(() => GameBase.GameState == GameStates.Edit && GameBase.FadeState == GameBase.FadeStates.Idle);
             return game.Do(() => (Editor)GameBase.running);
+        }
+
+        /// <summary>
+        /// Starts the job on the game thread, gives each modal dialog it opens the next answer, and waits for it to return.
+        /// </summary>
+        private void Answer(Action job, params DialogResult[] answers)
+        {
+            IAsyncResult done = GameBase.Form.BeginInvoke(job);
+            List<Form> answered = new List<Form>();
+            foreach (DialogResult answer in answers)
+            {
+                Form dialog = null;
+                GameHost.WaitFor(() => (dialog = game.Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && !answered.Contains(f)))) != null);
+                answered.Add(dialog);
+                game.Do(() => dialog.DialogResult = answer);
+            }
+            GameHost.WaitFor(() => done.IsCompleted);
         }
 
         [Fact]
@@ -194,6 +215,30 @@ namespace osu.Tests
             }
             finally
             {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        [Fact]
+        public void CancelledOpenAndSubmitGiveTheEditorItsInputBack()
+        {
+            Editor editor = Edit("Cancel Song", "1000,400,4,1,0", 8);
+            try
+            {
+                SeekTo(1800);
+                PointAt(128, 128);
+                Click(editor, false);
+
+                Answer(editor.Open, DialogResult.Cancel);
+                Assert.False(game.Do(() => GameBase.MenuActive));
+
+                game.Do(() => ConfigManager.sUsername = "");
+                Answer(editor.Submit, DialogResult.Cancel, DialogResult.OK);
+                Assert.False(game.Do(() => GameBase.MenuActive));
+            }
+            finally
+            {
+                game.Do(() => ConfigManager.sUsername = "tester");
                 game.ChangeModeAndWait(GameStates.Menu);
             }
         }

@@ -504,10 +504,12 @@ namespace osu.GameModes
             if ( mouseCircle != null )
                 HitObjectManager.Remove( mouseCircle, false );
 
-            // If the user cancels the save prompt, the editor stays on the current map with
-            // MenuActive still set.
+            // If the user cancels the save prompt, the editor stays on the current map.
             if ( !HitObjectManager.SaveFile( true, false, false ) )
+            {
+                GameBase.MenuActive = false;
                 return;
+            }
 
             OpenDialog openDialog = new OpenDialog();
             if ( openDialog.ShowDialog( GameBase.Form ) == System.Windows.Forms.DialogResult.OK )
@@ -552,7 +554,7 @@ namespace osu.GameModes
                 if ( ConfigManager.sUsername == "" )
                 {
                     System.Windows.Forms.MessageBox.Show( GameBase.Form, "You must be logged in to submit a beatmap" );
-                    // Returns with MenuActive still true.
+                    GameBase.MenuActive = false;
                     return;
                 }
             }
