@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using osu.Audio;
 using osu.Configuration;
@@ -14,6 +16,7 @@ using osu.GameplayElements.HitObjects;
 using Xunit;
 using ButtonState = Microsoft.Xna.Framework.Input.ButtonState;
 using Keys = Microsoft.Xna.Framework.Input.Keys;
+using Rectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace osu.Tests
 {
@@ -239,6 +242,51 @@ namespace osu.Tests
             finally
             {
                 game.Do(() => ConfigManager.sUsername = "tester");
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        /// <summary>
+        /// Zoomed in, far from the start of a map with no timing, the ticks drawn along the timeline's bottom row
+        /// must sit at the multiples of the editor's 250 ms spacing (the centre marker's columns aside).
+        /// </summary>
+        [Fact]
+        public void TimelineTicksOfAnUntimedMapLieOnMultiplesOfTheirSpacing()
+        {
+            Editor editor = Edit("Untimed Song", "", 40);
+            try
+            {
+                SeekTo(32000);
+                game.Do(() =>
+                {
+                    for (int i = 0; i < 10; i++)
+                        Call(editor, "timelinePlus_OnClick", null, EventArgs.Empty);
+                });
+                PointAt(256, 192);
+                game.Do(() =>
+                {
+                    GraphicsDevice device = GameBase.graphics.GraphicsDevice;
+                    device.Clear(Microsoft.Xna.Framework.Graphics.Color.Black);
+                    Call(editor, "DrawTimeline");
+                    Bitmap frame = (Bitmap)typeof(GraphicsDevice).GetField("backBuffer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+                    Rectangle timeline = (Rectangle)typeof(Editor).GetProperty("TimelineRectangle", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor, null);
+                    int centre = timeline.Left + timeline.Width / 2;
+                    List<int> drawn = new List<int>();
+                    for (int x = timeline.Left + 1; x < timeline.Right - 1; x++)
+                        if (Math.Abs(x - centre) > 1 && frame.GetPixel(x, timeline.Bottom - 2).ToArgb() != System.Drawing.Color.Black.ToArgb())
+                            drawn.Add(x);
+                    List<int> expected = new List<int>();
+                    for (int t = (int)Call(editor, "TimelinePosToTime", timeline.Left + 1) / 250 * 250 + 250; t < (int)Call(editor, "TimelinePosToTime", timeline.Right - 1); t += 250)
+                    {
+                        int x = (int)Call(editor, "TimeToTimelinePos", (double)t);
+                        if (Math.Abs(x - centre) > 1)
+                            expected.Add(x);
+                    }
+                    Assert.Equal(expected, drawn);
+                });
+            }
+            finally
+            {
                 game.ChangeModeAndWait(GameStates.Menu);
             }
         }

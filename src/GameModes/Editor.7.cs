@@ -83,7 +83,7 @@ namespace osu.GameModes
             if (AudioEngine.beatSync)
                 firstTick = (((int)((TimelineLeftBound - AudioEngine.beatOffset) / AudioEngine.beatLength)) * AudioEngine.beatLength + AudioEngine.beatOffset);
             else
-                firstTick = TimelineLeftBound / TickSpacing + TickSpacing;
+                firstTick = (int)(TimelineLeftBound / TickSpacing) * TickSpacing;
 
             // In the timing menu, ticks more than 50 ms before the offset of the governing timing
             // point are skipped.
