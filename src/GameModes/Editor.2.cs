@@ -717,14 +717,14 @@ namespace osu.GameModes
             HitObjectManager.Update();
 
             // Beat index inside the bar. Before beatOffset the integer remainder is zero or
-            // negative, and adding 3 maps it into range only for four beats per bar. For example,
-            // -1 becomes 2. A remainder of 0 becomes 3.
+            // negative, and adding one less than the beats per bar maps it into range. For
+            // example, in four beats per bar -1 becomes 2. A remainder of 0 becomes 3.
             currBeat = (int)((AudioEngine.Time - AudioEngine.beatOffset) / AudioEngine.beatLength) % (int)AudioEngine.timeSignature;
             currBeatTotal = (int)Math.Floor((AudioEngine.Time - AudioEngine.beatOffset) / AudioEngine.beatLength);
             currStanza = (int)((AudioEngine.Time - AudioEngine.beatOffset) / AudioEngine.beatLength) / (int)AudioEngine.timeSignature;
             if ((AudioEngine.Time - AudioEngine.beatOffset) < 0)
             {
-                currBeat = 3 + currBeat;
+                currBeat = (int)AudioEngine.timeSignature - 1 + currBeat;
                 currStanza--;
             }
 

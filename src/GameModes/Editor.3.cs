@@ -338,7 +338,7 @@ namespace osu.GameModes
 
                 currentBeat *= sliderMultiplier;
                 currentBeat %= lineSize * 2;
-                while (currentBeat < 0) { currentBeat += lineSize; }
+                while (currentBeat < 0) { currentBeat += lineSize * 2; }
                 // Values in the second half of the 2*lineSize period are mirrored, so the dot runs
                 // back toward the start instead of jumping there.
                 if (currentBeat >= lineSize) { currentBeat = (lineSize * 2 - currentBeat); }
@@ -567,13 +567,12 @@ namespace osu.GameModes
             double offset = AudioEngine.beatOffsetAt(time);
             double beatLength = AudioEngine.beatLengthAt(time) / beatSnapDivisor;
 
-            int beat1 = (int)((time - offset) / beatLength);
+            int beat1 = (int)Math.Floor((time - offset) / beatLength);
 
             double closerBeat = beat1 * beatLength + offset;
             double furtherBeat = (beat1 + 1) * beatLength + offset;
 
-            // A tie goes to the later beat, because the comparison is strict. A time before the
-            // offset truncates beat1 toward zero, so closerBeat can land after the time.
+            // A tie goes to the later beat, because the comparison is strict.
             if (time - closerBeat < furtherBeat - time)
             {
                 return (int)closerBeat;

@@ -29,9 +29,8 @@ namespace osu.Game_Modes.Editor_Forms
 
         private void buttonOk_Click(object sender, EventArgs e)
         {
-            // Starts a new process by a relative name, resolved from the working directory, then
-            // closes this window.
-            Process.Start("osu!.exe");
+            // Starts the game again from its own path, then closes this window.
+            Process.Start(Application.ExecutablePath);
             Close();
         }
 
