@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Drawing;
+using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using osu.Audio;
 using osu.Configuration;
@@ -10,6 +14,9 @@ using osu.GameModes;
 using osu.GameplayElements.Beatmaps;
 using osu.GameplayElements.HitObjects;
 using Xunit;
+using ButtonState = Microsoft.Xna.Framework.Input.ButtonState;
+using Keys = Microsoft.Xna.Framework.Input.Keys;
+using Rectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace osu.Tests
 {
@@ -71,6 +78,41 @@ namespace osu.Tests
         private void SeekTo(int time)
         {
             game.Do(() => AudioEngine.seekTo((time - ConfigManager.sOffset) / 1000f));
+        }
+
+        /// <summary>
+        /// Writes an empty map with the given timing beside a silent audio of the given length and opens it in the editor.
+        /// </summary>
+        private Editor Edit(string title, string timingPoint, int seconds)
+        {
+            game.ChangeModeAndWait(GameStates.Menu);
+            TestData.WriteMap(title, "Edit", seconds, TestData.Map(title, "Edit", "", timingPoint, ""));
+            game.Do(() =>
+            {
+                BeatmapManager.ProcessBeatmaps();
+                BeatmapManager.Current = BeatmapManager.BeatmapAvailable.Find(b => b.Title == title);
+            });
+            game.ChangeModeAndWait(GameStates.SelectEdit);
+            game.Do(() => GameBase.Instance.ChangeMode(GameStates.Edit));
+            GameHost.WaitFor(() => GameBase.GameState == GameStates.Edit && GameBase.FadeState == GameBase.FadeStates.Idle);
+            return game.Do(() => (Editor)GameBase.running);
+        }
+
+        /// <summary>
+        /// Starts the job on the game thread, gives each modal dialog it opens the next answer, and waits for it to return.
+        /// </summary>
+        private void Answer(Action job, params DialogResult[] answers)
+        {
+            IAsyncResult done = GameBase.Form.BeginInvoke(job);
+            List<Form> answered = new List<Form>();
+            foreach (DialogResult answer in answers)
+            {
+                Form dialog = null;
+                GameHost.WaitFor(() => (dialog = game.Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && !answered.Contains(f)))) != null);
+                answered.Add(dialog);
+                game.Do(() => dialog.DialogResult = answer);
+            }
+            GameHost.WaitFor(() => done.IsCompleted);
         }
 
         [Fact]
@@ -135,6 +177,113 @@ namespace osu.Tests
 
                 Key(editor, Keys.Escape);
                 GameHost.WaitFor(() => GameBase.GameState == GameStates.SelectEdit && GameBase.FadeState == GameBase.FadeStates.Idle);
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        [Fact]
+        public void DragsAndClonesAreUndoneOneStepEach()
+        {
+            Editor editor = Edit("Undo Song", "1000,400,4,1,0", 8);
+            try
+            {
+                SeekTo(1800);
+                PointAt(128, 128);
+                Click(editor, false);
+                Key(editor, Keys.D1);
+                PointAt(128, 128);
+                Click(editor, false);
+                PointAt(128, 128);
+
+                game.Do(() => Call(editor, "Game1_OnDrag", null, EventArgs.Empty));
+                PointAt(192, 192);
+                game.Do(() => Call(editor, "Game1_OnDrag", null, EventArgs.Empty));
+                PointAt(-64, 192);
+                game.Do(() =>
+                {
+                    Call(editor, "Game1_OnEndDrag", null, EventArgs.Empty);
+                    Assert.Equal(new[] { "HitCircle 192,192 1800-1800 Normal Normal" }, HitObjectManager.hitObjects.ConvertAll(Describe));
+                    editor.Undo();
+                    Assert.Equal(new[] { "HitCircle 128,128 1800-1800 Normal Normal" }, HitObjectManager.hitObjects.ConvertAll(Describe));
+
+                    editor.SelectAll();
+                    editor.CloneSelection();
+                    Assert.Equal(2, HitObjectManager.hitObjects.Count);
+                    editor.Undo();
+                    Assert.Equal(new[] { "HitCircle 128,128 1800-1800 Normal Normal" }, HitObjectManager.hitObjects.ConvertAll(Describe));
+                });
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        [Fact]
+        public void CancelledOpenAndSubmitGiveTheEditorItsInputBack()
+        {
+            Editor editor = Edit("Cancel Song", "1000,400,4,1,0", 8);
+            try
+            {
+                SeekTo(1800);
+                PointAt(128, 128);
+                Click(editor, false);
+
+                Answer(editor.Open, DialogResult.Cancel);
+                Assert.False(game.Do(() => GameBase.MenuActive));
+
+                game.Do(() => ConfigManager.sUsername = "");
+                Answer(editor.Submit, DialogResult.Cancel, DialogResult.OK);
+                Assert.False(game.Do(() => GameBase.MenuActive));
+            }
+            finally
+            {
+                game.Do(() => ConfigManager.sUsername = "tester");
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        /// <summary>
+        /// Zoomed in, far from the start of a map with no timing, the ticks drawn along the timeline's bottom row
+        /// must sit at the multiples of the editor's 250 ms spacing (the centre marker's columns aside).
+        /// </summary>
+        [Fact]
+        public void TimelineTicksOfAnUntimedMapLieOnMultiplesOfTheirSpacing()
+        {
+            Editor editor = Edit("Untimed Song", "", 40);
+            try
+            {
+                SeekTo(32000);
+                game.Do(() =>
+                {
+                    for (int i = 0; i < 10; i++)
+                        Call(editor, "timelinePlus_OnClick", null, EventArgs.Empty);
+                });
+                PointAt(256, 192);
+                game.Do(() =>
+                {
+                    GraphicsDevice device = GameBase.graphics.GraphicsDevice;
+                    device.Clear(Microsoft.Xna.Framework.Graphics.Color.Black);
+                    Call(editor, "DrawTimeline");
+                    Bitmap frame = (Bitmap)typeof(GraphicsDevice).GetField("backBuffer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+                    Rectangle timeline = (Rectangle)typeof(Editor).GetProperty("TimelineRectangle", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor, null);
+                    int centre = timeline.Left + timeline.Width / 2;
+                    List<int> drawn = new List<int>();
+                    for (int x = timeline.Left + 1; x < timeline.Right - 1; x++)
+                        if (Math.Abs(x - centre) > 1 && frame.GetPixel(x, timeline.Bottom - 2).ToArgb() != System.Drawing.Color.Black.ToArgb())
+                            drawn.Add(x);
+                    List<int> expected = new List<int>();
+                    for (int t = (int)Call(editor, "TimelinePosToTime", timeline.Left + 1) / 250 * 250 + 250; t < (int)Call(editor, "TimelinePosToTime", timeline.Right - 1); t += 250)
+                    {
+                        int x = (int)Call(editor, "TimeToTimelinePos", (double)t);
+                        if (Math.Abs(x - centre) > 1)
+                            expected.Add(x);
+                    }
+                    Assert.Equal(expected, drawn);
+                });
             }
             finally
             {

@@ -336,14 +336,13 @@ namespace osu.GameModes
             if ( bookmarkMenuActive )
                 return;
             
-            // The drag handler sets this flag when anything actually moves. If nothing moves,
-            // OnEndDrag discards the undo state pushed at drag start.
-            IsDragModified = false;
-
             // Capture is decided once, on the first drag event. Later events keep the same target
             // even if the mouse leaves that area.
             if ( !IsDragging )
             {
+                // The drag handler sets this flag when anything actually moves. If nothing moves,
+                // OnEndDrag discards the undo state pushed at drag start.
+                IsDragModified = false;
                 UndoPush();
                 IsDragging = true;
 
@@ -505,10 +504,12 @@ namespace osu.GameModes
             if ( mouseCircle != null )
                 HitObjectManager.Remove( mouseCircle, false );
 
-            // If the user cancels the save prompt, the editor stays on the current map with
-            // MenuActive still set.
+            // If the user cancels the save prompt, the editor stays on the current map.
             if ( !HitObjectManager.SaveFile( true, false, false ) )
+            {
+                GameBase.MenuActive = false;
                 return;
+            }
 
             OpenDialog openDialog = new OpenDialog();
             if ( openDialog.ShowDialog( GameBase.Form ) == System.Windows.Forms.DialogResult.OK )
@@ -553,7 +554,7 @@ namespace osu.GameModes
                 if ( ConfigManager.sUsername == "" )
                 {
                     System.Windows.Forms.MessageBox.Show( GameBase.Form, "You must be logged in to submit a beatmap" );
-                    // Returns with MenuActive still true.
+                    GameBase.MenuActive = false;
                     return;
                 }
             }
