@@ -69,7 +69,7 @@ namespace osu.Tests
         }
 
         [Fact]
-        public void RandomAfterASearchWithNoMatchesDoesNotSpin()
+        public void RandomWithASearchThatMatchesNothingDoesNotSpin()
         {
             OnSongSelection(screen =>
             {
@@ -83,6 +83,15 @@ namespace osu.Tests
                     return active;
                 });
                 Assert.False(spinning);
+
+                game.Do(() =>
+                {
+                    Call(screen, "GameBase_OnKeyRepeat", null, Keys.Escape, true);
+                    Call(screen, "buttonRandom_OnClick", null, null);
+                    foreach (Keys k in new[] { Keys.Z, Keys.Q, Keys.X })
+                        Call(screen, "GameBase_OnKeyRepeat", null, k, true);
+                });
+                Assert.True(GameBase.Form.BeginInvoke(new System.Action(() => { })).AsyncWaitHandle.WaitOne(5000));
             });
         }
 

@@ -919,8 +919,8 @@ namespace osu.GameModes
 			// Roulette: each step waits rouletteSpeed frames, then advances one row and multiplies
 			// the wait by 1.4. Starting at 0.0001, the wait goes past 20 after about 37 steps;
 			// from then it stops once a random 20 to 49 falls below the wait, and it always stops
-			// by about 50.
-			if (this.rouletteActive && this.rouletteCurrent++ > this.rouletteSpeed)
+			// by about 50. While no row can end a step (a search that matches nothing), it waits.
+			if (this.rouletteActive && this.rouletteCurrent++ > this.rouletteSpeed && BeatmapTreeManager.MenuItems.Exists(m => m.Level == 0 || (m.Beatmap.BeatmapPresent && !m.Hidden)))
 			{
 				// Beatmap rows that are hidden or whose beatmap file is missing are skipped; group
 				// headers (level 0) always stop the search.

@@ -1318,7 +1318,7 @@ namespace osu.Game_Modes
 
             if (rouletteActive)
             {
-                if (rouletteCurrent++ > rouletteSpeed)
+                if (rouletteCurrent++ > rouletteSpeed && TreeManager.MenuItems.Exists(delegate(MenuItem m) { return m.Level == 0 || (m.Beatmap.BeatmapPresent && !m.Hidden); }))
                 {
                     do
                     {
