@@ -130,21 +130,29 @@ namespace osu.Tests
             }
         }
 
-        [Fact]
-        public void BreakAndStoryboardLayersShowAtTheirTimes()
+        /// <summary>
+        /// Starts a play of the STORY map with its images written, and returns its event manager.
+        /// </summary>
+        private EventManager PlayStory()
         {
             string folder = SelectMap("Story Song", "Normal", 7, STORY);
             foreach (string image in new[] { "bg.png", "under.png", "fail.png", "pass.png", "over.png" })
                 TestData.WriteImage(Path.Combine(folder, image), 16, 16);
+            game.Do(() =>
+            {
+                GameBase.ReplayMode = false;
+                GameBase.Instance.ChangeMode(GameStates.Play);
+            });
+            GameHost.WaitFor(() => GameBase.GameState == GameStates.Play && HitObjectManager.eventManager != null);
+            return game.Do(() => HitObjectManager.eventManager);
+        }
+
+        [Fact]
+        public void BreakAndStoryboardLayersShowAtTheirTimes()
+        {
             try
             {
-                game.Do(() =>
-                {
-                    GameBase.ReplayMode = false;
-                    GameBase.Instance.ChangeMode(GameStates.Play);
-                });
-                GameHost.WaitFor(() => GameBase.GameState == GameStates.Play && HitObjectManager.eventManager != null);
-                EventManager events = game.Do(() => HitObjectManager.eventManager);
+                EventManager events = PlayStory();
                 Func<string, pSprite> sprite = name => events.events.Find(e => e.Filename == name).Sprite;
                 Func<string, bool> shown = name => sprite(name).IsVisible && events.spriteManager.spriteList.Contains(sprite(name));
 
@@ -187,18 +195,9 @@ namespace osu.Tests
         [Fact]
         public void RemovedStoryboardSpriteStaysOutWhenThePassStateChanges()
         {
-            string folder = SelectMap("Story Song", "Normal", 7, STORY);
-            foreach (string image in new[] { "bg.png", "under.png", "fail.png", "pass.png", "over.png" })
-                TestData.WriteImage(Path.Combine(folder, image), 16, 16);
             try
             {
-                game.Do(() =>
-                {
-                    GameBase.ReplayMode = false;
-                    GameBase.Instance.ChangeMode(GameStates.Play);
-                });
-                GameHost.WaitFor(() => GameBase.GameState == GameStates.Play && HitObjectManager.eventManager != null);
-                EventManager events = game.Do(() => HitObjectManager.eventManager);
+                EventManager events = PlayStory();
                 Event fail = game.Do(() => events.events.Find(e => e.Filename == "fail.png"));
 
                 At(100, 900, () =>
