@@ -1,6 +1,6 @@
 namespace osu
 {
-    internal class Class1
+    internal class AssemblyMarker
     {
     }
 }

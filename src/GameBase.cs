@@ -685,7 +685,7 @@ namespace osu
             }
             spriteManagerOverlay.Add(cursorTrail.ToArray());
 
-            asm = Assembly.GetAssembly((new Class1()).GetType());
+            asm = Assembly.GetAssembly((new AssemblyMarker()).GetType());
 
             if (ConfigManager.sFullscreen)
                 ToggleFullscreen();
