@@ -50,9 +50,9 @@ namespace osu.Online
 
             string boundary = "----------" + DateTime.Now.Ticks.ToString("x");
 
-            HttpWebRequest httpWebRequest2 = (HttpWebRequest)WebRequest.Create(m_url);
-            httpWebRequest2.ContentType = "multipart/form-data; boundary=" + boundary;
-            httpWebRequest2.Method = "POST";
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(m_url);
+            request.ContentType = "multipart/form-data; boundary=" + boundary;
+            request.Method = "POST";
 
             string h = m_createPostFunc(boundary);
 
@@ -61,9 +61,9 @@ namespace osu.Online
 
             // Must equal the exact bytes written below, or the request stream rejects the write or
             // the close.
-            httpWebRequest2.ContentLength = hbuff.Length + m_buffer.Length + endbuff.Length;
+            request.ContentLength = hbuff.Length + m_buffer.Length + endbuff.Length;
 
-            Stream requestStream = httpWebRequest2.GetRequestStream();
+            Stream requestStream = request.GetRequestStream();
 
             requestStream.Write(hbuff, 0, hbuff.Length);
 
@@ -77,7 +77,7 @@ namespace osu.Online
                 requestStream.Write(m_buffer, written, bufferSize);
                 written += bufferSize;
                 if(onUpdate != null)
-                    onUpdate(Convert.ToDouble(hbuff.Length + written) / Convert.ToDouble(httpWebRequest2.ContentLength));
+                    onUpdate(Convert.ToDouble(hbuff.Length + written) / Convert.ToDouble(request.ContentLength));
             }
 
             while(written < m_buffer.Length);
@@ -86,7 +86,7 @@ namespace osu.Online
             requestStream.Close();
 
             string s;
-            using (WebResponse response = httpWebRequest2.GetResponse())
+            using (WebResponse response = request.GetResponse())
                 s = new StreamReader(response.GetResponseStream()).ReadToEnd();
             if(onFinish != null)
                 onFinish(s, null);
