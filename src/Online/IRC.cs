@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using osu.Constants;
 
 namespace osu.Online
 {
@@ -65,7 +66,7 @@ namespace osu.Online
         internal void JoinChannels()
         {
             if (registered)
-                Join("#osu");
+                Join(General.IRC_CHANNEL_OSU);
         }
 
         internal void Join(string chan)
@@ -154,9 +155,9 @@ namespace osu.Online
                     IrcNick = p[0];
                     registered = true;
                     Join(ChatEngine.ChannelReplay);
-                    Join("#global");
+                    Join(General.IRC_CHANNEL_GLOBAL);
                     if (ChatEngine.fullyDisplayed)
-                        Join("#osu");
+                        Join(General.IRC_CHANNEL_OSU);
                     if (eventServerMessage != null)
                         eventServerMessage(line);
                     break;
