@@ -655,13 +655,13 @@ namespace osu
             JapaneseFont = content.Load<SpriteFont>("japanesefont");
             HitCircleFont = content.Load<SpriteFont>("HitCircleFont");
 
-            toolTip = new osu.Graphics.Sprites.pSprite(FixedFont, "testTip", FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(320, 320), 0.96f, true, Color.TransparentWhite, (object)"tooltip");
+            toolTip = new osu.Graphics.Sprites.pSprite(FixedFont, "testTip", FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(320, 320), 0.96f, true, Color.TransparentWhite, "tooltip");
             toolTip.CurrentScale = 0.9f;
-            toolTipBg = new osu.Graphics.Sprites.pSprite(GameBase.White, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(320, 320), 0.95f, true, new Color(0, 0, 0, 190), (object)"tooltip");
+            toolTipBg = new osu.Graphics.Sprites.pSprite(GameBase.White, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(320, 320), 0.95f, true, new Color(0, 0, 0, 190), "tooltip");
             toolTipBg.CurrentScale = 0.9f;
             toolTipBg.CurrentColour = Color.TransparentWhite;
             toolTipBg.UseVectorScale = true;
-            toolTipBg2 = new osu.Graphics.Sprites.pSprite(GameBase.White, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(320, 320), 0.94f, true, new Color(255, 255, 255, 170), (object)"tooltip");
+            toolTipBg2 = new osu.Graphics.Sprites.pSprite(GameBase.White, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(320, 320), 0.94f, true, new Color(255, 255, 255, 170), "tooltip");
             toolTipBg2.CurrentScale = 0.9f;
             toolTipBg2.CurrentColour = Color.TransparentWhite;
             toolTipBg2.UseVectorScale = true;
@@ -681,7 +681,7 @@ namespace osu
 
             for (int i = 0; i < 4; i++)
             {
-                cursorTrail.Add(new pSprite(content.Load<Texture2D>("cursortrail"), FieldTypes.WindowScaleOnly, OriginTypes.Centre, ClockTypes.Game, Vector2.Zero, 0.90f, true, new Color((byte)255, (byte)255, (byte)255, (byte)(255 * (1 - (float)i / 4))), (object)"mouse"));
+                cursorTrail.Add(new pSprite(content.Load<Texture2D>("cursortrail"), FieldTypes.WindowScaleOnly, OriginTypes.Centre, ClockTypes.Game, Vector2.Zero, 0.90f, true, new Color(255, 255, 255, (byte)(255 * (1 - (float)i / 4))), "mouse"));
             }
             spriteManagerOverlay.Add(cursorTrail.ToArray());
 
@@ -690,7 +690,7 @@ namespace osu
             if (ConfigManager.sFullscreen)
                 ToggleFullscreen();
 
-            mouseSpeed = (double)ConfigManager.sMouseSpeed;
+            mouseSpeed = ConfigManager.sMouseSpeed;
 
             PixelShaderVersion = graphics.GraphicsDevice.GraphicsDeviceCapabilities.PixelShaderVersion.Major;
 
@@ -736,9 +736,9 @@ namespace osu
                         GameBase.UpdateAvailable = true;
                         Console.WriteLine("update is available " + parts[1]);
 
-                        pSprite p = new pSprite(content.Load<Texture2D>("menu-button-background"), FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(-150, 460), 0.7f, true, Color.Black, (object)"update");
+                        pSprite p = new pSprite(content.Load<Texture2D>("menu-button-background"), FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(-150, 460), 0.7f, true, Color.Black, "update");
                         p.CurrentScale = 2;
-                        p.CurrentColour = new Color((byte)0, (byte)0, (byte)0, (byte)102);
+                        p.CurrentColour = new Color(0, 0, 0, 102);
                         p.MoveToRelative(new Vector2(0, -24), 1500);
                         Transformation t_hover = new Transformation(TransformationType.Fade, 0.4f, 1f, 0, 300);
                         t_hover.Easing = EasingTypes.Out;
@@ -748,7 +748,7 @@ namespace osu
                         p.HoverEffect = t_hover;
                         GameBase.spriteManagerOverlay.Add(p);
 
-                        p = new pSprite(GameBase.SmallFont, "A new version of osu! is available!  Please click here to update.", FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(320, 492), 0.9f, true, Color.White, (object)"update");
+                        p = new pSprite(GameBase.SmallFont, "A new version of osu! is available!  Please click here to update.", FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(320, 492), 0.9f, true, Color.White, "update");
                         p.CurrentScale = 1.4f;
                         p.MoveToRelative(new Vector2(0, -24), 1500);
                         t_hover = new Transformation(new Vector2(320, 492), new Vector2(320, 468), 0, 200);
@@ -871,11 +871,11 @@ namespace osu
 
             int trailConstant = 1;
 
-            GameBase.MousePositionActual.X = (float)GameBase.mouse.X;
-            GameBase.MousePositionActual.Y = (float)GameBase.mouse.Y;
+            GameBase.MousePositionActual.X = GameBase.mouse.X;
+            GameBase.MousePositionActual.Y = GameBase.mouse.Y;
 
-            GameBase.MousePointActual.X = (int)GameBase.mouse.X;
-            GameBase.MousePointActual.Y = (int)GameBase.mouse.Y;
+            GameBase.MousePointActual.X = GameBase.mouse.X;
+            GameBase.MousePointActual.Y = GameBase.mouse.Y;
 
             GameBase.mouseLeftActual = GameBase.mouse.LeftButton;
 
@@ -1232,7 +1232,7 @@ namespace osu
             GameBase.graphics.GraphicsDevice.Clear(Color.Black);
             if (s_fadeScreen.CurrentColour.A > 0 || s_fadeScreen.CurrentColour.A < 255)
             {
-                GameBase.s_fadeScreen.CurrentColour = new Color((byte)0, (byte)0, (byte)0, (byte)(255d * (Microsoft.Xna.Framework.MathHelper.Clamp((float)GameBase.fadeLevel, 0f, 100f) / 100d)));
+                GameBase.s_fadeScreen.CurrentColour = new Color(0, 0, 0, (byte)(255d * (Microsoft.Xna.Framework.MathHelper.Clamp(GameBase.fadeLevel, 0f, 100f) / 100d)));
             }
 
             toolTipping = false;
@@ -1309,7 +1309,7 @@ namespace osu
             {
                 int x = (GameBase.WindowWidth - GameBase.GamefieldDefaultWidth) / 2;
                 int y = ((GameBase.WindowHeight - GameBase.GamefieldDefaultHeight) / 4) * 3 + WindowVOffset;
-                return new Vector2((float)x, (float)y);
+                return new Vector2(x, y);
             }
         }
 
@@ -1324,7 +1324,7 @@ namespace osu
             {
                 int x = (GameBase.WindowWidth - GameBase.GamefieldWidth) / 2;
                 int y = (GameBase.WindowHeight - GameBase.GamefieldHeight) / 4 + WindowVOffset;
-                return new Vector2((float)x, (float)y);
+                return new Vector2(x, y);
             }
         }
 
@@ -1365,8 +1365,7 @@ namespace osu
 
         internal static osu.Graphics.Line GamefieldToDisplay(osu.Graphics.Line line)
         {
-            osu.Graphics.Line p = new osu.Graphics.Line(GameBase.GamefieldToDisplay(line.p1), GameBase.GamefieldToDisplay(line.p2));
-            return p;
+            return new osu.Graphics.Line(GameBase.GamefieldToDisplay(line.p1), GameBase.GamefieldToDisplay(line.p2));
         }
 
         internal static bool IsDisplayInGamefield(Vector2 vector)
@@ -1396,8 +1395,7 @@ namespace osu
         {
             get
             {
-                string s_result = Path.GetDirectoryName(filename) + "\\" + Path.GetFileNameWithoutExtension(filename) + ".osu";
-                return s_result;
+                return Path.GetDirectoryName(filename) + "\\" + Path.GetFileNameWithoutExtension(filename) + ".osu";
             }
         }
 
