@@ -190,47 +190,47 @@ namespace osu.GameModes
             // Transport buttons go into the chat engine's sprite manager, not this menu's, so they
             // can draw over other layers. The tag "b" lets ChooseRandomSong slide them and Dispose
             // remove them.
-            pSprite button_ff = new pSprite(content.Load<Texture2D>(@"editor-button-ff"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(540, 15), 0.9f, true, Color.White, "b");
-            button_ff.IsClickable = true;
-            button_ff.ClickEffect = click;
-            button_ff.HoverEffect = hover;
-            button_ff.CatchUniversal = true;
+            pSprite button = new pSprite(content.Load<Texture2D>(@"editor-button-ff"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(540, 15), 0.9f, true, Color.White, "b");
+            button.IsClickable = true;
+            button.ClickEffect = click;
+            button.HoverEffect = hover;
+            button.CatchUniversal = true;
             // The fast-forward texture turned half a turn serves as the back button.
-            button_ff.CurrentRotation = (float)MathHelper.Pi;
-            button_ff.OnClick += p_prev;
-            ChatEngine.spriteManager.Add(button_ff);
+            button.CurrentRotation = MathHelper.Pi;
+            button.OnClick += p_prev;
+            ChatEngine.spriteManager.Add(button);
 
-            button_ff = new pSprite(content.Load<Texture2D>(@"editor-button-play"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(560, 15), 0.9f, true, Color.White, "b");
-            button_ff.IsClickable = true;
-            button_ff.ClickEffect = click;
-            button_ff.HoverEffect = hover;
-            button_ff.CatchUniversal = true;
-            button_ff.OnClick += p_play;
-            ChatEngine.spriteManager.Add(button_ff);
+            button = new pSprite(content.Load<Texture2D>(@"editor-button-play"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(560, 15), 0.9f, true, Color.White, "b");
+            button.IsClickable = true;
+            button.ClickEffect = click;
+            button.HoverEffect = hover;
+            button.CatchUniversal = true;
+            button.OnClick += p_play;
+            ChatEngine.spriteManager.Add(button);
 
-            button_ff = new pSprite(content.Load<Texture2D>(@"editor-button-pause"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(580, 15), 0.9f, true, Color.White, "b");
-            button_ff.IsClickable = true;
-            button_ff.ClickEffect = click;
-            button_ff.HoverEffect = hover;
-            button_ff.CatchUniversal = true;
-            button_ff.OnClick += p_pause;
-            ChatEngine.spriteManager.Add(button_ff);
+            button = new pSprite(content.Load<Texture2D>(@"editor-button-pause"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(580, 15), 0.9f, true, Color.White, "b");
+            button.IsClickable = true;
+            button.ClickEffect = click;
+            button.HoverEffect = hover;
+            button.CatchUniversal = true;
+            button.OnClick += p_pause;
+            ChatEngine.spriteManager.Add(button);
 
-            button_ff = new pSprite(content.Load<Texture2D>(@"editor-button-stop"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(600, 15), 0.9f, true, Color.White, "b");
-            button_ff.IsClickable = true;
-            button_ff.ClickEffect = click;
-            button_ff.HoverEffect = hover;
-            button_ff.CatchUniversal = true;
-            button_ff.OnClick += p_stop;
-            ChatEngine.spriteManager.Add(button_ff);
+            button = new pSprite(content.Load<Texture2D>(@"editor-button-stop"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(600, 15), 0.9f, true, Color.White, "b");
+            button.IsClickable = true;
+            button.ClickEffect = click;
+            button.HoverEffect = hover;
+            button.CatchUniversal = true;
+            button.OnClick += p_stop;
+            ChatEngine.spriteManager.Add(button);
 
-            button_ff = new pSprite(content.Load<Texture2D>(@"editor-button-ff"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(620, 15), 0.9f, true, Color.White, "b");
-            button_ff.IsClickable = true;
-            button_ff.ClickEffect = click;
-            button_ff.HoverEffect = hover;
-            button_ff.CatchUniversal = true;
-            button_ff.OnClick += p_next;
-            ChatEngine.spriteManager.Add(button_ff);
+            button = new pSprite(content.Load<Texture2D>(@"editor-button-ff"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(620, 15), 0.9f, true, Color.White, "b");
+            button.IsClickable = true;
+            button.ClickEffect = click;
+            button.HoverEffect = hover;
+            button.CatchUniversal = true;
+            button.OnClick += p_next;
+            ChatEngine.spriteManager.Add(button);
 
             // Fills loginText with the stats or login prompt. Draw copies that text to the shadow
             // every frame.
@@ -503,8 +503,8 @@ namespace osu.GameModes
             // cycle.
             if (thisTime < (s_Osu.Hovering ? 2000 : 50))
             {
-                pSprite couple = new pSprite(content.Load<Texture2D>(@"star2"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(GameBase.random.Next(0, 640), GameBase.random.Next(0, 480)), 0.2f, false, Color.White);
-                couple.CurrentScale = 0.8f;
+                pSprite star = new pSprite(content.Load<Texture2D>(@"star2"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(GameBase.random.Next(0, 640), GameBase.random.Next(0, 480)), 0.2f, false, Color.White);
+                star.CurrentScale = 0.8f;
                 
                 Transformation t = new Transformation(TransformationType.Scale, 1, 2, GameBase.Time, GameBase.Time + 1000);
                 t.Type |= TransformationType.Fade | TransformationType.Rotation;
@@ -514,9 +514,9 @@ namespace osu.GameModes
                 t.StartRotation = (float)(GameBase.random.NextDouble() * 4 - 2);
                 t.EndRotation = (float)(GameBase.random.NextDouble() * 4 - 2);
                 t.Easing = EasingTypes.In;
-                couple.Transformations.Add(t);
+                star.Transformations.Add(t);
 
-                spriteManager.Add(couple);
+                spriteManager.Add(star);
             }
 
             // Scale eases over the cycle of length dm. The resting logo goes from 1.05 to 1.0, and
