@@ -456,7 +456,7 @@ namespace osu.GameModes
                 // (about one 60 Hz frame). It is clamped at 1 so that the reload check below fires
                 // exactly once. For example, 1200 reaches 1 after 75 idle frames.
                 if (skinPending > 1)
-                    skinPending = (int)Math.Max(1, skinPending - 16);
+                    skinPending = Math.Max(1, skinPending - 16);
 
                 // Reaching 1 re-enters the options mode, so the newly chosen skin's textures get
                 // loaded. The counter is reset to 0 so the reload is not requested again on the
