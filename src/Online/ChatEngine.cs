@@ -120,7 +120,7 @@ namespace osu.Online
             spriteManager.Add(users);
             users.CurrentColour = Color.TransparentWhite;
 
-            chatBg = new pSprite(GameBase.White, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(0, 320), 0.91f, true, new Color(0, 0, 0, (byte)210), "chatbottom");
+            chatBg = new pSprite(GameBase.White, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(0, 320), 0.91f, true, new Color(0, 0, 0, 210), "chatbottom");
             chatBg.CurrentColour = Color.TransparentWhite;
             chatBg.UseVectorScale = true;
             chatBg.VectorScale = new Vector2(640f, 160f) * 1.6f;
@@ -164,7 +164,7 @@ namespace osu.Online
             foreach (pSprite p in spriteManager.GetTagged("chatbottom"))
                 p.CurrentPosition = p.StartPosition + new Vector2(0, 80);
 
-            ps = new pSprite(GameBase.White, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(0, 0), 0.6f, true, new Color(0, 0, 0, (byte)210), "user");
+            ps = new pSprite(GameBase.White, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(0, 0), 0.6f, true, new Color(0, 0, 0, 210), "user");
             ps.CurrentColour = Color.TransparentWhite;
             spriteManager.Add(ps);
             ps.UseVectorScale = true;

@@ -140,9 +140,9 @@ namespace osu.Online
                         {
                             Color col = colours[Math.Max(0, Math.Min(height - 1, v - borderY)) * width + Math.Max(0, Math.Min(width - 1, u - borderX))];
                             if (isPng)
-                                dimensions[v * 128 + u] = new Color((byte)Math.Max(col.R - (255 - col.A), 0), (byte)Math.Max(col.G - (255 - col.A), 0), (byte)Math.Max(col.B - (255 - col.A), 0), (byte)255);
+                                dimensions[v * 128 + u] = new Color((byte)Math.Max(col.R - (255 - col.A), 0), (byte)Math.Max(col.G - (255 - col.A), 0), (byte)Math.Max(col.B - (255 - col.A), 0), 255);
                             else
-                                dimensions[v * 128 + u] = new Color(col.R, col.G, col.B, (byte)255);
+                                dimensions[v * 128 + u] = new Color(col.R, col.G, col.B, 255);
                         }
                         else //Background colour (so transparency will work)
                         {
