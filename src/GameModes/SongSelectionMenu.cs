@@ -80,15 +80,15 @@ namespace osu.GameModes
 				// In a favourites tab the third action only removes from that list; in other tabs
 				// it deletes files from disk.
 				this.popupMenuButtons.Add(new pButton(this.spriteManager, (BeatmapTreeManager.CurrentSortMode == TreeSortMode.FavouritesA || BeatmapTreeManager.CurrentSortMode == TreeSortMode.FavouritesB) ? "Remove" : "Delete", new Vector2((float)x, (float)y), new Vector2(80f, 20f), 0.9f, Color.DarkSlateBlue, new EventHandler(this.optionDeleteBeatmap)));
-				using (List<pButton>.Enumerator enumerator = this.popupMenuButtons.GetEnumerator())
+				using (List<pButton>.Enumerator buttons = this.popupMenuButtons.GetEnumerator())
 				{
-					while (enumerator.MoveNext())
+					while (buttons.MoveNext())
 					{
-						using (List<pSprite>.Enumerator enumerator2 = enumerator.Current.sprites.GetEnumerator())
+						using (List<pSprite>.Enumerator sprites = buttons.Current.sprites.GetEnumerator())
 						{
-							while (enumerator2.MoveNext())
+							while (sprites.MoveNext())
 							{
-								enumerator2.Current.Transformations.Add(fadeIn);
+								sprites.Current.Transformations.Add(fadeIn);
 							}
 						}
 					}
@@ -99,15 +99,14 @@ namespace osu.GameModes
 			Transformation fadeOut = new Transformation(TransformationType.Fade, 1f, 0f, GameBase.Time, GameBase.Time + 200);
 			foreach (pButton current in this.popupMenuButtons)
 			{
-				using (List<pSprite>.Enumerator enumerator3 = current.sprites.GetEnumerator())
+				using (List<pSprite>.Enumerator sprites = current.sprites.GetEnumerator())
 				{
-					while (enumerator3.MoveNext())
+					while (sprites.MoveNext())
 					{
-						pSprite sprite = enumerator3.Current;
+						pSprite sprite = sprites.Current;
 						sprite.Transformations.Add(fadeOut);
 						sprite.AlwaysDraw = false;
 					}
-					continue;
 				}
 			}
 			this.popupMenuButtons.Clear();
@@ -173,12 +172,12 @@ namespace osu.GameModes
 			}
 			else if (TreeSortMode.FavouritesB == BeatmapTreeManager.CurrentSortMode && GameBase.FavouritesB.Contains(BeatmapManager.Current.BeatmapChecksum))
 			{
-				List<Beatmap> list2 = BeatmapManager.BeatmapAvailable.FindAll((Beatmap b) => b.ContainingFolder == BeatmapManager.Current.ContainingFolder);
-				foreach (Beatmap current2 in list2)
+				List<Beatmap> list = BeatmapManager.BeatmapAvailable.FindAll((Beatmap b) => b.ContainingFolder == BeatmapManager.Current.ContainingFolder);
+				foreach (Beatmap current in list)
 				{
-					if (GameBase.FavouritesB.Contains(current2.BeatmapChecksum))
+					if (GameBase.FavouritesB.Contains(current.BeatmapChecksum))
 					{
-						GameBase.FavouritesB.Remove(current2.BeatmapChecksum);
+						GameBase.FavouritesB.Remove(current.BeatmapChecksum);
 					}
 				}
 				this.LoadTree(TreeSortMode.FavouritesB);
@@ -233,15 +232,15 @@ namespace osu.GameModes
 			bool first = true;
 			if (this.buttonOptionsVisible)
 			{
-				using (List<pButton>.Enumerator enumerator = this.optionButtons.GetEnumerator())
+				using (List<pButton>.Enumerator buttons = this.optionButtons.GetEnumerator())
 				{
-					while (enumerator.MoveNext())
+					while (buttons.MoveNext())
 					{
-						using (List<pSprite>.Enumerator enumerator2 = enumerator.Current.sprites.GetEnumerator())
+						using (List<pSprite>.Enumerator sprites = buttons.Current.sprites.GetEnumerator())
 						{
-							while (enumerator2.MoveNext())
+							while (sprites.MoveNext())
 							{
-								pSprite sprite = enumerator2.Current;
+								pSprite sprite = sprites.Current;
 								// Option buttons animate in one after another, 50 ms apart; all
 								// but the first rise 12 px into place.
 								Transformation fadeIn = new Transformation
