@@ -61,8 +61,8 @@ namespace osu.GameModes
 			{
 				// IgnoreHover stops the list rows reacting while the popup is open.
 				this.spriteManager.IgnoreHover = true;
-				int y = (int)((float)GameBase.MousePosition.Y / GameBase.WindowRatio);
-				int x = (int)((float)GameBase.MousePosition.X / GameBase.WindowRatio);
+				int y = (int)(GameBase.MousePosition.Y / GameBase.WindowRatio);
+				int x = (int)(GameBase.MousePosition.X / GameBase.WindowRatio);
 				int spacing = 20;
 				if (GameBase.MousePosition.X > GameBase.WindowWidth / 2)
 				{
@@ -73,13 +73,13 @@ namespace osu.GameModes
 					y -= 60;
 				}
 				Transformation fadeIn = new Transformation(TransformationType.Fade, 0f, 1f, GameBase.Time, GameBase.Time + 200);
-				this.popupMenuButtons.Add(new pButton(this.spriteManager, "Add to FavA", new Vector2((float)x, (float)y), new Vector2(80f, 20f), 0.9f, Color.DarkSlateBlue, new EventHandler(this.optionAddFavouriteA)));
+				this.popupMenuButtons.Add(new pButton(this.spriteManager, "Add to FavA", new Vector2(x, y), new Vector2(80f, 20f), 0.9f, Color.DarkSlateBlue, new EventHandler(this.optionAddFavouriteA)));
 				y += spacing;
-				this.popupMenuButtons.Add(new pButton(this.spriteManager, "Add to FavB", new Vector2((float)x, (float)y), new Vector2(80f, 20f), 0.9f, Color.DarkSlateBlue, new EventHandler(this.optionAddFavouriteB)));
+				this.popupMenuButtons.Add(new pButton(this.spriteManager, "Add to FavB", new Vector2(x, y), new Vector2(80f, 20f), 0.9f, Color.DarkSlateBlue, new EventHandler(this.optionAddFavouriteB)));
 				y += spacing;
 				// In a favourites tab the third action only removes from that list; in other tabs
 				// it deletes files from disk.
-				this.popupMenuButtons.Add(new pButton(this.spriteManager, (BeatmapTreeManager.CurrentSortMode == TreeSortMode.FavouritesA || BeatmapTreeManager.CurrentSortMode == TreeSortMode.FavouritesB) ? "Remove" : "Delete", new Vector2((float)x, (float)y), new Vector2(80f, 20f), 0.9f, Color.DarkSlateBlue, new EventHandler(this.optionDeleteBeatmap)));
+				this.popupMenuButtons.Add(new pButton(this.spriteManager, (BeatmapTreeManager.CurrentSortMode == TreeSortMode.FavouritesA || BeatmapTreeManager.CurrentSortMode == TreeSortMode.FavouritesB) ? "Remove" : "Delete", new Vector2(x, y), new Vector2(80f, 20f), 0.9f, Color.DarkSlateBlue, new EventHandler(this.optionDeleteBeatmap)));
 				using (List<pButton>.Enumerator buttons = this.popupMenuButtons.GetEnumerator())
 				{
 					while (buttons.MoveNext())
@@ -246,7 +246,7 @@ namespace osu.GameModes
 								Transformation fadeIn = new Transformation
 								{
 									Type = TransformationType.Movement | TransformationType.Fade,
-									StartAlpha = (float)((int)sprite.CurrentColour.A) / 255f,
+									StartAlpha = sprite.CurrentColour.A / 255f,
 									EndAlpha = 1f,
 									StartPosition = sprite.StartPosition + (first ? Vector2.Zero : new Vector2(0f, 12f)),
 									EndPosition = sprite.StartPosition,
@@ -270,7 +270,7 @@ namespace osu.GameModes
 					Transformation fadeOut = new Transformation
 					{
 						Type = TransformationType.Movement | TransformationType.Fade,
-						StartAlpha = (float)((int)sprite.CurrentColour.A) / 255f,
+						StartAlpha = sprite.CurrentColour.A / 255f,
 						EndAlpha = 0f,
 						StartPosition = sprite.CurrentPosition,
 						EndPosition = sprite.CurrentPosition + new Vector2(10f, 0f),
@@ -332,7 +332,7 @@ namespace osu.GameModes
 			}
 			this.searchMode = false;
 			this.searchQuery.Text = "type to begin!";
-			Transformation transformation = new Transformation(TransformationType.Movement | TransformationType.Fade, (float)((int)this.searchBackground.CurrentColour.A) / 255f, 0.4f, GameBase.Time, GameBase.Time + 200);
+			Transformation transformation = new Transformation(TransformationType.Movement | TransformationType.Fade, this.searchBackground.CurrentColour.A / 255f, 0.4f, GameBase.Time, GameBase.Time + 200);
 			transformation.StartPosition = new Vector2(626f, 54f);
 			transformation.EndPosition = new Vector2(626f, 46f);
 			transformation.Easing = EasingTypes.In;
@@ -346,7 +346,7 @@ namespace osu.GameModes
 			{
 				return;
 			}
-			Transformation transformation = new Transformation(TransformationType.Movement | TransformationType.Fade, (float)((int)this.searchBackground.CurrentColour.A) / 255f, 0.95f, GameBase.Time, GameBase.Time + 300);
+			Transformation transformation = new Transformation(TransformationType.Movement | TransformationType.Fade, this.searchBackground.CurrentColour.A / 255f, 0.95f, GameBase.Time, GameBase.Time + 300);
 			transformation.StartPosition = new Vector2(626f, 46f);
 			transformation.EndPosition = new Vector2(626f, 54f);
 			transformation.Easing = EasingTypes.In;
@@ -493,7 +493,7 @@ namespace osu.GameModes
 		/// </summary>
 		private static void modSet(pSprite modButton, bool status)
 		{
-			Transformation transformation = new Transformation(TransformationType.Fade, (float)((int)modButton.CurrentColour.A) / 255f, status ? 1f : 0.7f, GameBase.Time, GameBase.Time + 200);
+			Transformation transformation = new Transformation(TransformationType.Fade, modButton.CurrentColour.A / 255f, status ? 1f : 0.7f, GameBase.Time, GameBase.Time + 200);
 			modButton.Transformations.Add(transformation);
 			float currentScale = modButton.CurrentScale;
 			if (status)
@@ -937,7 +937,7 @@ namespace osu.GameModes
 				this.rouletteCurrent = 0;
 				this.rouletteSpeed *= 1.4f;
 				this.scrollSpeed = 200;
-				if ((float)GameBase.random.Next(20, 50) < this.rouletteSpeed)
+				if (GameBase.random.Next(20, 50) < this.rouletteSpeed)
 				{
 					this.rouletteActive = false;
 					this.s_Osu2.IsClickable = true;
@@ -977,13 +977,13 @@ namespace osu.GameModes
 			}
 			int visibleCount = BeatmapTreeManager.VisibleCount;
 			int listHeight = 40 * visibleCount;
-			bool inSelectionArea = this.selectionValidArea.Contains(new Point((int)((float)GameBase.MousePoint.X / GameBase.WindowRatio), (int)((float)GameBase.MousePoint.Y / GameBase.WindowRatio)));
+			bool inSelectionArea = this.selectionValidArea.Contains(new Point((int)(GameBase.MousePoint.X / GameBase.WindowRatio), (int)(GameBase.MousePoint.Y / GameBase.WindowRatio)));
 			if (inSelectionArea && !this.s_Osu2.Hovering && !this.rouletteActive)
 			{
 				// Inside the list area the mouse Y sets progress: the top 70 px and the bottom 80
 				// px (150 total, scaled by WindowRatio) are dead zones, so progress runs 0 to 1
 				// over the middle of the window.
-				this.progress = MathHelper.Clamp((float)GameBase.MousePosition.Y - 70f * GameBase.WindowRatio, 0f, (float)GameBase.WindowHeight - 150f * GameBase.WindowRatio) / ((float)GameBase.WindowHeight - 150f * GameBase.WindowRatio);
+				this.progress = MathHelper.Clamp(GameBase.MousePosition.Y - 70f * GameBase.WindowRatio, 0f, GameBase.WindowHeight - 150f * GameBase.WindowRatio) / (GameBase.WindowHeight - 150f * GameBase.WindowRatio);
 			}
 			else
 			{
@@ -1003,12 +1003,12 @@ namespace osu.GameModes
 			{
 				if (this.scrollSpeed < 800)
 				{
-					this.scrollSpeed = (int)((double)this.scrollSpeed / 0.98);
+					this.scrollSpeed = (int)(this.scrollSpeed / 0.98);
 				}
 			}
 			else if (this.scrollSpeed > 200)
 			{
-				this.scrollSpeed = (int)((double)this.scrollSpeed * 0.98);
+				this.scrollSpeed = (int)(this.scrollSpeed * 0.98);
 			}
 			// hoverActualCount stays -1 unless a visible row is hovered this frame; right-click
 			// handling relies on that to ignore clicks off the list.
@@ -1156,15 +1156,15 @@ namespace osu.GameModes
 					{
 						// Each sprite's scale follows the row's first sprite, enlarged by its
 						// TagNumeric percent. Example: TagNumeric 10 at base scale 1.0 gives 1.1.
-						px.CurrentScale = firstSprite.CurrentScale * (float)(100 + px.TagNumeric) / 100f;
+						px.CurrentScale = firstSprite.CurrentScale * (100 + px.TagNumeric) / 100f;
 					});
 					// Vertical position scrolls with progress (0 to 1) across the whole list
 					// height of 40 px per visible row. Example: 50 visible rows gives 2000 px; at
 					// progress 0.5 the list moves up by 1000 px.
-					float y = (float)(200 + yOffset + visibleIndex * 40) - (float)listHeight * this.progress;
+					float y = (200 + yOffset + visibleIndex * 40) - listHeight * this.progress;
 					// Rows bow sideways the further they sit from screen centre: |y/480 - 0.5| *
 					// 100, capped at 200. Example: y = 0 or 480 adds 50 px; y = 240 adds 0.
-					float x = (float)(300 + xOffset + groupOffset + menuItem.Level * 50) + MathHelper.Clamp(Math.Abs(y / 480f - 0.5f) * 100f, 0f, 200f);
+					float x = (300 + xOffset + groupOffset + menuItem.Level * 50) + MathHelper.Clamp(Math.Abs(y / 480f - 0.5f) * 100f, 0f, 200f);
 					Vector2 target = new Vector2(x, y);
 					foreach (pSprite sprite in spriteCollection)
 					{
@@ -1202,8 +1202,8 @@ namespace osu.GameModes
 						star.CurrentScale = 0.8f;
 						Transformation starTransformation = new Transformation(TransformationType.Scale, 1f, 2f, GameBase.Time, GameBase.Time + 1000);
 						starTransformation.Type |= (TransformationType.Movement | TransformationType.Fade | TransformationType.Rotation);
-						starTransformation.StartPosition = new Vector2(650f, spriteCollection[0].CurrentPosition.Y + (float)GameBase.random.Next(-20, 20));
-						starTransformation.EndPosition = starTransformation.StartPosition - new Vector2((float)GameBase.random.Next(140, 1000), 0f);
+						starTransformation.StartPosition = new Vector2(650f, spriteCollection[0].CurrentPosition.Y + GameBase.random.Next(-20, 20));
+						starTransformation.EndPosition = starTransformation.StartPosition - new Vector2(GameBase.random.Next(140, 1000), 0f);
 						starTransformation.StartAlpha = 1f;
 						starTransformation.EndAlpha = 0f;
 						starTransformation.StartRotation = (float)(GameBase.random.NextDouble() * 4.0 - 2.0);
@@ -1217,7 +1217,7 @@ namespace osu.GameModes
 			// With no visible rows hoverProgress is 0, so the fraction never divides by zero.
 			if (visibleIndex > 0)
 			{
-				this.hoverProgress = (float)selectedIndex / (float)visibleIndex;
+				this.hoverProgress = (float)selectedIndex / visibleIndex;
 			}
 			else
 			{
@@ -1354,7 +1354,7 @@ namespace osu.GameModes
 				this.ShowScores();
 				pSprite flash = new pSprite(GameBase.White, FieldTypes.WindowNone, OriginTypes.TopLeft, ClockTypes.Game, Vector2.Zero, 1f, false, new Color(255, 255, 255, 120));
 				flash.UseVectorScale = true;
-				flash.VectorScale = new Vector2((float)GameBase.WindowWidth, (float)GameBase.WindowHeight);
+				flash.VectorScale = new Vector2(GameBase.WindowWidth, GameBase.WindowHeight);
 				flash.FadeOut(500);
 				this.spriteManager.Add(flash);
 			}
@@ -1420,7 +1420,7 @@ namespace osu.GameModes
 		{
 			// Pages hold 6 scores. Example: 13 scores makes 3 pages, so Next is allowed from pages
 			// 0 and 1 only.
-			if ((double)(this.ScorePage + 1) * 6.0 < (double)BeatmapManager.Current.OnlineScores.Count)
+			if ((this.ScorePage + 1) * 6.0 < BeatmapManager.Current.OnlineScores.Count)
 			{
 				this.ScorePage++;
 				this.ShowScores();
@@ -1445,9 +1445,9 @@ namespace osu.GameModes
 				this.rankingModeButton.Text = "Online Ranking";
 				// Page text appears only when there is at least one page: 13 scores shows "Page
 				// 1/3".
-				if (Math.Ceiling((double)BeatmapManager.Current.OnlineScores.Count / 6.0) > 0.0)
+				if (Math.Ceiling(BeatmapManager.Current.OnlineScores.Count / 6.0) > 0.0)
 				{
-					text = string.Format("Page {0}/{1}", this.ScorePage + 1, Math.Ceiling((double)BeatmapManager.Current.OnlineScores.Count / 6.0));
+					text = string.Format("Page {0}/{1}", this.ScorePage + 1, Math.Ceiling(BeatmapManager.Current.OnlineScores.Count / 6.0));
 				}
 				if (!this.OnlineScoresPending && BeatmapManager.Current.OnlineScores.Count == 0)
 				{
@@ -1469,7 +1469,7 @@ namespace osu.GameModes
 			{
 				this.rankPrev.IsClickable = true;
 				this.rankPrev.Transformations.Clear();
-				this.rankPrev.Transformations.Add(new Transformation(TransformationType.Fade, (float)((int)this.rankPrev.CurrentColour.A) / 255f, 0.6f, GameBase.Time, GameBase.Time + 300));
+				this.rankPrev.Transformations.Add(new Transformation(TransformationType.Fade, this.rankPrev.CurrentColour.A / 255f, 0.6f, GameBase.Time, GameBase.Time + 300));
 			}
 			else
 			{
@@ -1477,11 +1477,11 @@ namespace osu.GameModes
 				this.rankPrev.Transformations.Clear();
 				this.rankPrev.FadeOut(300);
 			}
-			if ((double)this.ScorePage < Math.Ceiling((double)BeatmapManager.Current.OnlineScores.Count / 6.0) - 1.0 && this.OnlineScoreDisplay)
+			if (this.ScorePage < Math.Ceiling(BeatmapManager.Current.OnlineScores.Count / 6.0) - 1.0 && this.OnlineScoreDisplay)
 			{
 				this.rankNext.IsClickable = true;
 				this.rankNext.Transformations.Clear();
-				this.rankNext.Transformations.Add(new Transformation(TransformationType.Fade, (float)((int)this.rankNext.CurrentColour.A) / 255f, 0.6f, GameBase.Time, GameBase.Time + 300));
+				this.rankNext.Transformations.Add(new Transformation(TransformationType.Fade, this.rankNext.CurrentColour.A / 255f, 0.6f, GameBase.Time, GameBase.Time + 300));
 			}
 			else
 			{
@@ -1492,7 +1492,7 @@ namespace osu.GameModes
 			{
 				this.rankRefresh.IsClickable = true;
 				this.rankRefresh.Transformations.Clear();
-				this.rankRefresh.Transformations.Add(new Transformation(TransformationType.Fade, (float)((int)this.rankRefresh.CurrentColour.A) / 255f, 0.6f, GameBase.Time, GameBase.Time + 300));
+				this.rankRefresh.Transformations.Add(new Transformation(TransformationType.Fade, this.rankRefresh.CurrentColour.A / 255f, 0.6f, GameBase.Time, GameBase.Time + 300));
 			}
 			else
 			{
@@ -1513,14 +1513,14 @@ namespace osu.GameModes
 					Transformation fade = new Transformation(TransformationType.Fade, 0f, 1f, startTime, startTime + 200);
 					string title = string.Format("#{0} {1}", this.ScorePage * 6 + rank++, score.playerName);
 					string scoreText = string.Format("Score: {0:00000000} Combo: {1}", score.totalScore, score.maxCombo);
-					pSprite sprite = new pSprite(GameBase.NormalFont, title, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(30f, (float)y), 0.4f, true, Color.White);
+					pSprite sprite = new pSprite(GameBase.NormalFont, title, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(30f, y), 0.4f, true, Color.White);
 					Transformation slide = new Transformation(sprite.StartPosition - slideOffset, sprite.StartPosition, startTime, startTime + 230);
 					slide.Easing = EasingTypes.In;
 					sprite.Transformations.Add(slide);
 					sprite.CurrentScale = 1.6f;
 					sprite.Transformations.Add(fade);
 					this.scoreList.Add(sprite);
-					sprite = new pSprite(GameBase.NormalFont, scoreText, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(30f, (float)(20 + y)), 0.4f, true, Color.White);
+					sprite = new pSprite(GameBase.NormalFont, scoreText, FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(30f, 20 + y), 0.4f, true, Color.White);
 					slide = new Transformation(sprite.StartPosition - slideOffset, sprite.StartPosition, startTime, startTime + 230);
 					slide.Easing = EasingTypes.In;
 					sprite.Transformations.Add(slide);
@@ -1535,14 +1535,14 @@ namespace osu.GameModes
 						if (score.ranking == Rankings.X || score.ranking == Rankings.XH)
 						{
 							string assetName = "ranking-" + ((score.ranking == Rankings.X) ? "S" : "SH");
-							sprite = new pSprite(this.content.Load<Texture2D>(assetName), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(13f, (float)(25 + y)), 0.3f, true, Color.White);
+							sprite = new pSprite(this.content.Load<Texture2D>(assetName), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(13f, 25 + y), 0.3f, true, Color.White);
 							sprite.CurrentScale = 0.1f;
 							slide = new Transformation(sprite.StartPosition - slideOffset, sprite.StartPosition, startTime, startTime + 230);
 							slide.Easing = EasingTypes.In;
 							sprite.Transformations.Add(slide);
 							sprite.Transformations.Add(fade);
 							this.scoreList.Add(sprite);
-							sprite = new pSprite(this.content.Load<Texture2D>(assetName), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(17f, (float)(25 + y)), 0.31f, true, Color.White);
+							sprite = new pSprite(this.content.Load<Texture2D>(assetName), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(17f, 25 + y), 0.31f, true, Color.White);
 							slide = new Transformation(sprite.StartPosition - slideOffset, sprite.StartPosition, startTime, startTime + 230);
 							slide.Easing = EasingTypes.In;
 							sprite.Transformations.Add(slide);
@@ -1552,7 +1552,7 @@ namespace osu.GameModes
 						}
 						else
 						{
-							sprite = new pSprite(this.content.Load<Texture2D>("ranking-" + score.ranking), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(15f, (float)(25 + y)), 0.3f, true, Color.White);
+							sprite = new pSprite(this.content.Load<Texture2D>("ranking-" + score.ranking), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(15f, 25 + y), 0.3f, true, Color.White);
 							slide = new Transformation(sprite.StartPosition - slideOffset, sprite.StartPosition, startTime, startTime + 230);
 							slide.Easing = EasingTypes.In;
 							sprite.Transformations.Add(slide);
@@ -1566,7 +1566,7 @@ namespace osu.GameModes
 					}
 					// The row background carries the Score as its tag; score_OnClick reads it back
 					// to start the replay.
-					sprite = new pSprite(SkinManager.Load("menu-button-background"), FieldTypes.Window, OriginTypes.CentreLeft, ClockTypes.Game, new Vector2(-15f, (float)(25 + y)), 0.1f, true, new Color(0, 0, 0, 25), score);
+					sprite = new pSprite(SkinManager.Load("menu-button-background"), FieldTypes.Window, OriginTypes.CentreLeft, ClockTypes.Game, new Vector2(-15f, 25 + y), 0.1f, true, new Color(0, 0, 0, 25), score);
 					sprite.ToolTip = string.Format("Achieved on {0}\n300:{1} 100:{2} 50:{3} Miss:{4}\nAccuracy:{5:0.00}%\nMods:{6}", new object[]
 					{
 						score.date,
@@ -1592,7 +1592,7 @@ namespace osu.GameModes
 			{
 				// With no scores, a placeholder is shown whose image reflects the beatmap's
 				// submission state when online; an update state makes it clickable.
-				this.checkButton = new pSprite(this.content.Load<Texture2D>("selection-norecords"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(118f, (float)(y + 60)), 0.1f, true, Color.TransparentWhite);
+				this.checkButton = new pSprite(this.content.Load<Texture2D>("selection-norecords"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(118f, y + 60), 0.1f, true, Color.TransparentWhite);
 				this.checkButton.FadeIn(400);
 				this.checkButton.MoveTo(this.checkButton.CurrentPosition + new Vector2(0f, 30f), 400, EasingTypes.In);
 				if (this.OnlineScoreDisplay)
@@ -1611,7 +1611,7 @@ namespace osu.GameModes
 						this.checkButton.OnClick += new EventHandler(this.checkBeatmapUpdates_OnClick);
 						this.checkButton.HoverEffect = new Transformation(Color.White, Color.LimeGreen, 0, 200);
 						this.checkButton.IsClickable = true;
-						pSprite pulse = new pSprite(this.content.Load<Texture2D>("selection-update"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(118f, (float)(y + 90)), 0.11f, true, Color.TransparentWhite);
+						pSprite pulse = new pSprite(this.content.Load<Texture2D>("selection-update"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(118f, y + 90), 0.11f, true, Color.TransparentWhite);
 						// The pulse waits 400 ms invisible, then loops growing and fading; the
 						// download handlers reverse its first transformation.
 						pulse.Transformations.Add(new Transformation(TransformationType.Fade, 0f, 0f, GameBase.Time, GameBase.Time + 400));
@@ -1753,9 +1753,9 @@ namespace osu.GameModes
 				position = (int)Math.Floor((AudioEngine.Time - AudioEngine.beatOffset) % AudioEngine.beatLength);
 				length = (int)AudioEngine.beatLength;
 			}
-			this.s_Osu.CurrentScale = osu.Graphics.Sprites.SpriteManager.easeInVal((float)position, 0.45f, 0.4f, (float)length);
-			this.s_Osu1.CurrentColour = new Color(0, 0, 0, (byte)(255f * osu.Graphics.Sprites.SpriteManager.easeInVal((float)position, 0.7f, 0f, (float)length)));
-			this.s_Osu1.CurrentScale = osu.Graphics.Sprites.SpriteManager.easeInVal((float)position, 0.45f, 0.49f, (float)length);
+			this.s_Osu.CurrentScale = osu.Graphics.Sprites.SpriteManager.easeInVal(position, 0.45f, 0.4f, length);
+			this.s_Osu1.CurrentColour = new Color(0, 0, 0, (byte)(255f * osu.Graphics.Sprites.SpriteManager.easeInVal(position, 0.7f, 0f, length)));
+			this.s_Osu1.CurrentScale = osu.Graphics.Sprites.SpriteManager.easeInVal(position, 0.45f, 0.49f, length);
 			base.Draw(gameTime);
 			this.spriteManager.Draw();
 		}
@@ -1901,13 +1901,13 @@ namespace osu.GameModes
 				this.spriteManager.Add(this.buttonOptions);
 				int optionY = 398;
 				int optionSpacing = 21;
-				this.optionButtons.Add(new pButton(this.spriteManager, "Clear Unplayed List", new Vector2(236f, (float)optionY), new Vector2(160f, 20f), 0.9f, Color.Crimson, new EventHandler(this.optionClearUnplayed)));
+				this.optionButtons.Add(new pButton(this.spriteManager, "Clear Unplayed List", new Vector2(236f, optionY), new Vector2(160f, 20f), 0.9f, Color.Crimson, new EventHandler(this.optionClearUnplayed)));
 				optionY -= optionSpacing;
-				this.optionButtons.Add(new pButton(this.spriteManager, "Remove Selected Beatmap", new Vector2(236f, (float)optionY), new Vector2(160f, 20f), 0.9f, Color.Crimson, new EventHandler(this.optionDeleteBeatmap)));
+				this.optionButtons.Add(new pButton(this.spriteManager, "Remove Selected Beatmap", new Vector2(236f, optionY), new Vector2(160f, 20f), 0.9f, Color.Crimson, new EventHandler(this.optionDeleteBeatmap)));
 				optionY -= optionSpacing;
-				this.optionButtons.Add(new pButton(this.spriteManager, "Add to FavouritesB", new Vector2(236f, (float)optionY), new Vector2(160f, 20f), 0.9f, Color.Crimson, new EventHandler(this.optionAddFavouriteB)));
+				this.optionButtons.Add(new pButton(this.spriteManager, "Add to FavouritesB", new Vector2(236f, optionY), new Vector2(160f, 20f), 0.9f, Color.Crimson, new EventHandler(this.optionAddFavouriteB)));
 				optionY -= optionSpacing;
-				this.optionButtons.Add(new pButton(this.spriteManager, "Add to FavouritesA", new Vector2(236f, (float)optionY), new Vector2(160f, 20f), 0.9f, Color.Crimson, new EventHandler(this.optionAddFavouriteA)));
+				this.optionButtons.Add(new pButton(this.spriteManager, "Add to FavouritesA", new Vector2(236f, optionY), new Vector2(160f, 20f), 0.9f, Color.Crimson, new EventHandler(this.optionAddFavouriteA)));
 				foreach (pButton button in this.optionButtons)
 				{
 					foreach (pSprite sprite in button.sprites)
@@ -1933,28 +1933,28 @@ namespace osu.GameModes
 				this.s_RankOnline = this.content.Load<Texture2D>("rank-online");
 				int rankX = 130;
 				int rankSpacing = 27;
-				this.rankModeToggle = new pSprite(ConfigManager.sOnlineDefault ? this.s_RankOffline : this.s_RankOnline, FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2((float)rankX, 66f), 0.95f, true, new Color(255, 255, 255, 150));
+				this.rankModeToggle = new pSprite(ConfigManager.sOnlineDefault ? this.s_RankOffline : this.s_RankOnline, FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(rankX, 66f), 0.95f, true, new Color(255, 255, 255, 150));
 				this.rankModeToggle.OnClick += new EventHandler(this.rankModeToggle_OnClick);
 				this.rankModeToggle.IsClickable = true;
 				this.rankModeToggle.ToolTip = (ConfigManager.sOnlineDefault ? "Switch to local scoreboard" : "Switch to online scoreboard");
 				this.rankModeToggle.HoverEffect = new Transformation(TransformationType.Fade, 0.6f, 1f, 0, 100);
 				this.spriteManager.Add(this.rankModeToggle);
 				rankX += rankSpacing;
-				this.rankPrev = new pSprite(this.content.Load<Texture2D>("rank-prev"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2((float)rankX, 66f), 0.95f, true, new Color(255, 255, 255, 0));
+				this.rankPrev = new pSprite(this.content.Load<Texture2D>("rank-prev"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(rankX, 66f), 0.95f, true, new Color(255, 255, 255, 0));
 				this.rankPrev.OnClick += new EventHandler(this.rankPrev_OnClick);
 				this.rankPrev.IsClickable = true;
 				this.rankPrev.HoverEffect = new Transformation(TransformationType.Fade, 0.6f, 1f, 0, 100);
 				this.rankPrev.ToolTip = "Previous Page";
 				this.spriteManager.Add(this.rankPrev);
 				rankX += rankSpacing;
-				this.rankNext = new pSprite(this.content.Load<Texture2D>("rank-next"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2((float)rankX, 66f), 0.95f, true, new Color(255, 255, 255, 0));
+				this.rankNext = new pSprite(this.content.Load<Texture2D>("rank-next"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(rankX, 66f), 0.95f, true, new Color(255, 255, 255, 0));
 				this.rankNext.OnClick += new EventHandler(this.rankNext_OnClick);
 				this.rankNext.IsClickable = true;
 				this.rankNext.HoverEffect = new Transformation(TransformationType.Fade, 0.6f, 1f, 0, 100);
 				this.rankNext.ToolTip = "Next Page";
 				this.spriteManager.Add(this.rankNext);
 				rankX += rankSpacing;
-				this.rankRefresh = new pSprite(this.content.Load<Texture2D>("rank-refresh"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2((float)rankX, 66f), 0.95f, true, new Color(255, 255, 255, 0));
+				this.rankRefresh = new pSprite(this.content.Load<Texture2D>("rank-refresh"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, new Vector2(rankX, 66f), 0.95f, true, new Color(255, 255, 255, 0));
 				this.rankRefresh.OnClick += new EventHandler(this.rankRefresh_OnClick);
 				this.rankRefresh.IsClickable = true;
 				this.rankRefresh.ToolTip = "Refresh Scores";
@@ -2020,7 +2020,7 @@ namespace osu.GameModes
 				{
 					if (this.Tabs.Count == 5)
 					{
-						pSprite tabShadow = new pSprite(this.content.Load<Texture2D>("selection-tab"), FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2((float)tabX, 44f), depth, true, new Color(160, 8, 42));
+						pSprite tabShadow = new pSprite(this.content.Load<Texture2D>("selection-tab"), FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(tabX, 44f), depth, true, new Color(160, 8, 42));
 						tabShadow.OriginPosition = new Vector2(70f, 12f);
 						this.spriteManager.Add(tabShadow);
 						depth -= 0.12f;
@@ -2028,11 +2028,11 @@ namespace osu.GameModes
 					Vector2 startPosition;
 					if (this.Tabs.Count < 5)
 					{
-						startPosition = new Vector2((float)tabX, 44f);
+						startPosition = new Vector2(tabX, 44f);
 					}
 					else
 					{
-						startPosition = new Vector2((float)(tabX - 350), 30f);
+						startPosition = new Vector2(tabX - 350, 30f);
 					}
 					pSprite[] tabSprites = new pSprite[2];
 					pSprite tab = new pSprite(this.content.Load<Texture2D>("selection-tab"), FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, startPosition, depth, true, Color.Crimson);
