@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using osu.GameplayElements.Events;
 using osu.GameplayElements.HitObjects;
 using System.IO;
 using osu.Graphics.Sprites;
@@ -140,8 +141,8 @@ namespace osu.GameplayElements.Beatmaps
             if (count > 0)
                 TotalUniqueFolders++;
 
-            foreach (string folder2 in Directory.GetDirectories(folder))
-                ProcessFolder(folder2, currentFolder);
+            foreach (string subFolder in Directory.GetDirectories(folder))
+                ProcessFolder(subFolder, currentFolder);
         }
 
         internal static void ProcessHeaders(Beatmap b)
@@ -303,7 +304,7 @@ namespace osu.GameplayElements.Beatmaps
                         case FileSection.Events:
                             int evtType;
 
-                            if (!int.TryParse(split[0], out evtType) || evtType != 2)
+                            if (!int.TryParse(split[0], out evtType) || evtType != (int)EventTypes.Break)
                                 continue;
 
                             breakLength += Int32.Parse(split[2]) - Int32.Parse(split[1]);
@@ -312,13 +313,13 @@ namespace osu.GameplayElements.Beatmaps
                             if (firstHit == -1)
                                 firstHit = Int32.Parse(split[2]);
 
-                            int objType = Int32.Parse(split[3]);
+                            HitObjectType objType = (HitObjectType)Int32.Parse(split[3]);
 
-                            if ((objType & 1) > 0)
+                            if ((objType & HitObjectType.Normal) > 0)
                                 b.countNormal++;
-                            else if ((objType & 2) > 0)
+                            else if ((objType & HitObjectType.Slider) > 0)
                                 b.countSlider++;
-                            if ((objType & 8) > 0)
+                            if ((objType & HitObjectType.Spinner) > 0)
                                 b.countSpinner++;
 
                             lastHit = Int32.Parse(split[2]);
