@@ -334,11 +334,11 @@ namespace osu.Gameplay_Elements
 
                         break;
                     case FileSection.Events:
-                        int i;
+                        int evtType;
                         // Only events of type 2 count, and each one is an interval from field 1 to
                         // field 2. Their total length is removed from the drain time. Other event
                         // lines skip to the next line.
-                        if (!int.TryParse(split[0], out i) || i != 2) continue;
+                        if (!int.TryParse(split[0], out evtType) || evtType != (int)EventTypes.Break) continue;
                         drainSubtract += int.Parse(split[2]) - int.Parse(split[1]);
                         break;
                     case FileSection.HitObjects:
@@ -346,16 +346,16 @@ namespace osu.Gameplay_Elements
                         // kept so that the drain length can be computed after parsing.
                         if (firstObject == -1) firstObject = int.Parse(split[2]);
 
-                        int type = int.Parse(split[3]);
+                        HitObjectType type = (HitObjectType)int.Parse(split[3]);
 
                         // Bit 1 marks a normal object and bit 2 a slider; a normal object is never
                         // also counted as a slider. Bit 8, a spinner, is tested separately, so it
                         // can be counted in addition to the others.
-                        if ((type & 1) > 0)
+                        if ((type & HitObjectType.Normal) > 0)
                             b.countNormal++;
-                        else if ((type & 2) > 0)
+                        else if ((type & HitObjectType.Slider) > 0)
                             b.countSlider++;
-                        if ((type & 8) > 0)
+                        if ((type & HitObjectType.Spinner) > 0)
                             b.countSpinner++;
 
                         lastObject = int.Parse(split[2]);
