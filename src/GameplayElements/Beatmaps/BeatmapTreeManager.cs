@@ -154,7 +154,7 @@ namespace osu.GameplayElements.Beatmaps
 
                             m = new MenuItem(s, 0);
 
-                            foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s2 => s2.Artist.StartsWith(s, StringComparison.InvariantCultureIgnoreCase)))
+                            foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(bm => bm.Artist.StartsWith(s, StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 MenuItem temp = new MenuItem(b, 1, m);
                                 if (beatmaps.Contains(b))
@@ -236,7 +236,7 @@ namespace osu.GameplayElements.Beatmaps
 
                             m = new MenuItem(s, 0);
 
-                            foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s2 => s2.Title.StartsWith(s, StringComparison.InvariantCultureIgnoreCase)))
+                            foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(bm => bm.Title.StartsWith(s, StringComparison.InvariantCultureIgnoreCase)))
                             {
                                 MenuItem temp = new MenuItem(b, 1, m);
                                 if (beatmaps.Contains(b))
@@ -375,7 +375,7 @@ namespace osu.GameplayElements.Beatmaps
                         // Stars covers values above 1.25 up to 2.25. Maps at or below 0.25, or
                         // above 5.25, fall into no band. The lambda captures i, but it runs inside
                         // FindAll during the same loop pass, so it sees the current value.
-                        foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(delegate(Beatmap s2) { return s2.DifficultyStarsRaw > i - 0.75 && s2.DifficultyStarsRaw <= i + 0.25; }))
+                        foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(delegate(Beatmap bm) { return bm.DifficultyStarsRaw > i - 0.75 && bm.DifficultyStarsRaw <= i + 0.25; }))
                         {
                             MenuItem temp = new MenuItem(b, 1, m);
                             temp.Hidden = true;
@@ -510,7 +510,7 @@ namespace osu.GameplayElements.Beatmaps
                             // Month n covers 30*(n-1) to 30*n days, with a 7-day floor so Month 1
                             // starts at 7 days and does not overlap Last Week. Maps older than 150
                             // days fall into no heading.
-                            foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(s2 => DateTime.UtcNow - s2.DateModified >= new TimeSpan(7, 0, 0, 0) && DateTime.UtcNow - s2.DateModified >= new TimeSpan(30 * (i - 1), 0, 0, 0) && DateTime.UtcNow - s2.DateModified < new TimeSpan(30 * i, 0, 0, 0)))
+                            foreach (Beatmap b in BeatmapManager.BeatmapAvailable.FindAll(bm => DateTime.UtcNow - bm.DateModified >= new TimeSpan(7, 0, 0, 0) && DateTime.UtcNow - bm.DateModified >= new TimeSpan(30 * (i - 1), 0, 0, 0) && DateTime.UtcNow - bm.DateModified < new TimeSpan(30 * i, 0, 0, 0)))
                             {
                                 MenuItem temp = new MenuItem(b, 1, m);
                                 temp.Hidden = true;
