@@ -291,15 +291,15 @@ namespace osu.GameModes
                     FieldTypes.Window, OriginTypes.Centre,
                         ClockTypes.Game, new Vector2(countHit300, 160),
                     0.9f, true, Color.White);
-                Transformation t3 = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
-                t3.Easing = EasingTypes.Out;
-                s_300.Transformations.Add(t3);
-                t3 =
+                Transformation tr = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr.Easing = EasingTypes.Out;
+                s_300.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300,
                     startTime + timeRank300 + transformSpeed);
                 timeRank300 += transformSpeed;
-                t3.Easing = EasingTypes.Out;
-                s_300.Transformations.Add(t3);
+                tr.Easing = EasingTypes.Out;
+                s_300.Transformations.Add(tr);
                 spriteManager.Add(s_300);
 
                 pSprite s_300x = new pSprite(GameBase.HitCircleFont, String.Format("{0}x", score.count300),
@@ -308,16 +308,16 @@ namespace osu.GameModes
                     0.8f, true, Color.White);
                 s_300x.CurrentScale = 1.4F;
 
-                t3 = new Transformation(s_300x.CurrentPosition - transformHit, s_300x.CurrentPosition, startTime + timeRank100,
+                tr = new Transformation(s_300x.CurrentPosition - transformHit, s_300x.CurrentPosition, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_300x.Transformations.Add(t3);
-                t3 =
+                tr.Easing = EasingTypes.In;
+                s_300x.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
                 timeRank100 += transformSpeed;
-                t3.Easing = EasingTypes.In;
-                s_300x.Transformations.Add(t3);
+                tr.Easing = EasingTypes.In;
+                s_300x.Transformations.Add(tr);
                 spriteManager.Add(s_300x);
 
 
@@ -325,15 +325,15 @@ namespace osu.GameModes
                     FieldTypes.Window, OriginTypes.Centre,
                         ClockTypes.Game, new Vector2(countHit300, countHit100),
                     0.9f, true, Color.White);
-                t3 = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
-                t3.Easing = EasingTypes.Out;
-                s_100.Transformations.Add(t3);
-                t3 =
+                tr = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr.Easing = EasingTypes.Out;
+                s_100.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300,
                     startTime + timeRank300 + transformSpeed);
                 timeRank300 += transformSpeed;
-                t3.Easing = EasingTypes.Out;
-                s_100.Transformations.Add(t3);
+                tr.Easing = EasingTypes.Out;
+                s_100.Transformations.Add(tr);
                 spriteManager.Add(s_100);
 
                 pSprite s_100x = new pSprite(GameBase.HitCircleFont, String.Format("{0}x", score.count100),
@@ -342,16 +342,16 @@ namespace osu.GameModes
                     0.8f, true, Color.White);
                 s_100x.CurrentScale = 1.4F;
 
-                t3 = new Transformation(s_100x.CurrentPosition - transformHit, s_100x.CurrentPosition, startTime + timeRank100,
+                tr = new Transformation(s_100x.CurrentPosition - transformHit, s_100x.CurrentPosition, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_100x.Transformations.Add(t3);
-                t3 =
+                tr.Easing = EasingTypes.In;
+                s_100x.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
                 timeRank100 += transformSpeed;
-                t3.Easing = EasingTypes.In;
-                s_100x.Transformations.Add(t3);
+                tr.Easing = EasingTypes.In;
+                s_100x.Transformations.Add(tr);
                 spriteManager.Add(s_100x);
 
 
@@ -359,15 +359,15 @@ namespace osu.GameModes
                     FieldTypes.Window, OriginTypes.Centre,
                         ClockTypes.Game, new Vector2(countHit300, 280),
                     0.9f, true, Color.White);
-                t3 = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
-                t3.Easing = EasingTypes.Out;
-                s_50.Transformations.Add(t3);
-                t3 =
+                tr = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr.Easing = EasingTypes.Out;
+                s_50.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300,
                     startTime + timeRank300 + transformSpeed);
                 timeRank300 += transformSpeed;
-                t3.Easing = EasingTypes.Out;
-                s_50.Transformations.Add(t3);
+                tr.Easing = EasingTypes.Out;
+                s_50.Transformations.Add(tr);
                 spriteManager.Add(s_50);
 
                 pSprite s_50x = new pSprite(GameBase.HitCircleFont, String.Format("{0}x", score.count50),
@@ -376,16 +376,16 @@ namespace osu.GameModes
                     0.8f, true, Color.White);
                 s_50x.CurrentScale = 1.4F;
 
-                t3 = new Transformation(s_50x.CurrentPosition - transformHit, s_50x.CurrentPosition, startTime + timeRank100,
+                tr = new Transformation(s_50x.CurrentPosition - transformHit, s_50x.CurrentPosition, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_50x.Transformations.Add(t3);
-                t3 =
+                tr.Easing = EasingTypes.In;
+                s_50x.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
                 timeRank100 += transformSpeed;
-                t3.Easing = EasingTypes.In;
-                s_50x.Transformations.Add(t3);
+                tr.Easing = EasingTypes.In;
+                s_50x.Transformations.Add(tr);
                 spriteManager.Add(s_50x);
 
 
@@ -393,15 +393,15 @@ namespace osu.GameModes
                     FieldTypes.Window, OriginTypes.Centre,
                         ClockTypes.Game, new Vector2(countGeki, 160),
                     0.9f, true, Color.White);
-                t3 = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
-                t3.Easing = EasingTypes.Out;
-                s_300g.Transformations.Add(t3);
-                t3 =
+                tr = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr.Easing = EasingTypes.Out;
+                s_300g.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300,
                     startTime + timeRank300 + transformSpeed);
                 timeRank300 += transformSpeed;
-                t3.Easing = EasingTypes.Out;
-                s_300g.Transformations.Add(t3);
+                tr.Easing = EasingTypes.Out;
+                s_300g.Transformations.Add(tr);
                 spriteManager.Add(s_300g);
 
                 pSprite s_300gx = new pSprite(GameBase.HitCircleFont, String.Format("{0}x", score.countGeki),
@@ -410,16 +410,16 @@ namespace osu.GameModes
                     0.8f, true, Color.White);
                 s_300gx.CurrentScale = 1.4F;
 
-                t3 = new Transformation(s_300gx.CurrentPosition - transformHit, s_300gx.CurrentPosition, startTime + timeRank100,
+                tr = new Transformation(s_300gx.CurrentPosition - transformHit, s_300gx.CurrentPosition, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_300gx.Transformations.Add(t3);
-                t3 =
+                tr.Easing = EasingTypes.In;
+                s_300gx.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
                 timeRank100 += transformSpeed;
-                t3.Easing = EasingTypes.In;
-                s_300gx.Transformations.Add(t3);
+                tr.Easing = EasingTypes.In;
+                s_300gx.Transformations.Add(tr);
                 spriteManager.Add(s_300gx);
 
 
@@ -427,15 +427,15 @@ namespace osu.GameModes
                     FieldTypes.Window, OriginTypes.Centre,
                         ClockTypes.Game, new Vector2(countGeki, 220),
                     0.9f, true, Color.White);
-                t3 = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
-                t3.Easing = EasingTypes.Out;
-                s_100k.Transformations.Add(t3);
-                t3 =
+                tr = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr.Easing = EasingTypes.Out;
+                s_100k.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300,
                     startTime + timeRank300 + transformSpeed);
                 timeRank300 += transformSpeed;
-                t3.Easing = EasingTypes.Out;
-                s_100k.Transformations.Add(t3);
+                tr.Easing = EasingTypes.Out;
+                s_100k.Transformations.Add(tr);
                 spriteManager.Add(s_100k);
 
                 pSprite s_100kx = new pSprite(GameBase.HitCircleFont, String.Format("{0}x", score.countKatu),
@@ -444,29 +444,29 @@ namespace osu.GameModes
                     0.8f, true, Color.White);
                 s_100kx.CurrentScale = 1.4F;
 
-                t3 = new Transformation(s_100kx.CurrentPosition - transformHit, s_100kx.CurrentPosition, startTime + timeRank100,
+                tr = new Transformation(s_100kx.CurrentPosition - transformHit, s_100kx.CurrentPosition, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_100kx.Transformations.Add(t3);
-                t3 =
+                tr.Easing = EasingTypes.In;
+                s_100kx.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
                 timeRank100 += transformSpeed;
-                t3.Easing = EasingTypes.In;
-                s_100kx.Transformations.Add(t3);
+                tr.Easing = EasingTypes.In;
+                s_100kx.Transformations.Add(tr);
                 spriteManager.Add(s_100kx);
 
 
                 pSprite s_0 = new pSprite(SkinManager.Load("hit0"), FieldTypes.Window, OriginTypes.Centre,
                     ClockTypes.Game, new Vector2(countGeki, 280),
                     0.9f, true, Color.White);
-                t3 = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
-                t3.Easing = EasingTypes.Out;
-                s_0.Transformations.Add(t3);
-                t3 = new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr = new Transformation(TransformationType.Scale, 1F, 0.5F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr.Easing = EasingTypes.Out;
+                s_0.Transformations.Add(tr);
+                tr = new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
                 timeRank300 += transformSpeed;
-                t3.Easing = EasingTypes.Out;
-                s_0.Transformations.Add(t3);
+                tr.Easing = EasingTypes.Out;
+                s_0.Transformations.Add(tr);
                 spriteManager.Add(s_0);
 
                 pSprite s_0x = new pSprite(GameBase.HitCircleFont, String.Format("{0}x", score.countMiss),
@@ -475,16 +475,16 @@ namespace osu.GameModes
                     0.8f, true, Color.White);
                 s_0x.CurrentScale = 1.4F;
 
-                t3 = new Transformation(s_0x.CurrentPosition - transformHit, s_0x.CurrentPosition, startTime + timeRank100,
+                tr = new Transformation(s_0x.CurrentPosition - transformHit, s_0x.CurrentPosition, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_0x.Transformations.Add(t3);
-                t3 =
+                tr.Easing = EasingTypes.In;
+                s_0x.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
                 timeRank100 += transformSpeed;
-                t3.Easing = EasingTypes.In;
-                s_0x.Transformations.Add(t3);
+                tr.Easing = EasingTypes.In;
+                s_0x.Transformations.Add(tr);
                 spriteManager.Add(s_0x);
 
                 pSprite i_maxcombo = new pSprite(content.Load<Texture2D>("ranking-maxcombo"),
@@ -492,10 +492,10 @@ namespace osu.GameModes
                         ClockTypes.Game, new Vector2(countHit300 -
                             35, countKatu - 8),
                     0.8f, true, Color.White);
-                t3 = new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr = new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
                 timeRank300 += transformSpeed;
-                t3.Easing = EasingTypes.Out;
-                i_maxcombo.Transformations.Add(t3);
+                tr.Easing = EasingTypes.Out;
+                i_maxcombo.Transformations.Add(tr);
                 spriteManager.Add(i_maxcombo);
 
                 pSprite s_maxcombox = new pSprite(GameBase.HitCircleFont, String.Format("{0}x", score.maxCombo),
@@ -504,18 +504,18 @@ namespace osu.GameModes
                             50, countKatu + 8),
                     0.8f, true, Color.White);
                 s_maxcombox.CurrentScale = 1.4f;
-                t3 =
+                tr =
                     new Transformation(s_maxcombox.CurrentPosition - transformHit,
                                        s_maxcombox.CurrentPosition, startTime + timeRank100,
                                        startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_maxcombox.Transformations.Add(t3);
-                t3 =
+                tr.Easing = EasingTypes.In;
+                s_maxcombox.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
                 timeRank100 += transformSpeed;
-                t3.Easing = EasingTypes.In;
-                s_maxcombox.Transformations.Add(t3);
+                tr.Easing = EasingTypes.In;
+                s_maxcombox.Transformations.Add(tr);
                 spriteManager.Add(s_maxcombox);
 
 
@@ -524,10 +524,10 @@ namespace osu.GameModes
                         ClockTypes.Game, new Vector2(countGeki -
                             48, countKatu - 8),
                     0.8f, true, Color.White);
-                t3 = new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
+                tr = new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300, startTime + timeRank300 + transformSpeed);
                 timeRank300 += transformSpeed;
-                t3.Easing = EasingTypes.Out;
-                i_acc.Transformations.Add(t3);
+                tr.Easing = EasingTypes.Out;
+                i_acc.Transformations.Add(tr);
                 spriteManager.Add(i_acc);
 
                 pSprite s_accx = new pSprite(GameBase.HitCircleFont, String.Format("{0:0.00}%", score.accuracy * 100),
@@ -536,17 +536,17 @@ namespace osu.GameModes
                             64, countKatu + 8),
                     0.8f, true, Color.White);
                 s_accx.CurrentScale = 1.4f;
-                t3 =
+                tr =
                     new Transformation(s_accx.CurrentPosition - transformHit,
                                        s_accx.CurrentPosition, startTime + timeRank100,
                                        startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_accx.Transformations.Add(t3);
-                t3 =
+                tr.Easing = EasingTypes.In;
+                s_accx.Transformations.Add(tr);
+                tr =
                     new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank100,
                     startTime + timeRank100 + transformSpeed);
-                t3.Easing = EasingTypes.In;
-                s_accx.Transformations.Add(t3);
+                tr.Easing = EasingTypes.In;
+                s_accx.Transformations.Add(tr);
                 spriteManager.Add(s_accx);
 
 
@@ -559,28 +559,28 @@ namespace osu.GameModes
                         FieldTypes.Window, OriginTypes.Centre,
                             ClockTypes.Game, new Vector2(490, 170),
                         0.9f, true, Color.White);
-                    t3 = new Transformation(TransformationType.Scale, 2f, 1f, startTime + timeRank300, startTime + timeRank300 + 1000);
-                    t3.Easing = EasingTypes.Out;
-                    b_s.Transformations.Add(t3);
-                    t3 =
+                    tr = new Transformation(TransformationType.Scale, 2f, 1f, startTime + timeRank300, startTime + timeRank300 + 1000);
+                    tr.Easing = EasingTypes.Out;
+                    b_s.Transformations.Add(tr);
+                    tr =
                         new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300,
                                            startTime + timeRank300 + 1000);
-                    t3.Easing = EasingTypes.Out;
-                    b_s.Transformations.Add(t3);
+                    tr.Easing = EasingTypes.Out;
+                    b_s.Transformations.Add(tr);
                     spriteManager.Add(b_s);
 
                     pSprite bl_s = new pSprite(content.Load<Texture2D>(grade),
                         FieldTypes.Window, OriginTypes.Centre,
                             ClockTypes.Game, new Vector2(530, 170),
                         0.91f, true, Color.White);
-                    t3 = new Transformation(TransformationType.Scale, 2f, 1f, startTime + timeRank300, startTime + timeRank300 + 1000);
-                    t3.Easing = EasingTypes.Out;
-                    bl_s.Transformations.Add(t3);
-                    t3 =
+                    tr = new Transformation(TransformationType.Scale, 2f, 1f, startTime + timeRank300, startTime + timeRank300 + 1000);
+                    tr.Easing = EasingTypes.Out;
+                    bl_s.Transformations.Add(tr);
+                    tr =
                         new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300,
                                            startTime + timeRank300 + 1000);
-                    t3.Easing = EasingTypes.Out;
-                    bl_s.Transformations.Add(t3);
+                    tr.Easing = EasingTypes.Out;
+                    bl_s.Transformations.Add(tr);
                     spriteManager.Add(bl_s);
                 }
                 else
@@ -589,14 +589,14 @@ namespace osu.GameModes
                         FieldTypes.Window, OriginTypes.Centre,
                             ClockTypes.Game, new Vector2(530, 170),
                         0.9f, true, Color.White);
-                    t3 = new Transformation(TransformationType.Scale, 2f, 1f, startTime + timeRank300, startTime + timeRank300 + 1000);
-                    t3.Easing = EasingTypes.Out;
-                    b_s.Transformations.Add(t3);
-                    t3 =
+                    tr = new Transformation(TransformationType.Scale, 2f, 1f, startTime + timeRank300, startTime + timeRank300 + 1000);
+                    tr.Easing = EasingTypes.Out;
+                    b_s.Transformations.Add(tr);
+                    tr =
                         new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300,
                                            startTime + timeRank300 + 1000);
-                    t3.Easing = EasingTypes.Out;
-                    b_s.Transformations.Add(t3);
+                    tr.Easing = EasingTypes.Out;
+                    b_s.Transformations.Add(tr);
                     spriteManager.Add(b_s);
                 }
 
@@ -606,20 +606,20 @@ namespace osu.GameModes
                         FieldTypes.Window, OriginTypes.Centre,
                             ClockTypes.Game, new Vector2(200.0F, 430.0F),
                         0.9f, true, Color.White, "ranking");
-                    t3 = new Transformation(TransformationType.Scale, 1.1f, 1f, startTime + timeRank300, startTime + timeRank300 + 600);
-                    t3.Easing = EasingTypes.Out;
-                    s_perfect.Transformations.Add(t3);
-                    t3 = new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300, startTime + timeRank300 + 600);
-                    t3.Easing = EasingTypes.Out;
-                    s_perfect.Transformations.Add(t3);
+                    tr = new Transformation(TransformationType.Scale, 1.1f, 1f, startTime + timeRank300, startTime + timeRank300 + 600);
+                    tr.Easing = EasingTypes.Out;
+                    s_perfect.Transformations.Add(tr);
+                    tr = new Transformation(TransformationType.Fade, 0F, 1F, startTime + timeRank300, startTime + timeRank300 + 600);
+                    tr.Easing = EasingTypes.Out;
+                    s_perfect.Transformations.Add(tr);
                     GameBase.spriteManager.Add(s_perfect);
                 }
 
                 s_white = new pSprite(GameBase.White, FieldTypes.WindowNone, OriginTypes.TopLeft, ClockTypes.Game, Vector2.Zero, 1, false, Color.White);
                 s_white.UseVectorScale = true;
                 s_white.VectorScale = new Vector2(GameBase.WindowWidth, GameBase.WindowHeight);
-                t3 = new Transformation(TransformationType.Fade, 1, 0, startTime + timeRank300 + 1000, startTime + timeRank300 + 2400);
-                s_white.Transformations.Add(t3);
+                tr = new Transformation(TransformationType.Fade, 1, 0, startTime + timeRank300 + 1000, startTime + timeRank300 + 2400);
+                s_white.Transformations.Add(tr);
 
                 GameBase.spriteManager.Add(s_white);
             }
@@ -765,10 +765,10 @@ namespace osu.GameModes
 
                     if (i > 0)
                     {
-                        Line qq = new Line(hp[i - 1], hp[i], 1f,
-                                           aboveHalf ? Color.YellowGreen : Color.Red);
-                        graphLine.Add(qq);
-                        graphLength += qq.rho;
+                        Line line = new Line(hp[i - 1], hp[i], 1f,
+                                             aboveHalf ? Color.YellowGreen : Color.Red);
+                        graphLine.Add(line);
+                        graphLength += line.rho;
                     }
                 }
             }
@@ -957,23 +957,23 @@ namespace osu.GameModes
             b_rating.HoverEffect = new Transformation();
             spriteManager.Add(b_rating);
 
-            pSprite rect2 = new pSprite(GameBase.SmallFont, "Please take a second to rate this beatmap!",
+            pSprite label = new pSprite(GameBase.SmallFont, "Please take a second to rate this beatmap!",
                                         FieldTypes.Window, OriginTypes.Centre,
                                         ClockTypes.Game, new Vector2(320f, 200f),
                                         1.0f, true, Color.White, "popup");
-            rect2.CurrentScale = 1.4f;
+            label.CurrentScale = 1.4f;
             tr = new Transformation(TransformationType.Fade, 0.0F, 1.0F, recordingStartTime + 300, recordingStartTime + 400);
-            rect2.Transformations.Add(tr);
-            spriteManager.Add(rect2);
+            label.Transformations.Add(tr);
+            spriteManager.Add(label);
 
-            rect2 = new pSprite(GameBase.SmallFont, "If you do not wish to rate yet, click away from the stars.",
+            label = new pSprite(GameBase.SmallFont, "If you do not wish to rate yet, click away from the stars.",
                                 FieldTypes.Window, OriginTypes.Centre,
                                 ClockTypes.Game, new Vector2(320f, 230f),
                                 1.0f, true, Color.White, "popup");
-            rect2.CurrentScale = 1.4f;
+            label.CurrentScale = 1.4f;
             tr = new Transformation(TransformationType.Fade, 0.0F, 1.0F, recordingStartTime + 300, recordingStartTime + 400);
-            rect2.Transformations.Add(tr);
-            spriteManager.Add(rect2);
+            label.Transformations.Add(tr);
+            spriteManager.Add(label);
 
             for (int i = 0; i < 10; i++)
             {
@@ -1036,23 +1036,23 @@ namespace osu.GameModes
             rect.Transformations.Add(tr);
             spriteManager.Add(rect);
 
-            pSprite rect2 = new pSprite(GameBase.SmallFont, "You achieved the #" + highScorePosition + " highest local score!",
+            pSprite label = new pSprite(GameBase.SmallFont, "You achieved the #" + highScorePosition + " highest local score!",
                                         FieldTypes.Window, OriginTypes.Centre,
                                         ClockTypes.Game, new Vector2(320f, 200f),
                                         1.0f, true, Color.White, "popup");
-            rect2.CurrentScale = 1.4f;
+            label.CurrentScale = 1.4f;
             tr = new Transformation(TransformationType.Fade, 0.0F, 1.0F, recordingStartTime + 300, recordingStartTime + 400);
-            rect2.Transformations.Add(tr);
-            spriteManager.Add(rect2);
+            label.Transformations.Add(tr);
+            spriteManager.Add(label);
 
-            rect2 = new pSprite(GameBase.SmallFont, "Enter your name and hit enter or click here to save.",
+            label = new pSprite(GameBase.SmallFont, "Enter your name and hit enter or click here to save.",
                                 FieldTypes.Window, OriginTypes.Centre,
                                 ClockTypes.Game, new Vector2(320f, 230f),
                                 1.0f, true, Color.White, "popup");
-            rect2.CurrentScale = 1.4f;
+            label.CurrentScale = 1.4f;
             tr = new Transformation(TransformationType.Fade, 0.0F, 1.0F, recordingStartTime + 300, recordingStartTime + 400);
-            rect2.Transformations.Add(tr);
-            spriteManager.Add(rect2);
+            label.Transformations.Add(tr);
+            spriteManager.Add(label);
 
             recordingEntry = new pSprite(GameBase.SmallFont, ConfigManager.sUsername,
                         FieldTypes.Window, OriginTypes.Centre,
