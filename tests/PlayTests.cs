@@ -265,7 +265,7 @@ namespace osu.Tests
 
                 pSprite star = new pSprite((Texture2D)null, FieldTypes.Window, OriginTypes.Centre, ClockTypes.Game, Vector2.Zero);
                 star.TagNumeric = 7;
-                game.Do(() => typeof(Ranking).GetMethod("Ranking_OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ranking, new object[] { star, EventArgs.Empty }));
+                game.Do(() => typeof(Ranking).GetMethod("star_OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ranking, new object[] { star, EventArgs.Empty }));
                 GameHost.WaitFor(() => Check("tom&jerry", ConfigManager.sPassword, checksum) == "no", 10);
             }
             finally

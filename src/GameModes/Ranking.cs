@@ -988,12 +988,12 @@ namespace osu.GameModes
                 tr = new Transformation(TransformationType.Scale, 1.0F, 1.5F, 0, 300);
                 tr.Easing = EasingTypes.In;
                 star[i].HoverEffect = tr;
-                star[i].OnClick += Ranking_OnClick;
+                star[i].OnClick += star_OnClick;
                 spriteManager.Add(star[i]);
             }
         }
 
-        private void Ranking_OnClick(object sender, EventArgs e)
+        private void star_OnClick(object sender, EventArgs e)
         {
             string url = "http://rating.example/rating/ingame-rate.php?u=" + HttpUtility.UrlEncode(ConfigManager.sUsername) + "&p=" +
                          HttpUtility.UrlEncode(ConfigManager.sPassword) + "&c=" + BeatmapManager.Current.BeatmapChecksum + "&v=" +
