@@ -119,8 +119,8 @@ namespace osu.GameModes
         private bool Passed;
         internal double ComboHealthMultiplier = 1;
         internal double NormalHealthMultiplier = 1;
-        private pSprite resultSprite1;
-        private pSprite resultSprite2;
+        private pSprite sectionPassSprite;
+        private pSprite sectionFailSprite;
         private pSprite s_hitCombo2;
         private pSprite s_hitComboS;
         private pSprite s_score;
@@ -132,7 +132,7 @@ namespace osu.GameModes
         private pSprite testInfo;
         private int totalHits;
 
-        private string prevProgressSprite;
+        private string prevProgressText;
         private int queuedBreak = -1;
         #endregion
 
@@ -279,14 +279,14 @@ namespace osu.GameModes
             spriteManager = new SpriteManager();
             spriteManagerAdd = new SpriteManager { Additive = true };
 
-            resultSprite1 = new pSprite(SkinManager.Load("section-pass"),
-                                        FieldTypes.Window, OriginTypes.Centre, ClockTypes.Audio,
-                                        new Vector2(320, 240), 0.96F, true, Color.TransparentWhite);
-            resultSprite2 = new pSprite(SkinManager.Load("section-fail"),
-                                        FieldTypes.Window, OriginTypes.Centre, ClockTypes.Audio,
-                                        new Vector2(320, 240), 0.96F, true, Color.TransparentWhite);
-            spriteManager.Add(resultSprite1);
-            spriteManager.Add(resultSprite2);
+            sectionPassSprite = new pSprite(SkinManager.Load("section-pass"),
+                                            FieldTypes.Window, OriginTypes.Centre, ClockTypes.Audio,
+                                            new Vector2(320, 240), 0.96F, true, Color.TransparentWhite);
+            sectionFailSprite = new pSprite(SkinManager.Load("section-fail"),
+                                            FieldTypes.Window, OriginTypes.Centre, ClockTypes.Audio,
+                                            new Vector2(320, 240), 0.96F, true, Color.TransparentWhite);
+            spriteManager.Add(sectionPassSprite);
+            spriteManager.Add(sectionFailSprite);
 
             s_hitCombo = new pSprite(GameBase.HitCircleFont, "0x", FieldTypes.Window,
                                      OriginTypes.TopLeft, ClockTypes.Game, new Vector2(5, 470),
@@ -481,7 +481,7 @@ namespace osu.GameModes
                 spriteManager.Add(testInfo);
             }
 
-            GameBase.OnClick += Game1_OnClick;
+            GameBase.OnClick += GameBase_OnClick;
             GameBase.OnKeyPressed += GameBase_OnKeyPressed;
             GameBase.FadeInComplete += GameBase_FadeInComplete;
             GameBase.OnKeyRepeat += GameBase_OnKeyRepeat;
@@ -1069,7 +1069,7 @@ namespace osu.GameModes
 
             AudioEngine.audioRate = 100;
 
-            GameBase.OnClick -= Game1_OnClick;
+            GameBase.OnClick -= GameBase_OnClick;
             GameBase.OnKeyPressed -= GameBase_OnKeyPressed;
             GameBase.OnMouseWheelDown -= GameBase_OnMouseWheelDown;
             GameBase.OnMouseWheelUp -= GameBase_OnMouseWheelUp;
@@ -1126,10 +1126,10 @@ namespace osu.GameModes
             #endregion
 
             #region Title Progress
-            if (prevProgressSprite != makeProgressSprite())
+            if (prevProgressText != makeProgressText())
             {
-                prevProgressSprite = makeProgressSprite();
-                GameBase.SetTitle(BeatmapManager.Current.DisplayTitle + " " + prevProgressSprite);
+                prevProgressText = makeProgressText();
+                GameBase.SetTitle(BeatmapManager.Current.DisplayTitle + " " + prevProgressText);
             }
             #endregion
 
@@ -1406,21 +1406,21 @@ namespace osu.GameModes
                         if (Passing)
                         {
                             AudioEngine.SampleCache.Add(new SampleCacheItem(displayAt + 20, AudioEngine.s_SectionPass));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 20, displayAt + 20));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 100, displayAt + 100));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 160, displayAt + 160));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 230, displayAt + 230));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 280, displayAt + 280));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 1280, displayAt + 1480));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 20, displayAt + 20));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 100, displayAt + 100));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 160, displayAt + 160));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 230, displayAt + 230));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 280, displayAt + 280));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 1280, displayAt + 1480));
                         }
                         else
                         {
                             AudioEngine.SampleCache.Add(new SampleCacheItem(displayAt + 130, AudioEngine.s_SectionFail));
-                            resultSprite2.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 130, displayAt + 130));
-                            resultSprite2.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 230, displayAt + 230));
-                            resultSprite2.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 280, displayAt + 280));
-                            resultSprite2.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 1280, displayAt + 1480));
-                            spriteManager.Add(resultSprite2);
+                            sectionFailSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 130, displayAt + 130));
+                            sectionFailSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 230, displayAt + 230));
+                            sectionFailSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, displayAt + 280, displayAt + 280));
+                            sectionFailSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, displayAt + 1280, displayAt + 1480));
+                            spriteManager.Add(sectionFailSprite);
                         }
                     }
 
@@ -1637,7 +1637,7 @@ namespace osu.GameModes
             base.Update(gameTime);
         }
 
-        private string makeProgressSprite()
+        private string makeProgressText()
         {
             string progress = "[";
             // The pipe marks the position in a 20-slot bar. For example, 30 s into a 120 s song
@@ -1839,7 +1839,7 @@ namespace osu.GameModes
             }
         }
 
-        private void Game1_OnClick(object sender, EventArgs e)
+        private void GameBase_OnClick(object sender, EventArgs e)
         {
             // The middle button pauses even when clicks are otherwise ignored.
             if (GameBase.mouseMiddle == ButtonState.Pressed && GameBase.GameState == GameStates.Play)

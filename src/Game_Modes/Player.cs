@@ -211,11 +211,11 @@ namespace osu.Game_Modes
             spriteManagerAdd = new SpriteManager();
             spriteManagerAdd.Additive = true;
 
-            resultSprite1 = new pSprite(SkinManager.Load("section-pass"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Audio, new Vector2(320, 240), 0.96F, true, Color.TransparentWhite, null);
-            resultSprite2 = new pSprite(SkinManager.Load("section-fail"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Audio, new Vector2(320, 240), 0.96F, true, Color.TransparentWhite, null);
+            sectionPassSprite = new pSprite(SkinManager.Load("section-pass"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Audio, new Vector2(320, 240), 0.96F, true, Color.TransparentWhite, null);
+            sectionFailSprite = new pSprite(SkinManager.Load("section-fail"), FieldTypes.Window, OriginTypes.Centre, ClockTypes.Audio, new Vector2(320, 240), 0.96F, true, Color.TransparentWhite, null);
 
-            spriteManager.Add(resultSprite1);
-            spriteManager.Add(resultSprite2);
+            spriteManager.Add(sectionPassSprite);
+            spriteManager.Add(sectionFailSprite);
 
             s_hitCombo = new pSprite(GameBase.HitCircleFont, "0x", FieldTypes.Window, OriginTypes.TopLeft, ClockTypes.Game, new Vector2(5, 470), 0.9f, true, Color.TransparentWhite);
             s_hitCombo.OriginPosition = new Vector2(0, GameBase.HitCircleFont.LineSpacing - 20);
@@ -378,7 +378,7 @@ namespace osu.Game_Modes
                 spriteManager.Add(testInfo);
             }
 
-            GameBase.OnClick += Game1_OnClick;
+            GameBase.OnClick += GameBase_OnClick;
             GameBase.OnKeyPressed += GameBase_OnKeyPressed;
             GameBase.FadeInComplete += GameBase_FadeInComplete;
             GameBase.OnKeyRepeat += GameBase_OnKeyRepeat;
@@ -767,7 +767,7 @@ namespace osu.Game_Modes
             SubmitScore();
 
             AudioEngine.audioRate = 100;
-            GameBase.OnClick -= Game1_OnClick;
+            GameBase.OnClick -= GameBase_OnClick;
             GameBase.OnKeyPressed -= GameBase_OnKeyPressed;
             GameBase.OnMouseWheelDown -= GameBase_OnMouseWheelDown;
             GameBase.OnMouseWheelUp -= GameBase_OnMouseWheelUp;
@@ -832,7 +832,7 @@ namespace osu.Game_Modes
         private pSprite overlayFF;
         bool Passed;
 
-        private pSprite resultSprite1, resultSprite2;
+        private pSprite sectionPassSprite, sectionFailSprite;
 
         /// <summary>
         /// Replay frames are pushed on every 10th frame, plus any frame with input, score change or
@@ -1117,21 +1117,21 @@ namespace osu.Game_Modes
                         if (Passing)
                         {
                             AudioEngine.SampleCache.Add(new SampleCacheItem(EventManager.BreakCurrent.EndTime - 2860, AudioEngine.s_SectionPass));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2860, EventManager.BreakCurrent.EndTime - 2860));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 2780, EventManager.BreakCurrent.EndTime - 2780));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2720, EventManager.BreakCurrent.EndTime - 2720));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 2650, EventManager.BreakCurrent.EndTime - 2650));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2600, EventManager.BreakCurrent.EndTime - 2600));
-                            resultSprite1.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 1600, EventManager.BreakCurrent.EndTime - 1400));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2860, EventManager.BreakCurrent.EndTime - 2860));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 2780, EventManager.BreakCurrent.EndTime - 2780));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2720, EventManager.BreakCurrent.EndTime - 2720));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 2650, EventManager.BreakCurrent.EndTime - 2650));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2600, EventManager.BreakCurrent.EndTime - 2600));
+                            sectionPassSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 1600, EventManager.BreakCurrent.EndTime - 1400));
                         }
                         else
                         {
                             AudioEngine.SampleCache.Add(new SampleCacheItem(EventManager.BreakCurrent.EndTime - 2750, AudioEngine.s_SectionFail));
-                            resultSprite2.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2750, EventManager.BreakCurrent.EndTime - 2750));
-                            resultSprite2.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 2650, EventManager.BreakCurrent.EndTime - 2650));
-                            resultSprite2.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2600, EventManager.BreakCurrent.EndTime - 2600));
-                            resultSprite2.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 1600, EventManager.BreakCurrent.EndTime - 1400));
-                            spriteManager.Add(resultSprite2);
+                            sectionFailSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2750, EventManager.BreakCurrent.EndTime - 2750));
+                            sectionFailSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 2650, EventManager.BreakCurrent.EndTime - 2650));
+                            sectionFailSprite.Transformations.Add(new Transformation(TransformationType.Fade, 0, 1, EventManager.BreakCurrent.EndTime - 2600, EventManager.BreakCurrent.EndTime - 2600));
+                            sectionFailSprite.Transformations.Add(new Transformation(TransformationType.Fade, 1, 0, EventManager.BreakCurrent.EndTime - 1600, EventManager.BreakCurrent.EndTime - 1400));
+                            spriteManager.Add(sectionFailSprite);
                         }
                     }
                 }
@@ -1497,7 +1497,7 @@ namespace osu.Game_Modes
                     break;
             }
         }
-        private void Game1_OnClick(object sender, EventArgs e)
+        private void GameBase_OnClick(object sender, EventArgs e)
         {
             // The middle mouse button toggles pause even while failed or paused. Every other click
             // is ignored then.
@@ -1516,10 +1516,10 @@ namespace osu.Game_Modes
                 {
                     // A circle stacked on an earlier one that is still visible and unhit ignores
                     // the click, so the earlier one must be hit first.
-                    int hI = HitObjectManager.hitObjectsMinimal.IndexOf(h);
-                    if (hI > 0 && HitObjectManager.hitObjectsMinimal[hI - 1].StackCount > 0 &&
-                        HitObjectManager.hitObjectsMinimal[hI - 1].IsVisible &&
-                        !HitObjectManager.hitObjectsMinimal[hI - 1].IsHit) return;
+                    int index = HitObjectManager.hitObjectsMinimal.IndexOf(h);
+                    if (index > 0 && HitObjectManager.hitObjectsMinimal[index - 1].StackCount > 0 &&
+                        HitObjectManager.hitObjectsMinimal[index - 1].IsVisible &&
+                        !HitObjectManager.hitObjectsMinimal[index - 1].IsHit) return;
 
                     // Find the first unhit object whose 50 window has not closed. If it comes
                     // before the clicked circle, the click shakes instead of hitting, which
