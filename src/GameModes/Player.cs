@@ -1530,7 +1530,7 @@ namespace osu.GameModes
                     }
                 }
                 else
-                    displayHp += (Math.Abs(currentHp - displayHp) / (double)4 * GameBase.FrameRatio);
+                    displayHp += (Math.Abs(currentHp - displayHp) / 4 * GameBase.FrameRatio);
             }
             else if (displayHp > currentHp)
             {
@@ -1538,8 +1538,7 @@ namespace osu.GameModes
                 displayHp -= (Math.Abs(displayHp - currentHp) / 6) * GameBase.FrameRatio;
             }
 
-            // 200 here is the bar maximum. Changing HpBarMaximum would need this changed too.
-            s_scoreBar.DrawWidth = (int)(s_scoreBar.Width * (displayHp / 200));
+            s_scoreBar.DrawWidth = (int)(s_scoreBar.Width * (displayHp / HpBarMaximum));
             #endregion
 
             hitObjectManager.Update();
