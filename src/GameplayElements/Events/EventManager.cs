@@ -284,13 +284,13 @@ namespace osu.GameplayElements.Events
 
         internal void Update()
         {
-            bool b = false;
+            bool newBreakMode = false;
 
             // The time before the first hit object also counts as a break, which dims the screen
             // during the lead-in. This needs at least one hit object.
             if (GameBase.GameState == GameStates.Play &&
                 AudioEngine.Time < HitObjectManager.hitObjects[0].StartTime)
-                b = true;
+                newBreakMode = true;
 
             // Breaks are kept sorted by start time, so the first one that contains the current
             // time is the active one.
@@ -298,7 +298,7 @@ namespace osu.GameplayElements.Events
             {
                 if (AudioEngine.Time >= eventBreak.StartTime && AudioEngine.Time <= eventBreak.EndTime)
                 {
-                    b = true;
+                    newBreakMode = true;
                     BreakCurrent = eventBreak;
                     break;
                 }
@@ -356,14 +356,14 @@ namespace osu.GameplayElements.Events
 
             // BreakCurrent is only set inside a break and is cleared once no break contains the
             // current time.
-            BreakMode = b;
-            if (!b)
+            BreakMode = newBreakMode;
+            if (!newBreakMode)
                 BreakCurrent = null;
 
             // Outside a break the screen brightens by 0.04 per frame until Blackness reaches 0.25.
             // The check on the bar alpha still lets a fully shown bar fade out once brightening is
             // done.
-            if (!b && (spriteManager.Blackness < 0.25f || breakTop.CurrentColour.A == 255))
+            if (!newBreakMode && (spriteManager.Blackness < 0.25f || breakTop.CurrentColour.A == 255))
             {
                 spriteManager.Blackness += 0.04f;
 
@@ -377,7 +377,7 @@ namespace osu.GameplayElements.Events
                                                                        GameBase.Time + 200));
                 }
             }
-            else if (b && (spriteManager.Blackness > 0 || breakTop.CurrentColour.A == 0))
+            else if (newBreakMode && (spriteManager.Blackness > 0 || breakTop.CurrentColour.A == 0))
             {
                 spriteManager.Blackness -= 0.04f;
 
