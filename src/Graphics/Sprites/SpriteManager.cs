@@ -420,9 +420,9 @@ namespace osu.Graphics.Sprites
                             {
                                 // Shift is a quarter of the height left over by the gamefield
                                 // ratio. Height 480 with ratio 0.8 gives (480-384)/8*2 = 24.
-                                int xOffset = (int)((GameBase.WindowDefaultHeight - (GameBase.WindowDefaultHeight * GameBase.GamefieldRatioWindowIndependent)) / 8 * 2);
+                                int yOffset = (int)((GameBase.WindowDefaultHeight - (GameBase.WindowDefaultHeight * GameBase.GamefieldRatioWindowIndependent)) / 8 * 2);
 
-                                position = (position + new Vector2(0, xOffset)) * GameBase.WindowRatio;
+                                position = (position + new Vector2(0, yOffset)) * GameBase.WindowRatio;
                                 position.Y += GameBase.WindowVOffset;
 
 
@@ -628,7 +628,7 @@ namespace osu.Graphics.Sprites
             if (duration == 0) return start;
             // Quadratic with weight (1-t)^2 on start. From 0 to 100 at t=0.5 gives 75. Zero
             // duration returns start.
-            return MathHelper.Lerp(end, start, (float)Math.Pow(1 - ((float)currTime / duration), 2));
+            return MathHelper.Lerp(end, start, (float)Math.Pow(1 - (currTime / duration), 2));
         }
 
         public static float easeOutVal(int currTime, float start, float end, int duration)
@@ -693,51 +693,51 @@ namespace osu.Graphics.Sprites
             }
         }
 
-        public float tweenValues(float val1, float val2, int runningTime, int startTime, int endTime, EasingTypes easing)
+        public float tweenValues(float start, float end, int runningTime, int startTime, int endTime, EasingTypes easing)
         {
-            // Equal endpoints, zero elapsed time or zero duration all return val1 without
+            // Equal endpoints, zero elapsed time or zero duration all return start without
             // division.
-            if (val1 == val2)
-                return val1;
+            if (start == end)
+                return start;
 
             int d = runningTime - startTime;
             int duration = endTime - startTime;
 
             if (duration == 0 || d == 0)
-                return val1;
+                return start;
 
             switch (easing)
             {
                 case EasingTypes.In:
-                    return easeInVal(d, val1, val2, duration);
+                    return easeInVal(d, start, end, duration);
                 case EasingTypes.Out:
-                    return easeOutVal(d, val1, val2, duration);
+                    return easeOutVal(d, start, end, duration);
                 default:
-                    return MathHelper.Lerp(val1, val2, timeFraction(runningTime, startTime, endTime));
+                    return MathHelper.Lerp(start, end, timeFraction(runningTime, startTime, endTime));
             }
         }
 
-        public Vector2 tweenValues(Vector2 val1, Vector2 val2, int runningTime, int startTime, int endTime, EasingTypes easing)
+        public Vector2 tweenValues(Vector2 start, Vector2 end, int runningTime, int startTime, int endTime, EasingTypes easing)
         {
-            if (val1.Equals(val2))
-                return val1;
+            if (start.Equals(end))
+                return start;
 
             int d = runningTime - startTime;
             int duration = endTime - startTime;
 
             if (duration == 0 || d == 0)
-                return val1;
+                return start;
 
             switch (easing)
             {
                 case EasingTypes.In:
-                    return new Vector2(easeInVal(d, val1.X, val2.X, duration), easeInVal(d, val1.Y, val2.Y, duration));
+                    return new Vector2(easeInVal(d, start.X, end.X, duration), easeInVal(d, start.Y, end.Y, duration));
                 case EasingTypes.Out:
-                    return new Vector2(easeOutVal(d, val1.X, val2.X, duration), easeOutVal(d, val1.Y, val2.Y, duration));
+                    return new Vector2(easeOutVal(d, start.X, end.X, duration), easeOutVal(d, start.Y, end.Y, duration));
                 default:
                     // Linear default uses the shared time fraction. Halfway from (0,0) to (10,20)
                     // gives (5,10).
-                    return Vector2.Lerp(val1, val2, timeFraction(runningTime, startTime, endTime));
+                    return Vector2.Lerp(start, end, timeFraction(runningTime, startTime, endTime));
             }
         }
     }
