@@ -653,19 +653,19 @@ namespace osu.GameModes
 
             UndoPush();
 
-            // Despite the names, minTime holds the latest EndTime and maxTime the earliest
-            // StartTime of the selection.
-            int minTime = selectedObjects[0].EndTime;
-            int maxTime = selectedObjects[0].StartTime;
+            // selectionEnd holds the latest EndTime and selectionStart the earliest StartTime of
+            // the selection.
+            int selectionEnd = selectedObjects[0].EndTime;
+            int selectionStart = selectedObjects[0].StartTime;
 
             bool[] newComboStatus = new bool[selectedObjects.Count];
             for (int s = 0; s < selectedObjects.Count; s++)
             {
                 newComboStatus[s] = ((int)selectedObjects[s].Type & (int)HitObjectType.NewCombo) > 0;
-                if (selectedObjects[s].EndTime > minTime)
-                    minTime = selectedObjects[s].EndTime;
-                if (selectedObjects[s].StartTime < maxTime)
-                    maxTime = selectedObjects[s].StartTime;
+                if (selectedObjects[s].EndTime > selectionEnd)
+                    selectionEnd = selectedObjects[s].EndTime;
+                if (selectedObjects[s].StartTime < selectionStart)
+                    selectionStart = selectedObjects[s].StartTime;
             }
 
 
@@ -680,7 +680,7 @@ namespace osu.GameModes
                 // Mirrors each object inside the selection's span. For example, with objects at
                 // 1000-1200 and 2000-2500, the first moves to 1000 + (2500 - 1200) = 2300 and the
                 // second to 1000.
-                h.ModifyTime(maxTime + (minTime - h.EndTime));
+                h.ModifyTime(selectionStart + (selectionEnd - h.EndTime));
 
                 if (((int)h.Type & (int)HitObjectType.Slider) > 0)
                 {
@@ -713,22 +713,22 @@ namespace osu.GameModes
             List<HitObject> newSelection = new List<HitObject>();
 
 
-            // As in ReverseSelection, minTime ends up as the latest EndTime and maxTime as the
-            // earliest StartTime.
-            int minTime = selectedObjects[0].EndTime;
-            int maxTime = selectedObjects[0].StartTime;
+            // As in ReverseSelection, selectionEnd ends up as the latest EndTime and selectionStart
+            // as the earliest StartTime.
+            int selectionEnd = selectedObjects[0].EndTime;
+            int selectionStart = selectedObjects[0].StartTime;
 
             for (int s = 0; s < selectedObjects.Count; s++)
             {
-                if (selectedObjects[s].EndTime > minTime)
-                    minTime = selectedObjects[s].EndTime;
-                if (selectedObjects[s].StartTime < maxTime)
-                    maxTime = selectedObjects[s].StartTime;
+                if (selectedObjects[s].EndTime > selectionEnd)
+                    selectionEnd = selectedObjects[s].EndTime;
+                if (selectedObjects[s].StartTime < selectionStart)
+                    selectionStart = selectedObjects[s].StartTime;
             }
 
             // Clones start one beat after the selection ends, snapped to the beat grid. For
             // example, with an end of 2500 and beatLength 500, snapping starts from 3000.
-            minTime = beatSnapValue(minTime + AudioEngine.beatLength);
+            selectionEnd = beatSnapValue(selectionEnd + AudioEngine.beatLength);
 
             foreach (HitObject h in selectedObjects)
             {
@@ -736,7 +736,7 @@ namespace osu.GameModes
                 
                 // Relative spacing is kept. An object 300 after the earliest start lands 300 after
                 // the new start.
-                c.ModifyTime(minTime + (h.StartTime - maxTime));
+                c.ModifyTime(selectionEnd + (h.StartTime - selectionStart));
                 newSelection.Add(c);
                 HitObjectManager.Add(c);
             }

@@ -356,16 +356,16 @@ namespace osu.GameModes
             if (dragSelection && DragPoint1.X != DragPoint2.X && DragPoint1.Y != DragPoint2.Y)
             {
                 Color c = new Color(255, 255, 255, 180);
-                Vector2 int1 = new Vector2(DragPoint2.X, DragPoint1.Y);
-                Vector2 int2 = new Vector2(DragPoint1.X, DragPoint2.Y);
+                Vector2 corner1 = new Vector2(DragPoint2.X, DragPoint1.Y);
+                Vector2 corner2 = new Vector2(DragPoint1.X, DragPoint2.Y);
                 GameBase.primitiveBatch.Begin(PrimitiveType.LineList);
                 GameBase.primitiveBatch.AddVertex(DragPoint1, c);
-                GameBase.primitiveBatch.AddVertex(int1, c);
-                GameBase.primitiveBatch.AddVertex(int1, c);
+                GameBase.primitiveBatch.AddVertex(corner1, c);
+                GameBase.primitiveBatch.AddVertex(corner1, c);
                 GameBase.primitiveBatch.AddVertex(DragPoint2, c);
                 GameBase.primitiveBatch.AddVertex(DragPoint2, c);
-                GameBase.primitiveBatch.AddVertex(int2, c);
-                GameBase.primitiveBatch.AddVertex(int2, c);
+                GameBase.primitiveBatch.AddVertex(corner2, c);
+                GameBase.primitiveBatch.AddVertex(corner2, c);
                 GameBase.primitiveBatch.AddVertex(DragPoint1, c);
                 GameBase.primitiveBatch.End();
                 Color c2 = new Color(255, 255, 255, 20);
@@ -569,17 +569,17 @@ namespace osu.GameModes
 
             int beat1 = (int)Math.Floor((time - offset) / beatLength);
 
-            double closerBeat = beat1 * beatLength + offset;
-            double furtherBeat = (beat1 + 1) * beatLength + offset;
+            double beatBefore = beat1 * beatLength + offset;
+            double beatAfter = (beat1 + 1) * beatLength + offset;
 
             // A tie goes to the later beat, because the comparison is strict.
-            if (time - closerBeat < furtherBeat - time)
+            if (time - beatBefore < beatAfter - time)
             {
-                return (int)closerBeat;
+                return (int)beatBefore;
             }
             else
             {
-                return (int)furtherBeat;
+                return (int)beatAfter;
             }
         }
     }

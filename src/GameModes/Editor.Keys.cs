@@ -61,9 +61,9 @@ namespace osu.GameModes
                 foreach (TimingPoint p in AudioEngine.TimingPoints)
                     if (p.offset >= TimelineLeftBound && p.offset <= TimelineRightBound)
                     {
-                        int time = TimeToTimelinePos((int)p.offset);
-                        GameBase.primitiveBatch.AddVertex(new Vector2(time, TimelineRectangle.Top), new Color(180, 20, 20, 150));
-                        GameBase.primitiveBatch.AddVertex(new Vector2(time, TimelineRectangle.Bottom), new Color(180, 20, 20, 150));
+                        int xPos = TimeToTimelinePos((int)p.offset);
+                        GameBase.primitiveBatch.AddVertex(new Vector2(xPos, TimelineRectangle.Top), new Color(180, 20, 20, 150));
+                        GameBase.primitiveBatch.AddVertex(new Vector2(xPos, TimelineRectangle.Bottom), new Color(180, 20, 20, 150));
                     }
 
             // These are the bottom edge and a two-line centre marker one pixel either side of the

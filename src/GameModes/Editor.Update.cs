@@ -151,8 +151,8 @@ namespace osu.GameModes
                             // factor 1 and 500 ms elapsed give 50 units. If the mouse sits exactly
                             // on prevObjectPos, the normalized vector is NaN and the bounds check
                             // below fails.
-                            Vector2 Position = Vector2.Normalize(new Vector2(snapX, snapY) - prevObjectPos);
-                            Vector2 idealPos = prevObjectPos + Position * (((float)HitObjectManager.SliderVelocityAt(CurrentTime)) * altSpacingFactor * (CurrentTime - prevObjectTime) / 1000f);
+                            Vector2 direction = Vector2.Normalize(new Vector2(snapX, snapY) - prevObjectPos);
+                            Vector2 idealPos = prevObjectPos + direction * (((float)HitObjectManager.SliderVelocityAt(CurrentTime)) * altSpacingFactor * (CurrentTime - prevObjectTime) / 1000f);
 
                             // The snap is accepted only inside the 512 by 384 gamefield. Otherwise
                             // the distance snap indicator sprite turns red and the raw position
@@ -354,13 +354,13 @@ namespace osu.GameModes
                     {
                         // Time drag: the hovered object's start follows the cursor minus the grab
                         // offset. It is beat-snapped unless Shift is held.
-                        int targetTimeDiff = TimelinePosToTime(GameBase.MousePoint.X);
+                        int targetTime = TimelinePosToTime(GameBase.MousePoint.X);
                         if (!ShiftPressed)
-                            targetTimeDiff = beatSnapValue(targetTimeDiff - dragStartTimeOffset);
+                            targetTime = beatSnapValue(targetTime - dragStartTimeOffset);
                         else
-                            targetTimeDiff -= dragStartTimeOffset;
+                            targetTime -= dragStartTimeOffset;
 
-                        int timeDiff = targetTimeDiff - hoveredObject.StartTime;
+                        int timeDiff = targetTime - hoveredObject.StartTime;
                         bool canTimeShift = true;
                         // The whole selection moves only if every object stays within 0 and the
                         // audio length in ms. Otherwise no object moves, which keeps relative
