@@ -434,8 +434,7 @@ namespace osu.GameModes
             for (int pc = 0; pc < composeToolSprites.Length; pc++)
                 if (composeToolSprites[pc].Equals(sender))
                 {
-                    ComposeTools tool = (ComposeTools)pc;
-                    ChangeComposeTool(tool);
+                    ChangeComposeTool((ComposeTools)pc);
                     return;
                 }
         }
@@ -461,7 +460,7 @@ namespace osu.GameModes
         private void ShowSoundAddition(SoundAdditions add)
         {
             foreach (SoundAdditions sa in Enum.GetValues(typeof(SoundAdditions)))
-                if (((int)sa & (int)add) > 0)
+                if ((sa & add) > 0)
                 {
                      ShowSoundAdditionStatus(sa);
                 }
@@ -473,8 +472,7 @@ namespace osu.GameModes
 
         private void ChangeSoundAddition(object sender, EventArgs e)
         {
-            SoundAdditions sa = (SoundAdditions)((pSprite)sender).Tag;
-            ChangeSoundAddition(sa);
+            ChangeSoundAddition((SoundAdditions)((pSprite)sender).Tag);
         }
 
         internal void ChangeSoundAddition(SoundAdditions add)
@@ -590,9 +588,7 @@ namespace osu.GameModes
             foreach (HitObject h in selectedObjects)
             {
                 // Copies are clones, so later edits to the originals do not change the clipboard.
-                HitObject c = h.Clone();
-                
-                copyingObjects.Add(c);
+                copyingObjects.Add(h.Clone());
             }
         }
 
@@ -661,7 +657,7 @@ namespace osu.GameModes
             bool[] newComboStatus = new bool[selectedObjects.Count];
             for (int s = 0; s < selectedObjects.Count; s++)
             {
-                newComboStatus[s] = ((int)selectedObjects[s].Type & (int)HitObjectType.NewCombo) > 0;
+                newComboStatus[s] = (selectedObjects[s].Type & HitObjectType.NewCombo) > 0;
                 if (selectedObjects[s].EndTime > selectionEnd)
                     selectionEnd = selectedObjects[s].EndTime;
                 if (selectedObjects[s].StartTime < selectionStart)
@@ -682,7 +678,7 @@ namespace osu.GameModes
                 // second to 1000.
                 h.ModifyTime(selectionStart + (selectionEnd - h.EndTime));
 
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     List<Vector2> cp = new List<Vector2>();
@@ -694,7 +690,7 @@ namespace osu.GameModes
                     cp.Reverse();
                     cp[0] = nl;
                     s.sliderCurvePoints = cp;
-                    ((Slider)h).ForceUpdate();
+                    s.ForceUpdate();
                 }
             }
 
@@ -784,7 +780,7 @@ namespace osu.GameModes
 
             foreach (HitObject h in selectedObjects)
             {
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     for (int cp = 0; cp < s.sliderCurvePoints.Count; cp++)
@@ -813,7 +809,7 @@ namespace osu.GameModes
                 // so a point 10 right of the centre ends up 10 above it, since y grows downward.
                 Vector2 newPosition = new Vector2(h.Position.Y - cOrigin.Y + cOrigin.X, -(h.Position.X - cOrigin.X) + cOrigin.Y);
 
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     // Slider curve points get the same transform as the position, or the path
@@ -847,7 +843,7 @@ namespace osu.GameModes
                 // centre ends up 10 below it.
                 Vector2 newPosition = new Vector2(-(h.Position.Y - cOrigin.Y) + cOrigin.X, (h.Position.X - cOrigin.X)+cOrigin.Y);
 
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     for (int cp = 0; cp < s.sliderCurvePoints.Count; cp++)
@@ -871,7 +867,7 @@ namespace osu.GameModes
 
             foreach (HitObject h in selectedObjects)
             {
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     for (int cp = 0; cp < s.sliderCurvePoints.Count; cp++)

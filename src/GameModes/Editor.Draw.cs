@@ -27,8 +27,8 @@ namespace osu.GameModes
             // current audio time.
             TimelineDisplayRange = (int)(6000f / TimelineMagnification);
 
-            TimelineLeftBound = AudioEngine.Time - (int)(TimelineDisplayRange / 2);
-            TimelineRightBound = AudioEngine.Time + (int)(TimelineDisplayRange / 2);
+            TimelineLeftBound = AudioEngine.Time - TimelineDisplayRange / 2;
+            TimelineRightBound = AudioEngine.Time + TimelineDisplayRange / 2;
 
             switch (CurrentMenu)
             {
@@ -153,7 +153,7 @@ namespace osu.GameModes
                             // the point's offset.
                             int xPos = TimeToTimelinePosNoOffset((int)tp.offset) - 4;
 
-                            byte alph = (byte)Math.Min(255, 255 * ((float)Math.Max(0, Math.Min(xPos - TimelineX, TimelineWidth - (xPos - TimelineX))) / 40f));
+                            byte alph = (byte)Math.Min(255, 255 * (Math.Max(0, Math.Min(xPos - TimelineX, TimelineWidth - (xPos - TimelineX))) / 40f));
                             Color c = new Color(255, 255, 255, alph);
                             Color c2 = new Color(0, 0, 0, alph);
 
@@ -329,7 +329,7 @@ namespace osu.GameModes
 
                 taps.Clear();
 
-                double currentOffset = AudioEngine.beatOffseActualtAt(AudioEngine.Time); ;
+                double currentOffset = AudioEngine.beatOffseActualtAt(AudioEngine.Time);
                 // The beat count scaled by the slider multiplier is folded into 0..lineSize and
                 // back, so the dark dot moves back and forth along the bar once per 2*lineSize
                 // units. The first modulo can leave a negative value for times before the offset,

@@ -653,8 +653,7 @@ namespace osu.GameModes
 
             // If no object starts after the current time, the test starts from 0 rather than from
             // a point with nothing left to play.
-            int timeCount = HitObjectManager.hitObjects.FindAll(h => h.StartTime > AudioEngine.Time).Count;
-            if (timeCount == 0)
+            if (HitObjectManager.hitObjects.FindAll(h => h.StartTime > AudioEngine.Time).Count == 0)
                 GameBase.TestTime = 0;
 
             // Play mode is entered only when the save succeeds. Otherwise test mode is reset, so
