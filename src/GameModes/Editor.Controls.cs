@@ -358,7 +358,7 @@ namespace osu.GameModes
             switch (menu)
             {
                 case Menus.Compose:
-                    GameBase.ResizeGamefield(512);
+                    GameBase.ResizeGamefield(GameBase.GamefieldDefaultWidth);
                     TimelineTickHeight = 8;
                     TimelineWidth = 420;
                     TimelineMagnification = 1;
@@ -368,7 +368,7 @@ namespace osu.GameModes
                     EventManager.backgroundTexture.CurrentColour = new Color(0, 0, 0, 120);
                     break;
                 case Menus.Timing:
-                    GameBase.ResizeGamefield(512);
+                    GameBase.ResizeGamefield(GameBase.GamefieldDefaultWidth);
                     TimelineTickHeight = 5;
                     TimelineWidth = 200;
                     TimelineMagnification = 0.4f;

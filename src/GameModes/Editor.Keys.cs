@@ -214,7 +214,7 @@ namespace osu.GameModes
             if (controlPressed && altPressed)
             {
                 if (CurrentMenu == Menus.Compose)
-                    ChangeComposeTool((ComposeTools)Math.Min(3, (int)CurrentComposeTool + 1));
+                    ChangeComposeTool((ComposeTools)Math.Min((int)ComposeTools.Spinner, (int)CurrentComposeTool + 1));
 
                 return;
             }
@@ -449,7 +449,7 @@ namespace osu.GameModes
                 if (k == Keys.C || k == Keys.Space)
                     Pause();
                 if (k == Keys.G)
-                    ChangeGridSize(gridSize * 2 <= 64 ? gridSize * 2 : 8);
+                    ChangeGridSize(gridSize * 2 <= (int)GridSizes.Large ? gridSize * 2 : (int)GridSizes.Tiny);
             }
             // Function keys and Escape are handled in every menu and with any modifier, after the
             // modifier blocks above have returned.

@@ -157,7 +157,7 @@ namespace osu.GameModes
                             // The snap is accepted only inside the 512 by 384 gamefield. Otherwise
                             // the distance snap indicator sprite turns red and the raw position
                             // stays.
-                            if (idealPos.X >= 0 && idealPos.X < 512 && idealPos.Y >= 0 && idealPos.Y < 384)
+                            if (idealPos.X >= 0 && idealPos.X < GameBase.GamefieldDefaultWidth && idealPos.Y >= 0 && idealPos.Y < GameBase.GamefieldDefaultHeight)
                             {
                                 snapX = (int)idealPos.X;
                                 snapY = (int)idealPos.Y;

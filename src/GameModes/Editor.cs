@@ -211,7 +211,7 @@ namespace osu.GameModes
         {
             GameBase.HideMenu();
             GameBase.WindowsMouse(false);
-            GameBase.ResizeGamefield(512);
+            GameBase.ResizeGamefield(GameBase.GamefieldDefaultWidth);
             GameBase.ChangeCursor();
             
             content.Unload();

@@ -278,7 +278,7 @@ namespace osu.Game_Modes
         {
             GameBase.HideMenu();
             GameBase.WindowsMouse(false);
-            GameBase.ResizeGamefield(512);
+            GameBase.ResizeGamefield(GameBase.GamefieldDefaultWidth);
             GameBase.ChangeCursor();
             content.Unload();
 
