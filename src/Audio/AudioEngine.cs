@@ -251,10 +251,10 @@ namespace osu.Audio
 
         internal static double beatOffsetAt(double time)
         {
-            return beatOffseActualtAt(time);
+            return beatOffsetActualAt(time);
         }
 
-        internal static double beatOffseActualtAt(double time)
+        internal static double beatOffsetActualAt(double time)
         {
             return TimingPoints.Count == 0 ? 0 : TimingPoints[TimingPointAt(time)].offset;
         }

@@ -329,7 +329,7 @@ namespace osu.GameModes
 
                 taps.Clear();
 
-                double currentOffset = AudioEngine.beatOffseActualtAt(AudioEngine.Time);
+                double currentOffset = AudioEngine.beatOffsetActualAt(AudioEngine.Time);
                 // The beat count scaled by the slider multiplier is folded into 0..lineSize and
                 // back, so the dark dot moves back and forth along the bar once per 2*lineSize
                 // units. The first modulo can leave a negative value for times before the offset,
