@@ -358,7 +358,7 @@ namespace osu.GameModes
             switch (menu)
             {
                 case Menus.Compose:
-                    GameBase.ResizeGamefield(512);
+                    GameBase.ResizeGamefield(GameBase.GamefieldDefaultWidth);
                     TimelineTickHeight = 8;
                     TimelineWidth = 420;
                     TimelineMagnification = 1;
@@ -368,7 +368,7 @@ namespace osu.GameModes
                     EventManager.backgroundTexture.CurrentColour = new Color(0, 0, 0, 120);
                     break;
                 case Menus.Timing:
-                    GameBase.ResizeGamefield(512);
+                    GameBase.ResizeGamefield(GameBase.GamefieldDefaultWidth);
                     TimelineTickHeight = 5;
                     TimelineWidth = 200;
                     TimelineMagnification = 0.4f;
@@ -434,8 +434,7 @@ namespace osu.GameModes
             for (int pc = 0; pc < composeToolSprites.Length; pc++)
                 if (composeToolSprites[pc].Equals(sender))
                 {
-                    ComposeTools tool = (ComposeTools)pc;
-                    ChangeComposeTool(tool);
+                    ChangeComposeTool((ComposeTools)pc);
                     return;
                 }
         }
@@ -461,7 +460,7 @@ namespace osu.GameModes
         private void ShowSoundAddition(SoundAdditions add)
         {
             foreach (SoundAdditions sa in Enum.GetValues(typeof(SoundAdditions)))
-                if (((int)sa & (int)add) > 0)
+                if ((sa & add) > 0)
                 {
                      ShowSoundAdditionStatus(sa);
                 }
@@ -473,8 +472,7 @@ namespace osu.GameModes
 
         private void ChangeSoundAddition(object sender, EventArgs e)
         {
-            SoundAdditions sa = (SoundAdditions)((pSprite)sender).Tag;
-            ChangeSoundAddition(sa);
+            ChangeSoundAddition((SoundAdditions)((pSprite)sender).Tag);
         }
 
         internal void ChangeSoundAddition(SoundAdditions add)
@@ -590,9 +588,7 @@ namespace osu.GameModes
             foreach (HitObject h in selectedObjects)
             {
                 // Copies are clones, so later edits to the originals do not change the clipboard.
-                HitObject c = h.Clone();
-                
-                copyingObjects.Add(c);
+                copyingObjects.Add(h.Clone());
             }
         }
 
@@ -653,19 +649,19 @@ namespace osu.GameModes
 
             UndoPush();
 
-            // Despite the names, minTime holds the latest EndTime and maxTime the earliest
-            // StartTime of the selection.
-            int minTime = selectedObjects[0].EndTime;
-            int maxTime = selectedObjects[0].StartTime;
+            // selectionEnd holds the latest EndTime and selectionStart the earliest StartTime of
+            // the selection.
+            int selectionEnd = selectedObjects[0].EndTime;
+            int selectionStart = selectedObjects[0].StartTime;
 
             bool[] newComboStatus = new bool[selectedObjects.Count];
             for (int s = 0; s < selectedObjects.Count; s++)
             {
-                newComboStatus[s] = ((int)selectedObjects[s].Type & (int)HitObjectType.NewCombo) > 0;
-                if (selectedObjects[s].EndTime > minTime)
-                    minTime = selectedObjects[s].EndTime;
-                if (selectedObjects[s].StartTime < maxTime)
-                    maxTime = selectedObjects[s].StartTime;
+                newComboStatus[s] = (selectedObjects[s].Type & HitObjectType.NewCombo) > 0;
+                if (selectedObjects[s].EndTime > selectionEnd)
+                    selectionEnd = selectedObjects[s].EndTime;
+                if (selectedObjects[s].StartTime < selectionStart)
+                    selectionStart = selectedObjects[s].StartTime;
             }
 
 
@@ -680,9 +676,9 @@ namespace osu.GameModes
                 // Mirrors each object inside the selection's span. For example, with objects at
                 // 1000-1200 and 2000-2500, the first moves to 1000 + (2500 - 1200) = 2300 and the
                 // second to 1000.
-                h.ModifyTime(maxTime + (minTime - h.EndTime));
+                h.ModifyTime(selectionStart + (selectionEnd - h.EndTime));
 
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     List<Vector2> cp = new List<Vector2>();
@@ -694,7 +690,7 @@ namespace osu.GameModes
                     cp.Reverse();
                     cp[0] = nl;
                     s.sliderCurvePoints = cp;
-                    ((Slider)h).ForceUpdate();
+                    s.ForceUpdate();
                 }
             }
 
@@ -713,22 +709,22 @@ namespace osu.GameModes
             List<HitObject> newSelection = new List<HitObject>();
 
 
-            // As in ReverseSelection, minTime ends up as the latest EndTime and maxTime as the
-            // earliest StartTime.
-            int minTime = selectedObjects[0].EndTime;
-            int maxTime = selectedObjects[0].StartTime;
+            // As in ReverseSelection, selectionEnd ends up as the latest EndTime and selectionStart
+            // as the earliest StartTime.
+            int selectionEnd = selectedObjects[0].EndTime;
+            int selectionStart = selectedObjects[0].StartTime;
 
             for (int s = 0; s < selectedObjects.Count; s++)
             {
-                if (selectedObjects[s].EndTime > minTime)
-                    minTime = selectedObjects[s].EndTime;
-                if (selectedObjects[s].StartTime < maxTime)
-                    maxTime = selectedObjects[s].StartTime;
+                if (selectedObjects[s].EndTime > selectionEnd)
+                    selectionEnd = selectedObjects[s].EndTime;
+                if (selectedObjects[s].StartTime < selectionStart)
+                    selectionStart = selectedObjects[s].StartTime;
             }
 
             // Clones start one beat after the selection ends, snapped to the beat grid. For
             // example, with an end of 2500 and beatLength 500, snapping starts from 3000.
-            minTime = beatSnapValue(minTime + AudioEngine.beatLength);
+            selectionEnd = beatSnapValue(selectionEnd + AudioEngine.beatLength);
 
             foreach (HitObject h in selectedObjects)
             {
@@ -736,7 +732,7 @@ namespace osu.GameModes
                 
                 // Relative spacing is kept. An object 300 after the earliest start lands 300 after
                 // the new start.
-                c.ModifyTime(minTime + (h.StartTime - maxTime));
+                c.ModifyTime(selectionEnd + (h.StartTime - selectionStart));
                 newSelection.Add(c);
                 HitObjectManager.Add(c);
             }
@@ -784,7 +780,7 @@ namespace osu.GameModes
 
             foreach (HitObject h in selectedObjects)
             {
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     for (int cp = 0; cp < s.sliderCurvePoints.Count; cp++)
@@ -813,7 +809,7 @@ namespace osu.GameModes
                 // so a point 10 right of the centre ends up 10 above it, since y grows downward.
                 Vector2 newPosition = new Vector2(h.Position.Y - cOrigin.Y + cOrigin.X, -(h.Position.X - cOrigin.X) + cOrigin.Y);
 
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     // Slider curve points get the same transform as the position, or the path
@@ -847,7 +843,7 @@ namespace osu.GameModes
                 // centre ends up 10 below it.
                 Vector2 newPosition = new Vector2(-(h.Position.Y - cOrigin.Y) + cOrigin.X, (h.Position.X - cOrigin.X)+cOrigin.Y);
 
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     for (int cp = 0; cp < s.sliderCurvePoints.Count; cp++)
@@ -871,7 +867,7 @@ namespace osu.GameModes
 
             foreach (HitObject h in selectedObjects)
             {
-                if (((int)h.Type & (int)HitObjectType.Slider) > 0)
+                if ((h.Type & HitObjectType.Slider) > 0)
                 {
                     Slider s = (Slider)h;
                     for (int cp = 0; cp < s.sliderCurvePoints.Count; cp++)

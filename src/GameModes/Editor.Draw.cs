@@ -27,8 +27,8 @@ namespace osu.GameModes
             // current audio time.
             TimelineDisplayRange = (int)(6000f / TimelineMagnification);
 
-            TimelineLeftBound = AudioEngine.Time - (int)(TimelineDisplayRange / 2);
-            TimelineRightBound = AudioEngine.Time + (int)(TimelineDisplayRange / 2);
+            TimelineLeftBound = AudioEngine.Time - TimelineDisplayRange / 2;
+            TimelineRightBound = AudioEngine.Time + TimelineDisplayRange / 2;
 
             switch (CurrentMenu)
             {
@@ -153,7 +153,7 @@ namespace osu.GameModes
                             // the point's offset.
                             int xPos = TimeToTimelinePosNoOffset((int)tp.offset) - 4;
 
-                            byte alph = (byte)Math.Min(255, 255 * ((float)Math.Max(0, Math.Min(xPos - TimelineX, TimelineWidth - (xPos - TimelineX))) / 40f));
+                            byte alph = (byte)Math.Min(255, 255 * (Math.Max(0, Math.Min(xPos - TimelineX, TimelineWidth - (xPos - TimelineX))) / 40f));
                             Color c = new Color(255, 255, 255, alph);
                             Color c2 = new Color(0, 0, 0, alph);
 
@@ -329,7 +329,7 @@ namespace osu.GameModes
 
                 taps.Clear();
 
-                double currentOffset = AudioEngine.beatOffseActualtAt(AudioEngine.Time); ;
+                double currentOffset = AudioEngine.beatOffsetActualAt(AudioEngine.Time);
                 // The beat count scaled by the slider multiplier is folded into 0..lineSize and
                 // back, so the dark dot moves back and forth along the bar once per 2*lineSize
                 // units. The first modulo can leave a negative value for times before the offset,
@@ -356,16 +356,16 @@ namespace osu.GameModes
             if (dragSelection && DragPoint1.X != DragPoint2.X && DragPoint1.Y != DragPoint2.Y)
             {
                 Color c = new Color(255, 255, 255, 180);
-                Vector2 int1 = new Vector2(DragPoint2.X, DragPoint1.Y);
-                Vector2 int2 = new Vector2(DragPoint1.X, DragPoint2.Y);
+                Vector2 corner1 = new Vector2(DragPoint2.X, DragPoint1.Y);
+                Vector2 corner2 = new Vector2(DragPoint1.X, DragPoint2.Y);
                 GameBase.primitiveBatch.Begin(PrimitiveType.LineList);
                 GameBase.primitiveBatch.AddVertex(DragPoint1, c);
-                GameBase.primitiveBatch.AddVertex(int1, c);
-                GameBase.primitiveBatch.AddVertex(int1, c);
+                GameBase.primitiveBatch.AddVertex(corner1, c);
+                GameBase.primitiveBatch.AddVertex(corner1, c);
                 GameBase.primitiveBatch.AddVertex(DragPoint2, c);
                 GameBase.primitiveBatch.AddVertex(DragPoint2, c);
-                GameBase.primitiveBatch.AddVertex(int2, c);
-                GameBase.primitiveBatch.AddVertex(int2, c);
+                GameBase.primitiveBatch.AddVertex(corner2, c);
+                GameBase.primitiveBatch.AddVertex(corner2, c);
                 GameBase.primitiveBatch.AddVertex(DragPoint1, c);
                 GameBase.primitiveBatch.End();
                 Color c2 = new Color(255, 255, 255, 20);
@@ -569,17 +569,17 @@ namespace osu.GameModes
 
             int beat1 = (int)Math.Floor((time - offset) / beatLength);
 
-            double closerBeat = beat1 * beatLength + offset;
-            double furtherBeat = (beat1 + 1) * beatLength + offset;
+            double beatBefore = beat1 * beatLength + offset;
+            double beatAfter = (beat1 + 1) * beatLength + offset;
 
             // A tie goes to the later beat, because the comparison is strict.
-            if (time - closerBeat < furtherBeat - time)
+            if (time - beatBefore < beatAfter - time)
             {
-                return (int)closerBeat;
+                return (int)beatBefore;
             }
             else
             {
-                return (int)furtherBeat;
+                return (int)beatAfter;
             }
         }
     }

@@ -61,9 +61,9 @@ namespace osu.GameModes
                 foreach (TimingPoint p in AudioEngine.TimingPoints)
                     if (p.offset >= TimelineLeftBound && p.offset <= TimelineRightBound)
                     {
-                        int time = TimeToTimelinePos((int)p.offset);
-                        GameBase.primitiveBatch.AddVertex(new Vector2(time, TimelineRectangle.Top), new Color(180, 20, 20, 150));
-                        GameBase.primitiveBatch.AddVertex(new Vector2(time, TimelineRectangle.Bottom), new Color(180, 20, 20, 150));
+                        int xPos = TimeToTimelinePos((int)p.offset);
+                        GameBase.primitiveBatch.AddVertex(new Vector2(xPos, TimelineRectangle.Top), new Color(180, 20, 20, 150));
+                        GameBase.primitiveBatch.AddVertex(new Vector2(xPos, TimelineRectangle.Bottom), new Color(180, 20, 20, 150));
                     }
 
             // These are the bottom edge and a two-line centre marker one pixel either side of the
@@ -214,7 +214,7 @@ namespace osu.GameModes
             if (controlPressed && altPressed)
             {
                 if (CurrentMenu == Menus.Compose)
-                    ChangeComposeTool((ComposeTools)Math.Min(3, (int)CurrentComposeTool + 1));
+                    ChangeComposeTool((ComposeTools)Math.Min((int)ComposeTools.Spinner, (int)CurrentComposeTool + 1));
 
                 return;
             }
@@ -449,7 +449,7 @@ namespace osu.GameModes
                 if (k == Keys.C || k == Keys.Space)
                     Pause();
                 if (k == Keys.G)
-                    ChangeGridSize(gridSize * 2 <= 64 ? gridSize * 2 : 8);
+                    ChangeGridSize(gridSize * 2 <= (int)GridSizes.Large ? gridSize * 2 : (int)GridSizes.Tiny);
             }
             // Function keys and Escape are handled in every menu and with any modifier, after the
             // modifier blocks above have returned.
@@ -653,8 +653,7 @@ namespace osu.GameModes
 
             // If no object starts after the current time, the test starts from 0 rather than from
             // a point with nothing left to play.
-            int timeCount = HitObjectManager.hitObjects.FindAll(h => h.StartTime > AudioEngine.Time).Count;
-            if (timeCount == 0)
+            if (HitObjectManager.hitObjects.FindAll(h => h.StartTime > AudioEngine.Time).Count == 0)
                 GameBase.TestTime = 0;
 
             // Play mode is entered only when the save succeeds. Otherwise test mode is reset, so
