@@ -393,15 +393,13 @@ namespace osu.Chat
 
                 irc.Connect("irc.example", 6667); //use this to connect to server-side
                 Console.WriteLine("Lost connection.. Close and re-open to reconnect.");
-                GameBase.Form.Invoke(new Action(Disconnected));
+                if (GameBase.Form.IsHandleCreated) GameBase.Form.BeginInvoke(new Action(Disconnected));
             }
             catch (Exception x)
             {
                 Console.WriteLine("IRC Exception - " + (x == null ? null : x.ToString()));
-                GameBase.Form.Invoke(new Action(Disconnected));
+                if (GameBase.Form.IsHandleCreated) GameBase.Form.BeginInvoke(new Action(Disconnected));
             }
-
-            IsConnected = false;
         }
 
         internal static void irc_eventMessage(string channel, string Username, string message)

@@ -371,15 +371,13 @@ namespace osu.Online
                 irc.eventMessage += (c, u, m) => GameBase.Form.BeginInvoke(new RecvMessage(irc_eventMessage), c, u, m);
                 IsConnected = true;
                 irc.Connect("irc.chat.example", 6667);
-                GameBase.Form.Invoke(new Action(Disconnected));
+                if (GameBase.Form.IsHandleCreated) GameBase.Form.BeginInvoke(new Action(Disconnected));
             }
             catch (Exception ex)
             {
                 Console.WriteLine("IRC Exception - " + ex.ToString());
-                GameBase.Form.Invoke(new Action(Disconnected));
+                if (GameBase.Form.IsHandleCreated) GameBase.Form.BeginInvoke(new Action(Disconnected));
             }
-
-            IsConnected = false;
         }
 
         internal static void irc_eventMessage(string channel, string Username, string message)
