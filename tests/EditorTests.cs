@@ -170,6 +170,9 @@ namespace osu.Tests
                     Assert.Equal(new[] { 1, 1, 1, 3 }, new[] { saved.countNormal, saved.countSlider, saved.countSpinner, saved.ObjectCount });
                     Assert.Contains(SPRITE, File.ReadAllLines(saved.Filename));
 
+                    // Unsaved setup and timing edits are reverted with the objects, so nothing is left to save.
+                    saved.DifficultyHpDrainRate = 2;
+                    AudioEngine.TimingPoints[0].beatLength = 399.6;
                     editor.LoadFile(false);
                     Assert.Equal(placed, HitObjectManager.hitObjects.ConvertAll(Describe));
                     Assert.False((bool)Call(editor, "CheckForChanges"));

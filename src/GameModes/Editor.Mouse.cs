@@ -457,7 +457,9 @@ namespace osu.GameModes
             // and Cancel both keep the current edits.
             if ( warn && CheckForChanges() )
             {
+                GameBase.MenuActive = true;
                 System.Windows.Forms.DialogResult result = System.Windows.Forms.MessageBox.Show( "Revert file to last saved state?", "osu!", System.Windows.Forms.MessageBoxButtons.YesNoCancel, System.Windows.Forms.MessageBoxIcon.Exclamation, System.Windows.Forms.MessageBoxDefaultButton.Button1 );
+                GameBase.MenuActive = false;
                 if ( result == System.Windows.Forms.DialogResult.Cancel || result == System.Windows.Forms.DialogResult.No )
                     return;
             }
@@ -466,6 +468,10 @@ namespace osu.GameModes
 
             selectedObjects.Clear();
             hoveredObject = null;
+
+            // The timing points and header settings come from the file, as when the editor starts on it.
+            BeatmapManager.ProcessHeaders( BeatmapManager.Current );
+            AudioEngine.TimingPoints = new List<TimingPoint>( BeatmapManager.Current.TimingPoints );
 
             // A load failure or an empty creator name sends the user to song setup to fill in
             // metadata.
