@@ -131,6 +131,37 @@ namespace osu.Tests
         }
 
         /// <summary>
+        /// At overall difficulty 0 the last circle's 50 window closes on the frame where the play is judged.
+        /// </summary>
+        [Fact]
+        public void LastCircleLeftUnclickedCountsAsAMissAndThePlayPasses()
+        {
+            SelectMap("Last Song", "Easy", 3, TestData.Map("Last Song", "Easy", "", "0,500,4,1,0", "256,192,1000,1,0\n256,192,1500,1,0\n")
+                                                      .Replace("OverallDifficulty:5", "OverallDifficulty:0"));
+            try
+            {
+                game.Do(() =>
+                {
+                    GameBase.ReplayMode = false;
+                    GameBase.Instance.ChangeMode(GameStates.Play);
+                });
+                GameHost.WaitFor(() => game.Do(() => GameBase.GameState == GameStates.Play && AudioEngine.Time < 800));
+                At(800, 1150, () =>
+                {
+                    HitObjectManager manager = (HitObjectManager)typeof(Player).GetField("hitObjectManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GameBase.running);
+                    manager.Hit(HitObjectManager.hitObjects[0]);
+                });
+                GameHost.WaitFor(() => GameBase.GameState == GameStates.Rank, 15);
+                Assert.Equal(1, game.Do(() => Player.currentScore.countMiss));
+                Assert.True(game.Do(() => Player.currentScore.pass));
+            }
+            finally
+            {
+                game.ChangeModeAndWait(GameStates.Menu);
+            }
+        }
+
+        /// <summary>
         /// Starts a play of the STORY map with its images written, and returns its event manager.
         /// </summary>
         private EventManager PlayStory()

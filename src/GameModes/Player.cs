@@ -1324,6 +1324,9 @@ namespace osu.GameModes
                     AudioEngine.Time >
                     HitObjectManager.hitObjects[HitObjectManager.hitObjects.Count - 1].EndTime + 200)
                 {
+                    // Objects left unclicked are judged as misses first, so the count below covers them.
+                    hitObjectManager.Update();
+
                     // A pass needs a score above 0 and a judgement for every object, except in
                     // test mode. Replays always count as passed here.
                     if (GameBase.ReplayMode ||
