@@ -613,7 +613,7 @@ namespace osu
                 if (updateUrl != "")
                 {
                     osu.Online.StringNetRequest snr = new osu.Online.StringNetRequest(updateUrl + "update2.php");
-                    snr.onFinish += (r, e) => Form.BeginInvoke(new osu.Online.StringNetRequest.RequestCompleteHandler(updateCheckFinished), r, e);
+                    snr.onFinish += (r, e) => { if (Form.IsHandleCreated) Form.BeginInvoke(new osu.Online.StringNetRequest.RequestCompleteHandler(updateCheckFinished), r, e); };
                     osu.Online.NetManager.AddRequest(snr);
                 }
             }
