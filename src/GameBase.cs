@@ -1094,6 +1094,9 @@ namespace osu
                             }
                         }
                     pressedKeys = currentKeys;
+                    // A dialog opened by one of these keys blocked Escape as it closed; the block outlasts this frame.
+                    if (thisBlockKey)
+                        BlockKey(Keys.Escape);
 
                     repeatTickCurrent += gameTime.ElapsedGameTime.Milliseconds;
                     if (repeatTickCurrent >= repeatTickRate)

@@ -658,7 +658,10 @@ namespace osu.GameModes
 
             // Play mode is entered only when the save succeeds. Otherwise test mode is reset, so
             // the editor does not stay flagged as testing.
-            if (HitObjectManager.SaveFile(true, false, false))
+            GameBase.MenuActive = true;
+            bool saved = HitObjectManager.SaveFile(true, false, false);
+            GameBase.MenuActive = false;
+            if (saved)
                 GameBase.Instance.ChangeMode(GameStates.Play);
             else
                 GameBase.TestMode = false;
