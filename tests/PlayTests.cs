@@ -146,11 +146,15 @@ namespace osu.Tests
                     GameBase.Instance.ChangeMode(GameStates.Play);
                 });
                 GameHost.WaitFor(() => game.Do(() => GameBase.GameState == GameStates.Play && AudioEngine.Time < 800));
-                At(800, 1150, () =>
+                // The time is checked and the circle hit in one game-thread call, so no frame comes between them.
+                GameHost.WaitFor(() => game.Do(() =>
                 {
+                    if (AudioEngine.Time < 900)
+                        return false;
                     HitObjectManager manager = (HitObjectManager)typeof(Player).GetField("hitObjectManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GameBase.running);
                     manager.Hit(HitObjectManager.hitObjects[0]);
-                });
+                    return true;
+                }), 15);
                 GameHost.WaitFor(() => GameBase.GameState == GameStates.Rank, 15);
                 Assert.Equal(1, game.Do(() => Player.currentScore.countMiss));
                 Assert.True(game.Do(() => Player.currentScore.pass));
